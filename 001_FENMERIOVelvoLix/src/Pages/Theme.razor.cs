@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Components;
+
+namespace FENMERIO.VelvoLix.Pages;
+
+public class Theme : ComponentBase
+{
+}
