@@ -276,7 +276,7 @@ namespace FENMERIO.TorsaTec
             var session = new OpenAIChatSession(this, "gemini-pro");
             session.BeginSession();
             // The reply is the last chat prompt once AddChatPrompt completes.
-            await session.AddChatPrompt(prompt, maxLength: hParameter.MaxTokens, temperature: hParameter.Temperature.GetValueOrDefault(1), null);
+            await session.AddChatPrompt(prompt, maxResponseLength: hParameter.MaxTokens, temperature: hParameter.Temperature.GetValueOrDefault(1), null);
             return session.ChatPrompts.Last().Content;
         }
 
@@ -334,7 +334,7 @@ namespace FENMERIO.TorsaTec
             }
             var session = new OpenAIChatSession(this, "gpt-4");
             session.BeginSession();
-            await session.AddChatPrompt(prompt, maxLength: hParameter.MaxTokens, temperature: hParameter.Temperature.GetValueOrDefault(), null);
+            await session.AddChatPrompt(prompt, maxResponseLength: hParameter.MaxTokens, temperature: hParameter.Temperature.GetValueOrDefault(), null);
             return session.ChatPrompts.Last().Content;
         }
 
@@ -411,7 +411,7 @@ namespace FENMERIO.TorsaTec
             return (string)JObject.Parse(await resp.Content.ReadAsStringAsync())["translated"];
         }
 
-        public delegate Task ProgressUpdateCallback(string message, double? progress, bool isError, bool isDone);
+        public delegate Task ProgressUpdateCallback(string message, double? progress = null, bool isError = false, bool isDone = false);
 
         /// <summary>
         /// Cached until the server-given ExpiresOn passes, then fetched again. The three getters

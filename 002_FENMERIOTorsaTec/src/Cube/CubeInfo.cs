@@ -77,7 +77,7 @@ public class CubeInfo
         if (this.IsDocumining)
         {
             var extractInfo = DocuMiningDeploymentContainer.ExtractDocuminingReference(knowledge.SourceId);
-            return (this.DocuminingContainer.GetFileUrl(extractInfo.SourceScope, extractInfo.Title, extractInfo.SourcePage), extractInfo.Title);
+            return (this.DocuminingContainer.GetFileUrl(extractInfo.workspaceKey, extractInfo.sourceFileName, extractInfo.page), extractInfo.sourceFileName);
         }
         else if ( IsFullContentExternal )
         {

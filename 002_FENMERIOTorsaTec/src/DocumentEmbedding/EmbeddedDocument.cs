@@ -1,7 +1,5 @@
 using Azure.Storage.Blobs;
 using FENMERIO.TorsaTec.Core;
-using FENMERIO.TorsaTec.Helpers;
-using FENMERIO.TorsaTec.ObjectStorage;
 using FENMERIO.TorsaTec.Workspace;
 using Newtonsoft.Json;
 

@@ -1,9 +1,8 @@
 using Azure.Storage.Blobs;
-using FENMERIO.TorsaTec.ObjectStorage;
 using FENMERIO.TorsaTec.Workspace;
 
 namespace FENMERIO.TorsaTec.DocumentEmbedding;
-using GCOpenAIPlatform;
+using static FENMERIO.TorsaTec.GCOpenAIPlatform;
 
 public class UploadAndEmbedPDFFileParameters
 {

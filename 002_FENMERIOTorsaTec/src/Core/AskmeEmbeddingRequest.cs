@@ -1,0 +1,7 @@
+namespace FENMERIO.TorsaTec.Core
+{
+    public class AskmeEmbeddingRequest
+    {
+        public string Content { get; set; }
+    }
+}
