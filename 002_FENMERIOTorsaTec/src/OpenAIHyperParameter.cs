@@ -13,7 +13,7 @@ namespace FENMERIO.TorsaTec
         {
 
         }
-        public OpenAIHyperParameter(int maxTokens, double temperature)
+        public OpenAIHyperParameter(int maxTokens, double? temperature = null)
         {
             this.MaxTokens = maxTokens;
             this.Temperature = temperature;
