@@ -68,7 +68,7 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
         {
             var textContainer = _typingTexts.Refs.LastOrDefault();
             if (textContainer != null)
-                textContainer.PushToken(resp.Token);
+                textContainer.PushToken(resp.Item1);
         };
 
         _SelectedDocuments.Clear();
@@ -315,8 +315,8 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
                 await readStream.CopyToAsync(fs);
                 await GCOpenAIPlatform.Instance.UploadConsultMeDocument(
                     file.Name, fs,
-                    ShowYesNoDialog: async message => await JS.InvokeAsync<bool>("confirm", message),
-                    GenerateCoverImage: async url =>
+                    confirmContinue: async message => await JS.InvokeAsync<bool>("confirm", message),
+                    renderThumbnail: async url =>
                     {
                         var c = await GCOpenAIPlatform.Instance.GetConsultMeContainer();
                         var fileurl = c.GetFileUrl(file.Name);
@@ -337,7 +337,7 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
                         }
                         return imageData;
                     },
-                    ProgressUpdateCallback: UpdateProgress
+                    progressUpdate: UpdateProgress
                 );
             });
 

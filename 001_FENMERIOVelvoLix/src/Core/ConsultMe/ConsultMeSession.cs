@@ -433,8 +433,8 @@ public class ConsultMeSession : OpenAIChatSession
         var url = WebUtility.HtmlEncode(k.SourceDocument["Url"]?.ToString());
         // Stored page numbers are zero-based. Page 0 is shown and linked as page 1.
         var page = (int) k.SourceDocument["Page"] + 1;
-        return (MarkupString) $"<a href=\"{url}#page={page}\" target=\"_blank\">{label} (p.{page})" +
-                              $" <i class=\"bi bi-box-arrow-up-right\"></i></a>";
+        return (MarkupString) ($"<a href=\"{url}#page={page}\" target=\"_blank\">{label} (p.{page})" +
+                              $" <i class=\"bi bi-box-arrow-up-right\"></i></a>");
     }
 
     public string GenerateMarkupLink(KnowledgeSource? k)

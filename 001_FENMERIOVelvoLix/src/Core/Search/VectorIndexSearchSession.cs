@@ -1,4 +1,3 @@
-using Blazor.LocalStorage.WebAssembly;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using Newtonsoft.Json.Linq;

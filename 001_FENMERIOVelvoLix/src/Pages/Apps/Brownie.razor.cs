@@ -17,11 +17,8 @@ using FENMERIO.TorsaTec.OpenAI.Types;
 using FENMERIO.TorsaTec.PromptTemplate;
 using FENMERIO.VelvoLix.Components;
 using FENMERIO.VelvoLix.Core;
-using FENMERIO.VelvoLix.Pages.Apps.Admin;
-using FENMERIO.VelvoLix.Pages.Apps.Admin.Youtube;
 using FENMERIO.VelvoLix.Pages.Apps.Components;
 using FENMERIO.VelvoLix.Pages.Apps.Types.Brownie;
-using FENMERIO.VelvoLix.Pages.Apps.Types.GCNews;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -284,7 +281,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps
             // finished.
             var botDataLoading = BrownieInstance.ReadBotData();
 
-            var pdfList = BrownieInstance.ReadBotDocument(BotAdminInfo.Workspace);
+            var pdfList = BrownieInstance.ReadBotDocument(BotAdminInfo.Workspace, false);
 
             BrownieComponent.Bot = BrownieInstance;
 

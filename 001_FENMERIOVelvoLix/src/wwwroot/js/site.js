@@ -1,0 +1,63 @@
+// Global functions that the pages and components call through IJSRuntime.
+
+window.finishRender = function () {
+    document.body.classList.add('rendered');
+};
+
+window.scrollToSelector = function (selector) {
+    document.querySelector(selector)?.scrollIntoView({ behavior: 'smooth' });
+};
+
+// The component that last registered receives callDotNet calls and #callDotNet links.
+window.setDotNetHelper = function (helper) {
+    window.dotNetHelper = helper;
+};
+
+window.callDotNet = function (method, parameter) {
+    return window.dotNetHelper.invokeMethodAsync(method, parameter);
+};
+
+window.renderMarkdown = function (text) {
+    return marked.parse(text ?? '');
+};
+
+// Turns links "#callDotNet/Method/argument" inside the selected elements into calls of Method(argument).
+window.hijacklink = function (selector) {
+    document.querySelectorAll(selector + ' a[href^="#callDotNet/"]').forEach(link => {
+        link.onclick = event => {
+            event.preventDefault();
+            const [, method, ...argument] = link.getAttribute('href').split('/');
+            window.callDotNet(method, decodeURIComponent(argument.join('/')));
+        };
+    });
+};
+
+window.b5toast = {
+    show: function (message, color) {
+        let container = document.getElementById('b5toast-container');
+        if (!container) {
+            container = document.createElement('div');
+            container.id = 'b5toast-container';
+            container.className = 'toast-container position-fixed bottom-0 end-0 p-3';
+            document.body.appendChild(container);
+        }
+        const toast = document.createElement('div');
+        toast.className = `toast align-items-center text-bg-${color} border-0`;
+        toast.setAttribute('role', 'alert');
+        toast.innerHTML = '<div class="d-flex"><div class="toast-body"></div><button type="button" class="btn-close btn-close-white me-2 m-auto" data-bs-dismiss="toast"></button></div>';
+        toast.querySelector('.toast-body').textContent = message;
+        container.appendChild(toast);
+        toast.addEventListener('hidden.bs.toast', () => toast.remove());
+        bootstrap.Toast.getOrCreateInstance(toast).show();
+    },
+    success: function (message) { this.show(message, 'success'); },
+    error: function (message) { this.show(message, 'danger'); }
+};
+
+window.showModal = function (selector) {
+    bootstrap.Modal.getOrCreateInstance(document.querySelector(selector)).show();
+};
+
+window.hideModal = function (selector) {
+    bootstrap.Modal.getOrCreateInstance(document.querySelector(selector)).hide();
+};
