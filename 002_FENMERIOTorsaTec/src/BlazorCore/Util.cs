@@ -24,7 +24,8 @@ namespace FENMERIO.TorsaTec.BlazorCore
         /// </summary>
         public static async Task<T> GetJsonFromUrl<T>(string url, bool compressed = false)
         {
-            using var stream = await _httpClient.GetStreamAsync(url);
+            // The whole body is read first: the browser's response stream cannot be read synchronously.
+            Stream stream = new MemoryStream(await _httpClient.GetByteArrayAsync(url));
             using var body = compressed ? new GZipStream(stream, CompressionMode.Decompress) : stream;
             using var reader = new StreamReader(body);
             using var jsonReader = new JsonTextReader(reader);
