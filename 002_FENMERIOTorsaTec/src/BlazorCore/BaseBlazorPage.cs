@@ -44,7 +44,7 @@ namespace FENMERIO.TorsaTec.BlazorCore
 
         public ProgressReport ProgressReport { get; set; } = new ProgressReport();
 
-        protected virtual bool RequireSignIn => false;
+        protected virtual bool RequireSignIn => true;
 
         /// <summary>
         /// Runs after the first render, before the queued JS modules are imported.
