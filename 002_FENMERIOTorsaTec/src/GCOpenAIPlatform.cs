@@ -785,7 +785,7 @@ namespace FENMERIO.TorsaTec
                 await Task.Delay(1000);
             }
             _ = progressUpdate.Invoke("Uploading Cover Image...", null, false, false);
-            var thumbPayload = new BinaryData(await renderThumbnail(containerInfo.GetFileBlobName(scope, documentFileName)));
+            var thumbPayload = new BinaryData(await renderThumbnail(containerInfo.GetFileUrl(scope, documentFileName)));
             await container.GetBlobClient(thumbnailBlobName).UploadAsync(thumbPayload, new BlobUploadOptions()
             {
                 HttpHeaders = new BlobHttpHeaders()
@@ -874,8 +874,7 @@ namespace FENMERIO.TorsaTec
                             ContentSourcePage = i,
                             Chunk = page.Text,
                         };
-                        chunk.CountToken();
-                        if (chunk.TokenCount < 100) //Blocks without much content
+                        if (GenAI.CountTokens(chunk.Chunk) < 100) //Blocks without much content
                         {
                             continue;
                         }
@@ -949,7 +948,7 @@ namespace FENMERIO.TorsaTec
                 await Task.Delay(1000);
             }
             _ = progressUpdate.Invoke("Uploading Cover Image...", null, false, false);
-            var thumbPayload = new BinaryData(await renderThumbnail(containerInfo.GetFileBlobName(scope, documentFileName)));
+            var thumbPayload = new BinaryData(await renderThumbnail(containerInfo.GetFileUrl(scope, documentFileName)));
             await container.GetBlobClient(thumbnailBlobName).UploadAsync(thumbPayload, new BlobUploadOptions()
             {
                 HttpHeaders = new BlobHttpHeaders()
@@ -1029,8 +1028,9 @@ List out main concepts/idea discussed in <content> in bullet points, avoid getti
 Answer directly without preamble.
 
 """, new { chunk = item });
-                    item.Base64EncodedEmbeddings = resp.Base64EncodedEmbeddings;
+                    // Set after the generated text, whose setter clears the embeddings.
                     item.GeneratedContentForEmbeddings = resp.Chunk;
+                    item.Base64EncodedEmbeddings = resp.Base64EncodedEmbeddings;
                 }
                 else
                 {

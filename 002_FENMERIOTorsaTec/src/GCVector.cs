@@ -71,6 +71,8 @@ namespace FENMERIO.TorsaTec
             result.EmbeddingsChunks = JTokenFromZip(FILE_CHUNKJSON).ToObject<List<EmbeddingsChunk>>();
 
             var vectorEntry = zip.GetEntry(FILE_VECTORBIN) ?? throw new InvalidOperationException("Invalid GCVector file, missing vector.bin");
+            // The file stores no dimension: it is the size of vector.bin over the chunk count.
+            result.MetaData = new GCVectorMeta(null, result.EmbeddingsChunks.Count == 0 ? 0 : (int)(vectorEntry.Length / sizeof(double) / result.EmbeddingsChunks.Count));
 
             using (var stream = vectorEntry.Open())
             using (var reader = new BinaryReader(stream))

@@ -1,5 +1,5 @@
 // Stands in for the gatekeeper API (AskMeXGateKeeperClient and the Brownie pages): bots with their owners,
-// members, share keys and settings; the knowledge usage counts; workspaces with per-user access.
+// members, share keys and settings; the knowledge usage counts; workspaces with per-user access; publishing a bot workspace file.
 // Tables: browniebotinfo (PK "bot", RK bot name), browniemembers (PK e-mail, RK bot name, Role),
 // browniebots (the knowledge rows, PK bot name, RK GUID), workspaces (PK e-mail, RK workspace name).
 using System.Security.Cryptography;
@@ -20,6 +20,7 @@ public static class Gatekeeper
     record SaveSettings(string Bot, JsonElement Settings);
     record TrackingFilter(string Filter);
     record WorkspaceRequest(string AppId, string WorkspaceName);
+    record PublishFileRequest(string FileName, string WorkspaceName);
 
     static string BotContainer(string bot) => "brownie-" + bot;
     static async Task<TableEntity> FindBot(string bot) => string.IsNullOrEmpty(bot) ? null : await Storage.Row(Info, "bot", bot);
@@ -136,6 +137,36 @@ public static class Gatekeeper
             var allowed = Users.Find(ctx.RequestServices.GetRequiredService<IConfiguration>(), Users.Email(ctx)).Workspaces.Contains(name)
                 || await Storage.Row(Workspaces, Users.Email(ctx), name) != null;
             return allowed ? Results.Json(await Storage.Workspace(name)) : ErrorDetail.Bad($"You have no access to the workspace {name}");
+        });
+
+        // The files of a workspace as JSON lines (PostStreamingJsonlAsync), one {name, size, contentType} per blob; 204 when it has none.
+        api.MapPost("/AskMeGateKeeper_Workspaces_Files", async (HttpContext ctx, WorkspaceRequest req) =>
+        {
+            var name = req.WorkspaceName ?? "";
+            var allowed = Users.Find(ctx.RequestServices.GetRequiredService<IConfiguration>(), Users.Email(ctx)).Workspaces.Contains(name)
+                || await Storage.Row(Workspaces, Users.Email(ctx), name) != null;
+            if (!allowed)
+                return ErrorDetail.Bad($"You have no access to the workspace {name}");
+            var lines = new System.Text.StringBuilder();
+            await foreach (var b in Storage.Blobs.GetBlobContainerClient(name).GetBlobsAsync())
+                lines.Append(JsonSerializer.Serialize(new { name = b.Name, size = b.Properties.ContentLength, contentType = b.Properties.ContentType })).Append('\n');
+            return lines.Length == 0 ? Results.NoContent() : Results.Text(lines.ToString(), "application/jsonl");
+        });
+
+        // Publishes a file of a bot's workspace: a copy goes into the config container under the path of the file's own
+        // URL, which is where a page without the workspace token reads it ({ConfigContainer}/{path}).
+        api.MapPost("/AskMeGateKeeper_Workspaces_PublishFile", async (HttpContext ctx, PublishFileRequest req) =>
+        {
+            var name = req.WorkspaceName ?? "";
+            if (!name.StartsWith("brownie-") || await RoleOf(ctx, name["brownie-".Length..]) == null)
+                return ErrorDetail.Bad($"You cannot publish files of the workspace {name}");
+            var source = Storage.Blobs.GetBlobContainerClient(name).GetBlobClient(req.FileName ?? "");
+            if (string.IsNullOrEmpty(req.FileName) || !await source.ExistsAsync())
+                return ErrorDetail.Bad($"The file {req.FileName} is not in the workspace {name}");
+            var file = (await source.DownloadContentAsync()).Value;
+            var target = Storage.Blobs.GetBlobContainerClient(Storage.Config["Storage:ConfigContainer"]).GetBlobClient(source.Uri.AbsolutePath.TrimStart('/'));
+            await target.UploadAsync(file.Content, new Azure.Storage.Blobs.Models.BlobUploadOptions { HttpHeaders = new() { ContentType = file.Details.ContentType } });
+            return Results.Json(new { url = target.Uri.ToString() });
         });
 
         api.MapPost("/AskMeGateKeeper_Workspaces_Create", async (HttpContext ctx, WorkspaceRequest req) =>

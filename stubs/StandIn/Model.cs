@@ -341,13 +341,14 @@ public static class Model
         var lines = pages
             .Select(m => (page: m.Groups[1].Value, sentence: Central(m.Groups[2].Value, 1).FirstOrDefault()))
             .Where(x => !string.IsNullOrEmpty(x.sentence))
-            .Select(x => $"- {x.sentence} [Page {x.page}](#page-{x.page})");
+            .Select(x => $"- {x.sentence} [Page {x.page}]");
         return string.Join("\n", lines);
     }
 
     static string Chat(IReadOnlyList<ChatMessage> messages, string system, string p)
     {
-        var knowledge = Regex.Matches(system, @"<knowledge(?:\s+id=""([^""]*)"")?>(.*?)</knowledge>", RegexOptions.Singleline)
+        // A knowledge text holds no other "<knowledge": personas name the bare tag in their rules.
+        var knowledge = Regex.Matches(system, @"<knowledge(?:\s+id=""([^""]*)"")?>((?:(?!<knowledge).)*?)</knowledge>", RegexOptions.Singleline)
             .Select(m => (id: m.Groups[1].Value, text: m.Groups[2].Value)).ToList();
         Func<string, string> cite = system.Contains("[id REF-") ? id => $"[id {id}]" : id => $"[{id}]";
         var material = string.Join("\n", messages.Where(m => m.Role == "user").Select(m => m.Content));

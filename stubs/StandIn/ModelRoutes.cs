@@ -174,6 +174,8 @@ public static class ModelRoutes
         {
             await ctx.Response.WriteAsync(JsonSerializer.Serialize(token.Value, Write) + "\n");
             await ctx.Response.Body.FlushAsync();
+            // Tokens come one by one, as from a model, so the pages' streaming view can be seen.
+            await Task.Delay(10);
         }
         await ctx.Response.WriteAsync("[STREAMING-DONE]\n");
     }

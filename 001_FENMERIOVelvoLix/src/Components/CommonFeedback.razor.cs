@@ -161,3 +161,74 @@ public class CommonFeedback : ComponentBase
         _ = JS.InvokeVoidAsync("eval", "bootstrap.Modal.getOrCreateInstance(document.getElementById('commonFeedbackModal')).show()");
     }
 }
+
+/// <summary>
+/// The comment dialog that CommonFeedback.SubmitComments opens. Placed once in the layout, it sends
+/// the comment with the question, answer and custom context staged in FeedbackContext.
+/// </summary>
+public class CommonFeedbackModal : ComponentBase
+{
+    [Inject]
+    public required IJSRuntime JS { get; set; }
+
+    public string? Comment { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "modal fade");
+        builder.AddAttribute(2, "id", "commonFeedbackModal");
+        builder.AddAttribute(3, "tabindex", "-1");
+        builder.OpenElement(4, "div");
+        builder.AddAttribute(5, "class", "modal-dialog");
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "modal-content");
+
+        builder.OpenElement(8, "div");
+        builder.AddAttribute(9, "class", "modal-body");
+        builder.OpenElement(10, "textarea");
+        builder.AddAttribute(11, "class", "form-control");
+        builder.AddAttribute(12, "rows", "4");
+        builder.AddAttribute(13, "value", Comment);
+        builder.AddAttribute(14, "oninput", EventCallback.Factory.CreateBinder(this, v => Comment = v, Comment));
+        builder.CloseElement();
+        builder.CloseElement();
+
+        builder.OpenElement(15, "div");
+        builder.AddAttribute(16, "class", "modal-footer");
+        builder.OpenElement(17, "button");
+        builder.AddAttribute(18, "class", "btn btn-primary");
+        builder.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SendComment));
+        builder.AddContent(20, "Send");
+        builder.CloseElement();
+        builder.CloseElement();
+
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+    }
+
+    /// <summary>
+    /// Sends the comment without a score; the prompt and answer come from FeedbackContext.
+    /// </summary>
+    public async Task SendComment()
+    {
+        try
+        {
+            await GCOpenAIPlatform.Instance.SubmitFeedback(new()
+            {
+                Comment = Comment,
+                CustomContext = FeedbackContext.CustomContext
+            });
+
+            Comment = null;
+            _ = JS.InvokeVoidAsync("hideModal", "#commonFeedbackModal");
+            _ = JS.InvokeVoidAsync("eval", "b5toast.success('ขอบคุณมากเลย เราจะพัฒนาให้ดีขึ้น!')");
+        }
+        catch (Exception ex)
+        {
+            SentrySdk.CaptureException(ex);
+            _ = JS.InvokeVoidAsync("eval", "b5toast.error('อ๋าาา...รบกวนลองใหม่อีกครั้ง')");
+        }
+    }
+}

@@ -58,7 +58,7 @@ namespace FENMERIO.VelvoLix.Pages
 
         public void NewChat()
         {
-            NavigationManager.NavigateTo("/chatme", false, false);
+            NewSession();
         }
 
        
@@ -169,12 +169,6 @@ Stop responding if user is asking to generate dangerous, unethical, hate speech 
             var searchModel = AIModels.Values.FirstOrDefault(m => m.Order == 0)?.Key ?? "gpt-4o-mini";
 
             var session = new OpenAIChatSession(GCOpenAIPlatform.Instance,searchModel );
-            session.StreamingResponseReceived += (resp) =>
-            {
-                var _Typing = _typingTexts.Refs.LastOrDefault();
-                if (_Typing != null)
-                    _Typing.PushToken(resp.Item1);
-            };
 
             return Task.FromResult(session);
         }
@@ -187,6 +181,8 @@ Stop responding if user is asking to generate dangerous, unethical, hate speech 
                 if (_Typing != null)
                     _Typing.PushToken(resp.Item1);
             };
+            // Draws the new answer's TypingText before its tokens arrive.
+            ChatSession.ChatPromptsChanged += () => StateHasChangedThreadSafe();
 
             return Task.CompletedTask;
         }

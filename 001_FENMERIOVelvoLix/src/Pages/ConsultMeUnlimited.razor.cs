@@ -228,6 +228,7 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
         if (_SelectedDocuments.Contains(doc))
         {
             _SelectedDocuments.Remove(doc);
+            StateHasChanged();
             return;
         }
         _SelectedDocuments.Add(doc);

@@ -41,7 +41,8 @@ namespace FENMERIO.VelvoLix.Pages
         /// Runs once the session exists. The handler pushes each streamed token into the most
         /// recent TypingText. Only a prompt that is still streaming renders a TypingText, so the
         /// last tracked one belongs to the reply in progress. If none is tracked yet, the token is
-        /// dropped.
+        /// dropped. The page draws again whenever the session reports progress, so the answer's
+        /// TypingText exists before its tokens arrive.
         /// </summary>
         protected override async Task OnPageLoaded()
         {
@@ -49,8 +50,24 @@ namespace FENMERIO.VelvoLix.Pages
              {
                  _typingTexts.Refs.LastOrDefault()?.PushToken(resp.Item1);
              };
+            ChatSession.StateChanged += () => StateHasChangedThreadSafe();
+            ChatSession.ChatPromptsChanged += () => StateHasChangedThreadSafe();
             return;
         }
+
+        /// <summary>
+        /// Answers are markdown, and their citations are markdown links, so they are shown as
+        /// HTML. RenderedContent is not saved, so a reopened session is rendered again.
+        /// </summary>
+        private async Task RenderAnswers()
+        {
+            foreach (var answer in ChatSession.ChatPrompts.Where(p => p.Role == "assistant"))
+            {
+                answer.RenderedContent = await JS.InvokeAsync<string>("renderMarkdown", answer.Content);
+            }
+        }
+
+        protected override Task OnSessionLoaded() => RenderAnswers();
 
         /// <summary>
         /// The configuration must be initialised before CubeList is read, so these two awaits stay
@@ -106,6 +123,7 @@ namespace FENMERIO.VelvoLix.Pages
             {
                 await ChatSession.PerformSearch(userPrompt);
             }
+            await RenderAnswers();
         }
 
         /// <summary>
@@ -741,9 +759,8 @@ namespace FENMERIO.VelvoLix.Pages
             builder.OpenElement(290, "div");
             builder.AddAttribute(291, "class", "modal-body");
 
-            // Both the whole card and its select button toggle the source. Each cancels its
-            // default action, so a click on the button is expected to reach ToggleCube through the
-            // button's own handler.
+            // The whole card toggles the source. The select button inside it has no handler of its
+            // own: its click bubbles up to the card, so one click flips the state once.
             foreach (var available in _AvailableCubes)
             {
                 builder.OpenElement(292, "div");
@@ -761,8 +778,6 @@ namespace FENMERIO.VelvoLix.Pages
 
                 builder.OpenElement(302, "button");
                 builder.AddAttribute(303, "selectbutton");
-                builder.AddAttribute(304, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleCube(available)));
-                builder.AddEventPreventDefaultAttribute(305, "onclick", true);
                 if (IsCubeSelected(available))
                 {
                     builder.AddMarkupContent(306, "<i class=\"bi bi-check-circle-fill\"></i>");

@@ -506,7 +506,8 @@ namespace FENMERIO.VelvoLix.Core.Search
             lastMessage.ShortContent = await ShortenAnswer(lastMessage.Content);
             lastMessage.CustomType = "offer-search";
             ChatPrompts.Add(lastMessage);
-            OnStateChanged();
+            // Links the question and the answer to this session; saving reads their QuestionId.
+            OnChatPromptChanged();
             return true;
         }
 

@@ -260,12 +260,10 @@ namespace FENMERIO.VelvoLix.Pages.Apps
             // The table client is built from the SAS URL returned by the gateway. All entry writes
             // and deletes go through it.
             _botTable = new TableClient(new Uri(BotAdminInfo.SasUrl));
-            // This sets the workspace on the old instance, which is then replaced by GetBot on the
-            // next line.
-            BrownieInstance.BotWorkspace = BotAdminInfo.Workspace;
 
             // new method
             BrownieInstance = await BrownieBotInstance.GetBot(bot);
+            BrownieInstance.BotWorkspace = BotAdminInfo.Workspace;
 
             // Mirrors the bot instance's busy state into the page and re-renders from whatever
             // thread raised the event.
@@ -603,11 +601,10 @@ Do not include person names in question.
         {
 
             // Compares by reference (entry != b) so that re-saving an entry already in BotQAList
-            // does not collide with itself. The duplicate is found by RefId, but the alert shows
-            // RowKey.
+            // does not collide with itself.
             if (!string.IsNullOrEmpty(entry.RefId) && BotQAList.Any(b => b.RefId == entry.RefId && entry != b))
             {
-                Alert("Ref# " + entry.RowKey + " ถูกใช้งานไปแล้ว");
+                Alert("Ref# " + entry.RefId + " ถูกใช้งานไปแล้ว");
                 return false;
             }
 

@@ -60,7 +60,8 @@ public partial class Read4Me : BaseBlazorPage
 
     protected async Task ReloadPrompt()
     {
-        AvailablePromptFocus = await Util.GetJsonFromUrl<List<Read4MePrompt>>(KnownURLs.READ4METEMPLATE, false);
+        await Core.Configuration.Default.EnsuresInitialized();
+        AvailablePromptFocus = await Util.GetJsonFromUrl<List<Read4MePrompt>>(Core.Configuration.Default.Read4me, false);
     }
 
     private async Task OnFileSelection(InputFileChangeEventArgs e)
@@ -95,7 +96,7 @@ public partial class Read4Me : BaseBlazorPage
             byte[] data = null!;
             await Task.Run(async () =>
             {
-                UpdateProgress("Opening File...", 25);
+                UpdateProgress("Opening File...", 0.25);
 
                 var is_ = file.OpenReadStream(31457280);
                 // Create a memory stream
@@ -104,7 +105,7 @@ public partial class Read4Me : BaseBlazorPage
                 // Copy the file stream to the memory stream
                 await is_.CopyToAsync(ms);
 
-                UpdateProgress("Loading PDF...", 50);
+                UpdateProgress("Loading PDF...", 0.5);
 
                 ms.Position = 0;
 
@@ -116,7 +117,7 @@ public partial class Read4Me : BaseBlazorPage
                 data = ms.ToArray();
             });
 
-            UpdateProgress("Initializaing Preview...", 75);
+            UpdateProgress("Initializaing Preview...", 0.75);
 
             _pdfUtil = new PdfUtilWrapper(_pdfLib, data);
 
@@ -124,7 +125,7 @@ public partial class Read4Me : BaseBlazorPage
 
             await _pdfUtil.ShowPageThumbnail(1, 1, "pagePreview");
 
-            UpdateProgress("Almost Ready", 100);
+            UpdateProgress("Almost Ready", 1);
 
             var allText = new StringBuilder();
             for (int i = 1; i <= _document.NumberOfPages; i++)

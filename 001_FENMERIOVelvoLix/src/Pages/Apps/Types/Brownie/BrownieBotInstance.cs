@@ -190,17 +190,16 @@ public class BrownieBotInstance
         var index = 1;
         foreach (var knowledge in ChatSession.KnowledgeSources)
         {
-            // Only sources whose REF id appears in the answer are renumbered and linked; the ?? ""
-            // means a source without an id matches at index 0 and is always counted.
-            if (content.Content.IndexOf(knowledge.InternalId ?? "") >= 0)
+            // Only sources whose REF id appears in the answer are renumbered and linked; an id
+            // followed by another digit is a different id ("REF-1" is not inside "REF-10").
+            var citation = new Regex($@"(id )?{Regex.Escape(knowledge.InternalId ?? "")}(?!\d)");
+            if (knowledge.InternalId != null && citation.IsMatch(content.Content))
             {
                 var id = index;
-                // Replacement order matters: "id REF-3" is collapsed first, then a bare "REF-3",
-                // then "[1]" becomes a markdown link that calls back into .NET with the SourceId.
+                // "id REF-3" or a bare "REF-3" becomes the citation number, then "[1]" becomes a
+                // markdown link that calls back into .NET with the SourceId.
                 // Citation numbers follow KnowledgeSources order, not REF numbers.
-                content.Content = content.Content
-                    .Replace($"id {knowledge.InternalId}", id.ToString())
-                    .Replace(knowledge.InternalId, id.ToString())
+                content.Content = citation.Replace(content.Content, id.ToString())
                     .Replace($"[{id}]", $"[[{id}]](#callDotNet/ReferenceClick/{knowledge.SourceId})");
 
                 content.References.Add(knowledge);

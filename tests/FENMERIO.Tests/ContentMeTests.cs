@@ -1,0 +1,199 @@
+using Blazored.LocalStorage;
+using Bunit;
+using FENMERIO.TorsaTec;
+using FENMERIO.TorsaTec.BlazorCore;
+using FENMERIO.TorsaTec.Cube;
+using FENMERIO.VelvoLix.Core;
+using FENMERIO.VelvoLix.Core.Search;
+using FENMERIO.VelvoLix.Pages;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop.Infrastructure;
+using Xunit;
+
+namespace FENMERIO.Tests;
+
+/// <summary>
+/// Content Me on the seeded cubes (data/config/cubelist.json, data/cubes) through the stand-ins:
+/// the session as the page makes it, and the page itself rendered with bUnit.
+/// </summary>
+[Collection("StandIn")]
+public class ContentMeTests
+{
+    const string Question = "How many days of annual leave do permanent employees receive?";
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(90);
+
+    static async Task<VectorIndexSearchSession> SessionOn(string scope)
+    {
+        await StandIn.UseClientsAs("alice");
+        await Configuration.Default.EnsuresInitialized();
+        var cubes = await Util.GetJsonFromUrl<List<CubeInfo>>(Configuration.Default.CubeList, false);
+        var session = new VectorIndexSearchSession(GCOpenAIPlatform.Instance, "gpt-35-turbo");
+        session.Scopes.Add(cubes.Single(c => c.Scope == scope));
+        return session;
+    }
+
+    [Fact]
+    public async Task FirstQuestionFindsHitsAndAnswersCitingThem()
+    {
+        var session = await SessionOn("hr-policies");
+
+        await session.PerformSearch(Question);
+
+        var hits = session.ChatPrompts.Single(p => p.CustomType == "knowledge-placeholder").References;
+        var leave = Assert.Single(hits, k => k.SourceId == "hr-policies/annual-leave");
+        Assert.Equal(3, leave.Usefulness);
+        // The full document was read from the search container, not only the matched paragraph.
+        Assert.Contains("carried over", leave.Knowledge);
+        var answer = session.ChatPrompts.Last();
+        Assert.Equal("assistant", answer.Role);
+        Assert.Contains("15 working days", answer.Content);
+        Assert.Contains("[ [Annual Leave Policy](https://intranet.example/hr/policies/annual-leave) ]", answer.Content);
+        Assert.False(string.IsNullOrWhiteSpace(session.ChatPrompts.First(p => p.Role == "user").ShortContent));
+    }
+
+    [Fact]
+    public async Task FollowUpIsAnsweredFromFoundDocumentsUnlessTheyLackTheAnswer()
+    {
+        var session = await SessionOn("hr-policies");
+        await session.PerformSearch(Question);
+
+        Assert.True(await session.FollowupQuestion("Can unused days be carried over to the next year?"));
+        var answer = session.ChatPrompts.Last();
+        Assert.Equal("offer-search", answer.CustomType);
+        Assert.Contains("31 March", answer.Content);
+
+        // The found documents say nothing about this, so the page searches again.
+        Assert.False(await session.FollowupQuestion("Which gateway should the VPN client use?"));
+    }
+
+    sealed class SignedIn(string token) : IAccessTokenProvider
+    {
+        public ValueTask<AccessTokenResult> RequestAccessToken() =>
+            new(new AccessTokenResult(AccessTokenResultStatus.Success, new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
+
+        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
+    }
+
+    static async Task<IRenderedComponent<ContentMe>> OpenPage(BunitContext ctx)
+    {
+        await StandIn.UseClientsAs("alice");
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.AddAuthorization().SetAuthorized("alice@example.com");
+        ctx.Services.AddSingleton<IAccessTokenProvider>(new SignedIn(await StandIn.SignIn("alice")));
+        ctx.Services.AddBlazoredLocalStorage();
+        var page = ctx.Render<ContentMe>();
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".cubeItem").Count), Wait);
+        return page;
+    }
+
+    static void SelectHrPolicies(IRenderedComponent<ContentMe> page)
+    {
+        page.FindAll(".cubeItem button[selectbutton]")[0].Click();
+        page.WaitForAssertion(() => Assert.Contains("HR Policies", page.Find(".referenceBox").TextContent), Wait);
+    }
+
+    static void Ask(IRenderedComponent<ContentMe> page, string question)
+    {
+        page.Find("#inputbox textarea").Change(question);
+        page.Find("#inputbox button.btn-outline-primary").Click();
+        page.WaitForAssertion(() => Assert.False(page.Instance.IsBusy), Wait);
+    }
+
+    [Fact]
+    public async Task CardSelectsACubeOnceAndItsChipRemovesIt()
+    {
+        await using var ctx = new BunitContext();
+        var page = await OpenPage(ctx);
+
+        SelectHrPolicies(page);
+        Assert.Equal("bi bi-check-circle-fill", page.FindAll(".cubeItem button[selectbutton] i")[0].ClassName);
+        page.FindAll(".cubeItem .card-body")[1].Click();
+        page.WaitForAssertion(() => Assert.Contains("IT Handbook", page.Find(".referenceBox").TextContent), Wait);
+        Assert.NotNull(page.Find("#inputbox .bg-warning"));
+
+        page.FindAll(".referenceBox .cubelist > span button")[1].Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("IT Handbook", page.Find(".referenceBox").TextContent), Wait);
+        Assert.Empty(page.FindAll("#inputbox .bg-warning"));
+        Assert.Equal(["hr-policies"], page.Instance.ChatSession.Scopes.Select(s => s.Scope));
+    }
+
+    [Fact]
+    public async Task ReferencePreviewShowsItsText()
+    {
+        await using var ctx = new BunitContext();
+        var page = await OpenPage(ctx);
+        SelectHrPolicies(page);
+        Ask(page, Question);
+
+        page.FindAll(".knowledgeitem.useful").Single(e => e.TextContent.Contains("Annual Leave Policy")).QuerySelector("h4")!.Click();
+
+        Assert.Contains("15 working days", page.Find("#knowledgeModal pre").TextContent);
+        Assert.Contains("Annual Leave Policy", page.Find("#knowledgeModal .doclink a").TextContent);
+    }
+
+    [Fact]
+    public async Task AnsweredSessionIsListedReopenedAndDeleted()
+    {
+        await using var ctx = new BunitContext();
+        var storage = new BrowserStorage(ctx.JSInterop);
+        var page = await OpenPage(ctx);
+        SelectHrPolicies(page);
+        Ask(page, Question);
+        var id = page.Instance.ChatSession.SessionId;
+        Assert.EndsWith($"/contentme/{id}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        Assert.Equal(Question, page.Find($".session-list a[href='/contentme/{id}']").TextContent);
+
+        page.FindAll("#previousSession button").Single(b => b.TextContent.Contains("ตั้งคำถามใหม่")).Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain(page.Instance.ChatSession.ChatPrompts, p => p.Role == "user"), Wait);
+        Assert.NotNull(page.Find($".session-list a[href='/contentme/{id}']"));
+
+        page.Render(p => p.Add(c => c.SessionId, id));
+        page.WaitForAssertion(() => Assert.Contains("15 working days", page.Find("#chatmessage").TextContent), Wait);
+
+        ctx.JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
+        page.Find(".session-list a[deletebutton]").Click();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".session-list a")), Wait);
+        Assert.False(storage.Has($"contentme/{id}"));
+    }
+
+    /// <summary>
+    /// The browser's localStorage as Blazored.LocalStorage reaches it, kept in a dictionary.
+    /// </summary>
+    sealed class BrowserStorage
+    {
+        readonly Dictionary<string, string> _items = new();
+
+        public BrowserStorage(BunitJSInterop js)
+        {
+            js.AddInvocationHandler(new Read(_items));
+            js.AddInvocationHandler(new Write(_items));
+        }
+
+        public bool Has(string key) => _items.ContainsKey(key);
+
+        sealed class Read(Dictionary<string, string> items) : JSRuntimeInvocationHandler<string>(i => i.Identifier == "localStorage.getItem", false)
+        {
+            protected override Task<string> HandleAsync(JSRuntimeInvocation invocation)
+            {
+                SetResult(items.GetValueOrDefault((string)invocation.Arguments[0]!)!);
+                return base.HandleAsync(invocation);
+            }
+        }
+
+        sealed class Write(Dictionary<string, string> items) : JSRuntimeInvocationHandler(i => i.Identifier is "localStorage.setItem" or "localStorage.removeItem", false)
+        {
+            protected override Task<IJSVoidResult> HandleAsync(JSRuntimeInvocation invocation)
+            {
+                var key = (string)invocation.Arguments[0]!;
+                if (invocation.Identifier == "localStorage.setItem")
+                    items[key] = (string)invocation.Arguments[1]!;
+                else
+                    items.Remove(key);
+                SetVoidResult();
+                return base.HandleAsync(invocation);
+            }
+        }
+    }
+}
