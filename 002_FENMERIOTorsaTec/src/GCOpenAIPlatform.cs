@@ -603,6 +603,8 @@ namespace FENMERIO.TorsaTec
                     _ = progressUpdate.Invoke($"Uploading Analysis File...{bytesRead:#,#} of {data.Length:#,#}", bytesRead / ((double)(data.Length)), false, false);
                 })
             });
+            // The cached container's list is what a page opened later shows on the shelf.
+            containerInfo.Docs.Add(consultMeDocBlobName);
             await progressUpdate.Invoke($"Uploading Source File...", null, false, false);
             // Rewound again because PdfPig left the stream at its end.
             data.Position = 0;
@@ -670,6 +672,7 @@ namespace FENMERIO.TorsaTec
             var thumbnailBlobName = "thumbnail/" + name + ".jpeg";
             await progressUpdate.Invoke("Deleting Index", 0.25, false, false);
             await container.GetBlobClient(consultMeDocBlobName).DeleteIfExistsAsync();
+            containerInfo.Docs.Remove(consultMeDocBlobName);
             await progressUpdate.Invoke("Deleting Thumbnail", 0.5, false, false);
             await container.GetBlobClient(thumbnailBlobName).DeleteIfExistsAsync();
             await progressUpdate.Invoke("Deleting PDF", 0.75, false, false);

@@ -124,7 +124,8 @@ public static class Model
             var topic = Title(p[..p.IndexOf("Consider above as answer", StringComparison.Ordinal)], 5).ToLowerInvariant();
             return p.Contains("in Thai") ? $"ขอข้อมูลเกี่ยวกับ {topic} ได้ไหม?" : $"What should I know about {topic}?";
         }
-        if (p.Contains("<reference id="))
+        // The answer prompt without any reference (nothing useful was found) is still an answer prompt.
+        if (p.Contains("<reference id=") || p.Contains("refer to all <reference>"))
         {
             return Rag(p, system);
         }

@@ -5,7 +5,7 @@ using Bunit;
 using Bunit.TestDoubles;
 using FENMERIO.TorsaTec.BlazorCore;
 using FENMERIO.VelvoLix.Components;
-using FENMERIO.VelvoLix.Core;
+using Configuration = FENMERIO.VelvoLix.Core.Configuration;
 using FENMERIO.VelvoLix.Pages;
 using FENMERIO.VelvoLix.Pages.Apps;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
@@ -117,6 +117,30 @@ public class HomeAndCmsTests
     }
 
     [Fact]
+    public async Task PublishedPageShowsListsAsTheEditorSavesThem()
+    {
+        await StandIn.UseClientsAs("alice");
+        var saved = new
+        {
+            time = 1796115600000,
+            user = "alice@example.com",
+            blocks = new[] { new { type = "list", data = new { style = "ordered", meta = new { }, items = new[]
+            {
+                new { content = "First <b>step</b>", meta = new { }, items = Array.Empty<object>() },
+                new { content = "Second step", meta = new { }, items = Array.Empty<object>() }
+            } } } }
+        };
+        await new BlobContainerClient("UseDevelopmentStorage=true", "askmex-data-cms").GetBlobClient("tests/editor-list.editorjs.json")
+            .UploadAsync(BinaryData.FromString(JsonConvert.SerializeObject(saved)), overwrite: true);
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+
+        var page = ctx.Render<StaticContent>(p => p.Add(c => c.StaticRoute, "tests/editor-list"));
+
+        page.WaitForAssertion(() => Assert.Equal(new[] { "First step", "Second step" }, page.FindAll("#cms-content ol li").Select(li => li.TextContent)), Wait);
+    }
+
+    [Fact]
     public async Task CmsEditorSavesEachChangeAndAttachedImagesInTheWorkspace()
     {
         await StandIn.UseClientsAs("alice");
@@ -151,6 +175,26 @@ public class HomeAndCmsTests
         using var http = new HttpClient();
         using var stored = Image.Load(await http.GetByteArrayAsync(webpUrl));
         Assert.Equal(1280, stored.Width);
+    }
+
+    [Fact]
+    public async Task CmsEditorSendsAUserWithoutTheWorkspaceHome()
+    {
+        await StandIn.UseClientsAs("bob");
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var module = ctx.JSInterop.SetupModule("/js/cms.js");
+        ctx.AddAuthorization().SetAuthorized("bob@example.com");
+        ctx.Services.AddSingleton<IAccessTokenProvider>(new StandInTokens(await StandIn.SignIn("bob")));
+        var navigation = ctx.Services.GetRequiredService<BunitNavigationManager>();
+
+        var cms = ctx.Render<Cms>(p => p.Add(c => c.PageRoute, "welcome"));
+
+        // The page renders again once OnPageLoaded has ended.
+        cms.WaitForState(() => cms.RenderCount > 1, Wait);
+        Assert.Contains("You have no access to the workspace askmex-data-cms", (string)ctx.JSInterop.Invocations["alert"].Single().Arguments[0]);
+        Assert.Equal("http://localhost/", navigation.Uri);
+        Assert.Empty(module.Invocations["CMS"]);
     }
 
     // The web app's token provider, handing out a token of the sign-in stand-in.

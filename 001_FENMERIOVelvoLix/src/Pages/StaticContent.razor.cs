@@ -82,9 +82,10 @@ public partial class StaticContent : ComponentBase, IDisposable
                 {
                     string tag = (string) jo["style"] == "unordered" ? "ul" : "ol";
                     
+                    // Items are strings, or {content, meta, items} objects as the editor's list tool saves them.
                     return PromptTemplateUtil.RunHandlebars(@"<{{tag}}>
                             {{#each jo.items}}
-                                <li>{{this}}</li>
+                                <li>{{#if content}}{{content}}{{else}}{{this}}{{/if}}</li>
                             {{/each}}
                         </{{tag}}>", new { tag, jo });
                 }

@@ -7,6 +7,9 @@ using FENMERIO.TorsaTec.BlazorCore;
 using FENMERIO.TorsaTec.OpenAI;
 using FENMERIO.TorsaTec.OpenAI.Types;
 using FENMERIO.VelvoLix.Core.Types;
+using Newtonsoft.Json.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace FENMERIO.VelvoLix.Core.ObjectModel;
 
@@ -47,6 +50,24 @@ public abstract class TorsaTecPage<T> : BaseBlazorPage where T : OpenAIChatSessi
 
     private string SessionStorageKey(string id) => $"{SessionKind}/{id}";
 
+    /// <summary>
+    /// Sessions are stored as System.Text.Json text. References keep their source document as a
+    /// JObject, which System.Text.Json cannot read back without this converter.
+    /// </summary>
+    private static readonly JsonSerializerOptions SessionJson = new() { Converters = { new JObjectConverter() } };
+
+    private sealed class JObjectConverter : JsonConverter<JObject>
+    {
+        public override JObject Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            using var document = JsonDocument.ParseValue(ref reader);
+            return JObject.Parse(document.RootElement.GetRawText());
+        }
+
+        public override void Write(Utf8JsonWriter writer, JObject value, JsonSerializerOptions options) =>
+            writer.WriteRawValue(value.ToString(Newtonsoft.Json.Formatting.None));
+    }
+
     protected override async Task OnParametersSetAsync()
     {
         if (ChatSession != null && (SessionId == null || SessionId == ChatSession.SessionId))
@@ -58,7 +79,8 @@ public abstract class TorsaTecPage<T> : BaseBlazorPage where T : OpenAIChatSessi
         ChatSession = await OnSessionCreating();
         if (SessionId != null)
         {
-            var saved = await LocalStorage.GetItemAsync<T>(SessionStorageKey(SessionId));
+            var json = await LocalStorage.GetItemAsStringAsync(SessionStorageKey(SessionId));
+            var saved = json == null ? null : JsonSerializer.Deserialize<T>(json, SessionJson);
             if (saved != null)
             {
                 saved.Client = GCOpenAIPlatform.Instance;
@@ -92,7 +114,7 @@ public abstract class TorsaTecPage<T> : BaseBlazorPage where T : OpenAIChatSessi
     public async Task SaveSession()
     {
         var title = ChatSession.ChatPrompts.FirstOrDefault(p => p.Role == ChatPromptRoles.User)?.Content ?? ChatSession.SessionName;
-        await LocalStorage.SetItemAsync(SessionStorageKey(ChatSession.SessionId), ChatSession);
+        await LocalStorage.SetItemAsStringAsync(SessionStorageKey(ChatSession.SessionId), JsonSerializer.Serialize(ChatSession, SessionJson));
         AvailableSession.RemoveAll(s => s.Id == ChatSession.SessionId);
         AvailableSession.Insert(0, new SessionListItem { Id = ChatSession.SessionId, Title = title.Length > 60 ? title[..60] : title, Updated = DateTime.Now });
         await LocalStorage.SetItemAsync(SessionKind, AvailableSession);

@@ -73,6 +73,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps
                 await Alert("User do not have access to this feature. Message: " + FrontendUtil.GetMessage(err));
 
                 NavigationManager.NavigateTo("/", true);
+                return;
             }
 
             var jso = _JSModules["/js/cms.js"];

@@ -3,6 +3,7 @@ const pdfjsLib = await import('/lib/pdfjs/pdf.min.mjs');
 pdfjsLib.GlobalWorkerOptions.workerSrc = '/lib/pdfjs/pdf.worker.min.mjs';
 
 export function pdfHandling() {
+    let loading = null;
     let pdf = null;
     let rendering = null;
     let requested = 0;
@@ -10,10 +11,11 @@ export function pdfHandling() {
     return {
         // data: the file's bytes (a Uint8Array).
         async loadPdfData(data) {
-            if (pdf) {
-                await pdf.destroy();
+            if (loading) {
+                await loading.destroy();
             }
-            pdf = await pdfjsLib.getDocument({ data }).promise;
+            loading = pdfjsLib.getDocument({ data });
+            pdf = await loading.promise;
         },
 
         // Draws the 1-based page into the canvas; the page asked for last wins, and a draw still

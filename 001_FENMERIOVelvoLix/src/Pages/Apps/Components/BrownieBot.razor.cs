@@ -451,7 +451,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
                         builder.CloseElement();
                     }
                     builder.CloseElement();
-                    foreach (var entry in message.References.Select(m => GetEntryById(m.SourceId)).Where(s => s.Url != null))
+                    foreach (var entry in message.References.Select(m => GetEntryById(m.SourceId)).Where(s => !string.IsNullOrEmpty(s.Url)))
                     {
                         builder.OpenElement(130, "a");
                         builder.AddAttribute(131, "href", entry.Url);
@@ -630,7 +630,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
                 builder.CloseElement();
             }
             builder.CloseElement();
-            if (SelectedQAEntry.Url != null)
+            if (!string.IsNullOrEmpty(SelectedQAEntry.Url))
             {
                 builder.OpenElement(249, "a");
                 builder.AddAttribute(250, "href", SelectedQAEntry.Url);

@@ -7,8 +7,9 @@ export function pdfHandling() {
     return {
         // Renders page 1 of the PDF at pdfUrl about 400 pixels wide; returns a JPEG data URI.
         generateThumbnail: async function (pdfUrl) {
-            const pdf = await pdfjsLib.getDocument({ url: pdfUrl }).promise;
+            const loadingTask = pdfjsLib.getDocument({ url: pdfUrl });
             try {
+                const pdf = await loadingTask.promise;
                 const page = await pdf.getPage(1);
                 const viewport = page.getViewport({ scale: 400 / page.getViewport({ scale: 1 }).width });
                 const canvas = document.createElement('canvas');
@@ -17,7 +18,7 @@ export function pdfHandling() {
                 await page.render({ canvas, viewport }).promise;
                 return canvas.toDataURL('image/jpeg', 0.8);
             } finally {
-                await pdf.destroy();
+                await loadingTask.destroy();
             }
         }
     };

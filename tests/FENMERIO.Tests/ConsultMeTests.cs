@@ -1,0 +1,225 @@
+using Azure.Storage.Blobs;
+using Blazored.LocalStorage;
+using Bunit;
+using FENMERIO.TorsaTec;
+using FENMERIO.TorsaTec.ConsultMe;
+using FENMERIO.TorsaTec.Core;
+using FENMERIO.VelvoLix.Core.ConsultMe;
+using FENMERIO.VelvoLix.Pages;
+using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+
+namespace FENMERIO.Tests;
+
+// Consult Me against the stand-ins: the user's bookshelf, upload and delete (GCOpenAIPlatform),
+// questions and summaries (ConsultMeSession), and the page's selection, notes and sessions
+// rendered with bUnit.
+[Collection("StandIn")]
+public class ConsultMeTests
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+    static readonly HttpClient Http = new();
+    static readonly byte[] Cover = [0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, 0xFF, 0xD9];
+
+    static readonly string[] PondPages =
+    [
+        "A garden pond needs clean water to keep fish and plants healthy. Change about one tenth of the water every two weeks in summer, using rainwater or tap water that has stood for a day. A small pump keeps the water moving and adds oxygen, which goldfish and koi need most on warm nights.",
+        "Algae grow quickly when the pond gets more than six hours of direct sunlight. Floating plants such as water lilies shade the surface and take up the nutrients that algae feed on. Barley straw placed in a net bag in spring slows the growth of green water without harming fish.",
+        "In autumn, stretch a fine net over the pond to catch falling leaves before they sink and rot. In winter, keep a small hole open in the ice so that gases can escape; never break the ice by hitting it, because the shock waves stress the fish."
+    ];
+
+    static readonly string[] SolarPages =
+    [
+        "Solar panels turn sunlight into electricity through photovoltaic cells made of silicon. A typical home system of four kilowatts produces about four thousand kilowatt hours a year in a sunny climate.",
+        "An inverter changes the direct current from the panels into alternating current for the home. Micro inverters on each panel keep the output steady when one panel is shaded by a tree or a chimney.",
+        "Panels need little maintenance: rain washes off most dust, and a yearly check of the wiring is enough. A battery stores surplus energy for use in the evening."
+    ];
+
+    // A PDF with one page per text, under a name of its own so that runs do not meet in storage.
+    static (string Name, MemoryStream Pdf) MakePdf(string title, params string[] pages)
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        foreach (var text in pages)
+        {
+            var page = builder.AddPage(PageSize.A4);
+            var y = 780d;
+            var line = "";
+            foreach (var word in text.Split(' ').Append(null))
+            {
+                if (word == null || line.Length + word.Length > 85)
+                {
+                    page.AddText(line + " ", 11, new PdfPoint(50, y), font);
+                    y -= 16;
+                    line = "";
+                }
+                line += word + " ";
+            }
+        }
+        return ($"{title} {Guid.NewGuid():N}.pdf", new MemoryStream(builder.Build()));
+    }
+
+    static Task NoProgress(string message, double? progress, bool isError, bool isDone) => Task.CompletedTask;
+
+    static async Task<string> Upload(string title, params string[] pages)
+    {
+        var (name, pdf) = MakePdf(title, pages);
+        await GCOpenAIPlatform.Instance.UploadConsultMeDocument(name, pdf, _ => Task.FromResult(true), _ => Task.FromResult(Cover), NoProgress);
+        return name;
+    }
+
+    // A platform client as a page that has just opened has it: nothing cached yet.
+    static GCOpenAIPlatform NewClient()
+    {
+        var instance = GCOpenAIPlatform.Instance;
+        return new GCOpenAIPlatform
+        {
+            PlatformUrl = instance.PlatformUrl,
+            Company = instance.Company,
+            UserToken = instance.UserToken,
+            ReqiestInitialization = instance.ReqiestInitialization
+        };
+    }
+
+    // The document as the page has it once the user asks: shelf URLs, then the stored analysis.
+    static async Task<ConsultMeDocument> Selected(string name)
+    {
+        var container = await GCOpenAIPlatform.Instance.GetConsultMeContainer();
+        var doc = JsonConvert.DeserializeObject<ConsultMeDocument>(await Http.GetStringAsync(container.GetJsonUrl(name)));
+        doc.DocFileName = name;
+        doc.Url = container.GetFileUrl(name);
+        doc.JsonUrl = container.GetJsonUrl(name);
+        return doc;
+    }
+
+    [Fact]
+    public async Task ShelfListsOnlyTheUsersOwnDocumentsWithTheirFilesAndCovers()
+    {
+        await StandIn.UseClientsAs("alice");
+        var name = await Upload("Pond", PondPages);
+
+        var container = await NewClient().GetConsultMeContainer();
+
+        var doc = Assert.Single(container.Docs, d => d == Path.GetFileNameWithoutExtension(name) + ".json");
+        Assert.Equal(3, JsonConvert.DeserializeObject<ConsultMeDocument>(await Http.GetStringAsync(container.GetJsonUrl(doc))).TotalPages);
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await Http.GetByteArrayAsync(container.GetFileUrl(doc)), 0, 4));
+        Assert.Equal(Cover, await Http.GetByteArrayAsync(container.GetThumbUrl(doc)));
+        await StandIn.UseClientsAs("bob");
+        Assert.DoesNotContain(doc, (await NewClient().GetConsultMeContainer()).Docs);
+
+        await StandIn.UseClientsAs("alice");
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+    }
+    [Fact]
+    public async Task UploadEmbedsEachPageWithTextAndStoresTheAnalysisThePdfAndTheCover()
+    {
+        await StandIn.UseClientsAs("alice");
+        var name = await Upload("Pond", PondPages[0], "Notes", PondPages[2]);
+
+        var container = await GCOpenAIPlatform.Instance.GetConsultMeContainer();
+        var stored = JsonConvert.DeserializeObject<ConsultMeDocument>(await Http.GetStringAsync(container.GetJsonUrl(name)));
+        Assert.Equal(("2", 3), (stored.Version, stored.TotalPages));
+        // The second page has under 100 characters and gets no embedding.
+        Assert.Equal([0, 2], stored.Embeddings.Select(e => e.ContentSourcePage).Order());
+        Assert.All(stored.Embeddings, e => Assert.Equal((name, 384), (e.ContentKey, EmbeddingsChunk.Decompress(e.Base64EncodedEmbeddings).Length)));
+        Assert.Contains("one tenth of the water", stored.Embeddings.Single(e => e.ContentSourcePage == 0).OriginalContent);
+        Assert.Equal(Cover, await Http.GetByteArrayAsync(container.GetThumbUrl(name)));
+        Assert.Contains(Path.GetFileNameWithoutExtension(name) + ".json", container.Docs);
+
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+    }
+
+    [Fact]
+    public async Task UploadRefusesOtherFilesNamesAlreadyOnTheShelfAndPdfsWithoutText()
+    {
+        await StandIn.UseClientsAs("alice");
+        var platform = GCOpenAIPlatform.Instance;
+        var (notes, text) = MakePdf("Notes", "Short page.");
+        var name = await Upload("Pond", PondPages);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            platform.UploadConsultMeDocument("pond.txt", new MemoryStream(), _ => Task.FromResult(true), _ => Task.FromResult(Cover), NoProgress));
+        var existing = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            platform.UploadConsultMeDocument(name, MakePdf("Pond", PondPages).Pdf, _ => Task.FromResult(true), _ => Task.FromResult(Cover), NoProgress));
+        Assert.Contains("already exists", existing.Message);
+        var empty = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            platform.UploadConsultMeDocument(notes, text, _ => Task.FromResult(true), _ => Task.FromResult(Cover), NoProgress));
+        Assert.Contains("has no text", empty.Message);
+        var blobs = (await platform.GetConsultMeContainer()).GetBlobContainerClient();
+        Assert.False((await blobs.GetBlobClient(Path.GetFileNameWithoutExtension(notes) + ".json").ExistsAsync()).Value);
+
+        await platform.DeleteConsultMeDocument(name, NoProgress);
+    }
+
+    [Fact]
+    public async Task DeletedDocumentIsGoneFromStorageAndFromTheShelf()
+    {
+        await StandIn.UseClientsAs("alice");
+        var name = await Upload("Pond", PondPages);
+        var container = await GCOpenAIPlatform.Instance.GetConsultMeContainer();
+        var blobs = container.GetBlobContainerClient();
+        var names = new[] { container.GetJsonBlobName(name), container.GetFileBlobName(name), container.GetThumbBlobName(name) };
+
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+
+        foreach (var blob in names)
+        {
+            Assert.False((await blobs.GetBlobClient(blob).ExistsAsync()).Value, blob);
+        }
+        Assert.DoesNotContain(container.GetJsonBlobName(name), (await GCOpenAIPlatform.Instance.GetConsultMeContainer()).Docs);
+        Assert.DoesNotContain(container.GetJsonBlobName(name), (await NewClient().GetConsultMeContainer()).Docs);
+    }
+
+    [Fact]
+    public async Task QuestionIsAnsweredFromTheUsefulPagesWithLinksToThemAndNotes()
+    {
+        await StandIn.UseClientsAs("alice");
+        var pond = await Upload("Pond", PondPages);
+        var solar = await Upload("Solar", SolarPages);
+        var docs = new List<ConsultMeDocument> { await Selected(pond), await Selected(solar) };
+        var session = new ConsultMeSession(GCOpenAIPlatform.Instance, "gpt-35-turbo");
+
+        await session.PerformSearch("How often should I change the water of a garden pond?", docs);
+
+        // Six pages are more than five, so each was rated and only the pond pages were kept.
+        var placeholder = session.ChatPrompts.Single(p => p.CustomType == "knowledge-placeholder");
+        Assert.Equal(6, placeholder.References.Count);
+        Assert.All(placeholder.References, k => Assert.True(k.IsProcessed));
+        Assert.NotEmpty(session.KnowledgeSources);
+        Assert.All(session.KnowledgeSources, k => Assert.Equal(pond, (string)k.SourceDocument["FileName"]));
+        var answer = session.ChatPrompts.Last();
+        Assert.Equal("assistant", answer.Role);
+        Assert.Contains("one tenth of the water", answer.Content);
+        Assert.Contains($"[ [{pond} p.1]({docs[0].Url}#page=1) ]", answer.Content);
+        Assert.True(session.IsAlreadyAnswered);
+
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(pond, NoProgress);
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(solar, NoProgress);
+    }
+
+    [Fact]
+    public async Task SummaryRequestSummarizesEachSelectedDocumentOnceAndKeepsItAsANote()
+    {
+        await StandIn.UseClientsAs("alice");
+        var pond = await Upload("Pond", PondPages);
+        var docs = new List<ConsultMeDocument> { await Selected(pond) };
+        var session = new ConsultMeSession(GCOpenAIPlatform.Instance, "gpt-35-turbo");
+
+        await session.PerformSearch("Summarize these documents", docs);
+        await session.PerformSearch("Summarize these documents", docs);
+
+        var summary = Assert.Single(session.ChatPrompts, p => p.Role == "assistant");
+        Assert.Contains("pond", summary.Content);
+        var note = Assert.Single(session.KnowledgeSources);
+        Assert.Equal(("summary-" + pond, summary.Content, pond), (note.SourceId, note.KnowledgeSummary, (string)note.SourceDocument["FileName"]));
+        Assert.Contains("barley straw", note.Knowledge, StringComparison.OrdinalIgnoreCase);
+
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(pond, NoProgress);
+    }
+}
