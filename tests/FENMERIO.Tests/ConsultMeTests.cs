@@ -196,7 +196,7 @@ public class ConsultMeTests
         var answer = session.ChatPrompts.Last();
         Assert.Equal("assistant", answer.Role);
         Assert.Contains("one tenth of the water", answer.Content);
-        Assert.Contains($"[ [{pond} p.1]({docs[0].Url}#page=1) ]", answer.Content);
+        Assert.Contains($"[ [{pond} p.1]({docs[0].Url.Replace(" ", "%20")}#page=1) ]", answer.Content);
         Assert.True(session.IsAlreadyAnswered);
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(pond, NoProgress);
@@ -221,5 +221,123 @@ public class ConsultMeTests
         Assert.Contains("barley straw", note.Knowledge, StringComparison.OrdinalIgnoreCase);
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(pond, NoProgress);
+    }
+    // The page as alice opens it: signed in, storage and dialogs answered by bUnit's JS runtime.
+    static async Task<BunitContext> PageContext()
+    {
+        await StandIn.UseClientsAs("alice");
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.JSInterop.SetupModule("/js/pages/consultmeunlimited.js");
+        ctx.JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
+        ctx.AddAuthorization().SetAuthorized("alice@example.com");
+        ctx.Services.AddSingleton<IAccessTokenProvider>(new StandInTokens(await StandIn.SignIn("alice")));
+        ctx.Services.AddBlazoredLocalStorage();
+        return ctx;
+    }
+
+    static AngleSharp.Dom.IElement Book(IRenderedComponent<ConsultMeUnlimited> page, string name) =>
+        page.FindAll("#books .book").Single(b => b.GetAttribute("style")!.Contains("/thumbnail/" + Path.GetFileNameWithoutExtension(name) + ".jpeg"));
+
+    static string[] Chips(IRenderedComponent<ConsultMeUnlimited> page) =>
+        page.FindAll(".referenceBox .cubelist > span").Select(s => s.TextContent.Trim()).ToArray();
+
+    // Selects the document on the shelf and asks about it, as the user does.
+    static async Task Ask(IRenderedComponent<ConsultMeUnlimited> page, string name, string question)
+    {
+        page.WaitForAssertion(() => Book(page, name), Wait);
+        Book(page, name).Click();
+        page.Instance.CurrentUserPrompt = question;
+        await page.InvokeAsync(() => page.Instance.SubmitPrompt());
+    }
+
+    [Fact]
+    public async Task BookAndItsChipSelectAndDeselectTheDocument()
+    {
+        var name = await Upload("Pond", PondPages);
+        using var ctx = await PageContext();
+        var page = ctx.Render<ConsultMeUnlimited>();
+        page.WaitForAssertion(() => Book(page, name), Wait);
+
+        Book(page, name).Click();
+        Assert.Contains("selected", Book(page, name).ClassList);
+        Assert.Equal([name], Chips(page));
+        Book(page, name).Click();
+        Assert.DoesNotContain("selected", Book(page, name).ClassList);
+        Assert.Empty(Chips(page));
+        Book(page, name).Click();
+        page.Find(".referenceBox .cubelist > span button").Click();
+        Assert.DoesNotContain("selected", Book(page, name).ClassList);
+        Assert.Empty(Chips(page));
+
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+    }
+
+    [Fact]
+    public async Task NotePreviewShowsThePageAndDiscardingItSavesTheSessionWithoutIt()
+    {
+        var name = await Upload("Pond", PondPages);
+        using var ctx = await PageContext();
+        var page = ctx.Render<ConsultMeUnlimited>();
+        await Ask(page, name, "How often should I change the water of a garden pond?");
+        var note = page.Instance.ChatSession.KnowledgeSources.First();
+
+        page.Find("#notes .postit h4").Click();
+
+        page.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations["eval"], i => ((string)i.Arguments[0]!).Contains("#page=1")), Wait);
+        Assert.StartsWith($"{name} (p.1)", page.Find("#knowledgeModal .doclink").TextContent);
+        Assert.Contains("one tenth of the water", page.Find("#knowledgeModal .tab-content").TextContent);
+
+        page.Find("#knowledgeModal .modal-header .btn-danger").Click();
+
+        page.WaitForAssertion(() => Assert.DoesNotContain(note, page.Instance.ChatSession.KnowledgeSources), Wait);
+        page.WaitForAssertion(() =>
+        {
+            var saved = ctx.JSInterop.Invocations["localStorage.setItem"].Last(i => (string)i.Arguments[0]! == "consultme/" + page.Instance.ChatSession.SessionId);
+            Assert.DoesNotContain(note.SourceId, (string)saved.Arguments[1]!);
+        }, Wait);
+        Assert.Equal(page.Instance.ChatSession.KnowledgeSources.Count, page.FindAll("#notes .postit").Count);
+
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+    }
+
+    [Fact]
+    public async Task AnsweredQuestionIsListedAndCanBeReopenedAfterANewQuestionThenDeleted()
+    {
+        var name = await Upload("Pond", PondPages);
+        using var ctx = await PageContext();
+        var page = ctx.Render<ConsultMeUnlimited>();
+        const string question = "How often should I change the water of a garden pond?";
+        await Ask(page, name, question);
+        var id = page.Instance.ChatSession.SessionId;
+        string Stored(string key) => (string)ctx.JSInterop.Invocations["localStorage.setItem"].Last(i => (string)i.Arguments[0]! == key).Arguments[1]!;
+        ctx.JSInterop.Setup<string>("localStorage.getItem", i => (string)i.Arguments[0]! == "consultme/" + id).SetResult(Stored("consultme/" + id));
+        ctx.JSInterop.Setup<string>("localStorage.getItem", i => (string)i.Arguments[0]! == "consultme").SetResult(Stored("consultme"));
+        var link = page.Find($".session-list a[href='/consultme/{id}']");
+        Assert.Equal(question, link.TextContent.Trim());
+
+        await page.InvokeAsync(() => page.Instance.NewSession());
+        page.WaitForAssertion(() => Assert.NotEqual(id, page.Instance.ChatSession.SessionId), Wait);
+        Assert.Empty(page.FindAll("#chatmessage div[role=user]"));
+        page.SetParametersAndRender(p => p.Add(c => c.SessionId, id));
+        page.WaitForAssertion(() => Assert.Equal(question, page.Find("#chatmessage div[role=user] .message").TextContent.Trim()), Wait);
+        Assert.NotEmpty(page.FindAll("#notes .postit"));
+
+        page.Find($".session-list a[href='/consultme/{id}'] + a[deletebutton]").Click();
+
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".session-list a")), Wait);
+        Assert.Contains(ctx.JSInterop.Invocations["localStorage.removeItem"], i => (string)i.Arguments[0]! == "consultme/" + id);
+
+        await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+    }
+
+    // The web app's token provider, handing out a token of the sign-in stand-in.
+    class StandInTokens(string token) : IAccessTokenProvider
+    {
+        public ValueTask<AccessTokenResult> RequestAccessToken() =>
+            ValueTask.FromResult(new AccessTokenResult(AccessTokenResultStatus.Success,
+                new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
+
+        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
     }
 }

@@ -88,17 +88,22 @@ public class ContentMeTests
         return page;
     }
 
-    static void SelectHrPolicies(IRenderedComponent<ContentMe> page)
+    // ToggleCube ends by giving every chosen cube the DocuMining container and drawing the page.
+    static void Toggle(IRenderedComponent<ContentMe> page, AngleSharp.Dom.IElement clicked, string scope)
     {
-        page.FindAll(".cubeItem button[selectbutton]")[0].Click();
-        page.WaitForAssertion(() => Assert.Contains("HR Policies", page.Find(".referenceBox").TextContent), Wait);
+        clicked.Click();
+        page.WaitForAssertion(() => Assert.NotNull(page.Instance.ChatSession.Scopes.Single(s => s.Scope == scope).DocuminingContainer), Wait);
     }
+
+    static void SelectHrPolicies(IRenderedComponent<ContentMe> page) =>
+        Toggle(page, page.FindAll(".cubeItem button[selectbutton]")[0], "hr-policies");
 
     static void Ask(IRenderedComponent<ContentMe> page, string question)
     {
         page.Find("#inputbox textarea").Change(question);
         page.Find("#inputbox button.btn-outline-primary").Click();
-        page.WaitForAssertion(() => Assert.False(page.Instance.IsBusy), Wait);
+        // The text box is drawn enabled again by the last render of the submission.
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll("#inputbox textarea.disabled")), Wait);
     }
 
     [Fact]
@@ -107,10 +112,14 @@ public class ContentMeTests
         await using var ctx = new BunitContext();
         var page = await OpenPage(ctx);
 
+        // The select button's click reaches ToggleCube through the card only, as in the browser
+        // a click on the button also reaches the card.
+        Assert.All(page.FindAll(".cubeItem button[selectbutton]"), b => Assert.False(b.HasAttribute("blazor:onclick")));
         SelectHrPolicies(page);
+        Assert.Contains("HR Policies", page.Find(".referenceBox").TextContent);
         Assert.Equal("bi bi-check-circle-fill", page.FindAll(".cubeItem button[selectbutton] i")[0].ClassName);
-        page.FindAll(".cubeItem .card-body")[1].Click();
-        page.WaitForAssertion(() => Assert.Contains("IT Handbook", page.Find(".referenceBox").TextContent), Wait);
+        Toggle(page, page.FindAll(".cubeItem .card-body")[1], "it-handbook");
+        Assert.Contains("IT Handbook", page.Find(".referenceBox").TextContent);
         Assert.NotNull(page.Find("#inputbox .bg-warning"));
 
         page.FindAll(".referenceBox .cubelist > span button")[1].Click();
@@ -143,7 +152,7 @@ public class ContentMeTests
         Ask(page, Question);
         var id = page.Instance.ChatSession.SessionId;
         Assert.EndsWith($"/contentme/{id}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
-        Assert.Equal(Question, page.Find($".session-list a[href='/contentme/{id}']").TextContent);
+        Assert.Equal(Question[..60], page.Find($".session-list a[href='/contentme/{id}']").TextContent);
 
         page.FindAll("#previousSession button").Single(b => b.TextContent.Contains("ตั้งคำถามใหม่")).Click();
         page.WaitForAssertion(() => Assert.DoesNotContain(page.Instance.ChatSession.ChatPrompts, p => p.Role == "user"), Wait);

@@ -96,6 +96,7 @@ public class HomeAndCmsTests
         await StandIn.UseClientsAs("alice");
         using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.AddAuthorization();
 
         var page = ctx.Render<StaticContent>(p => p.Add(c => c.StaticRoute, "welcome"));
 
@@ -134,6 +135,7 @@ public class HomeAndCmsTests
             .UploadAsync(BinaryData.FromString(JsonConvert.SerializeObject(saved)), overwrite: true);
         using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.AddAuthorization();
 
         var page = ctx.Render<StaticContent>(p => p.Add(c => c.StaticRoute, "tests/editor-list"));
 

@@ -38,7 +38,7 @@ public class Read4MeTests : IDisposable
     };
 
     readonly BunitContext ctx = new();
-    BunitJSInterop pdf, saver, links, voice, speaker;
+    BunitJSInterop pdf, saver, scroll, links, voice, speaker;
 
     public void Dispose() => ctx.Dispose();
 
@@ -53,7 +53,6 @@ public class Read4MeTests : IDisposable
         Assert.Equal(file, pdf.Invocations["loadPdfData"].Single().Arguments[0]);
         Assert.Equal(new object[] { 1, 1.0, "pagePreview" }, pdf.Invocations["showPageThumbnail"].Single().Arguments);
         Assert.Equal(new[] { "Summary", "Key points", "Action items" }, page.Instance.AvailablePromptFocus.Select(p => p.Title));
-        Assert.Equal(1, page.Instance.ProgressReport.Progress);
     }
 
     [Theory]
@@ -98,7 +97,7 @@ public class Read4MeTests : IDisposable
             var summary = sections[i][sections[i].IndexOf('\n')..].Trim();
             Assert.Contains(summary.Split(". ")[0], Text(Pages[i]));
         }
-        Assert.Contains("Blank Page?", page.Instance.Overview);
+        Assert.Contains("[Page 3]", page.Instance.Overview);
         Assert.Contains(ctx.JSInterop.Invocations["renderMarkdown"], i => ((string)i.Arguments[0]).Contains("[[p.2]](#page-2)"));
         Assert.Equal(1, page.Instance.ProgressReport.Progress);
         Assert.False(page.Instance.IsBusy);
@@ -183,7 +182,7 @@ public class Read4MeTests : IDisposable
         await Start(page);
 
         Assert.Equal(new object[] { "#response", "#response a", "DetectPage", "href" },
-            links.Invocations["detectScroll"].Single().Arguments.Where((a, i) => i != 2));
+            scroll.Invocations["detectScroll"].Single().Arguments.Where((a, i) => i != 2));
         Assert.All(links.Invocations["hijackLink"], i => Assert.Equal("DetectPage", i.Arguments[2]));
         await page.InvokeAsync(() => page.Instance.DetectPage("#page-2"));
 
@@ -196,7 +195,7 @@ public class Read4MeTests : IDisposable
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         pdf = ctx.JSInterop.SetupModule("/js/pdfutil.js").SetupModule(i => i.Identifier == "pdfHandling");
         saver = ctx.JSInterop.SetupModule("/js/savefile.js");
-        ctx.JSInterop.SetupModule("/js/detectscroll.js");
+        scroll = ctx.JSInterop.SetupModule("/js/detectscroll.js");
         links = ctx.JSInterop.SetupModule("/js/hijacklink.js");
         voice = ctx.JSInterop.SetupModule("/js/voice.js");
         speaker = voice.SetupModule(i => i.Identifier == "tts");

@@ -70,6 +70,9 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
             if (textContainer != null)
                 textContainer.PushToken(resp.Item1);
         };
+        // The page draws the search's progress and the answer's TypingText as the session reports them.
+        ChatSession.StateChanged += () => StateHasChangedThreadSafe();
+        ChatSession.ChatPromptsChanged += () => StateHasChangedThreadSafe();
 
         _SelectedDocuments.Clear();
         await InitializeDocuments();
@@ -128,7 +131,22 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
             }
         }
         await ChatSession.PerformSearch(userPrompt, _SelectedDocuments);
+        await RenderAnswers();
     }
+
+    /// <summary>
+    /// Answers are markdown, and their citations are markdown links, so they are shown as HTML.
+    /// RenderedContent is not saved, so a reopened session is rendered again.
+    /// </summary>
+    private async Task RenderAnswers()
+    {
+        foreach (var answer in ChatSession.ChatPrompts.Where(p => p.Role == "assistant"))
+        {
+            answer.RenderedContent = await JS.InvokeAsync<string>("renderMarkdown", answer.Content);
+        }
+    }
+
+    protected override Task OnSessionLoaded() => RenderAnswers();
 
 
 

@@ -24,10 +24,15 @@ public class DakuDocument
         var counter = new ConcurrentBag<DakuDocumentBlock>();
         var completed = 0;
         // Pages are numbered from 1 in PdfPig, so the range runs from 1 to NumberOfPages.
-        // Parallelism is capped at 2 because all workers share the one open document.
         await Parallel.ForEachAsync(Enumerable.Range(1, document.NumberOfPages), new ParallelOptions { MaxDegreeOfParallelism = 2 }, async (pageIndex, canceller) =>
         {
-            var words = document.GetPage(pageIndex).GetWords();
+            // The open document is not safe for concurrent reads, so pages are read one at a time;
+            // only the block analysis runs in parallel.
+            List<UglyToad.PdfPig.Content.Word> words;
+            lock (document)
+            {
+                words = document.GetPage(pageIndex).GetWords().ToList();
+            }
             var blocks = RecursiveXYCut.Instance.GetBlocks(words);
             counter.Add(new DakuDocumentBlock()
             {

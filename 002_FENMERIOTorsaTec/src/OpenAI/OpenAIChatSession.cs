@@ -208,7 +208,7 @@ namespace FENMERIO.TorsaTec.OpenAI
 			{
 				await this.Client.GetStreamingVisionResponse(
 					toSend,
-					this.ChatPrompts.Last(),
+					this.ChatPrompts.Last(p => p.Role == ChatPromptRoles.User),
 					hParameter,
 					(string token) => {
 						StreamingMessage.IsStreaming = true;

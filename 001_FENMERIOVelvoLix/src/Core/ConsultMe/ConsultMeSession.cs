@@ -256,6 +256,8 @@ public class ConsultMeSession : OpenAIChatSession
                     await PerformSummary(questionMessage.Content, doc);
                 }
 
+                // Links the messages added here to the session, which saving them needs.
+                OnChatPromptChanged();
                 return;
             }
         }
@@ -294,6 +296,7 @@ public class ConsultMeSession : OpenAIChatSession
                     Content =
                         "Nothing is found from your document search. ConsultMe could not answer question without reference knowledge. You can begin by using 'Summarize these documents'.",
                 });
+                OnChatPromptChanged();
                 return;
             }
 
@@ -445,7 +448,8 @@ public class ConsultMeSession : OpenAIChatSession
         }
 
         var label = k.SourceDocument["FileName"].ToString();
-        var url = k.SourceDocument["Url"];
+        // A markdown link target ends at a space, so spaces of the file name are escaped.
+        var url = k.SourceDocument["Url"]?.ToString().Replace(" ", "%20");
         // Same page offset as GenerateLink, but the label and url go into markdown without HTML
         // encoding.
         var page = (int) k.SourceDocument["Page"] + 1;

@@ -54,10 +54,28 @@ window.b5toast = {
     error: function (message) { this.show(message, 'danger'); }
 };
 
+// Bootstrap ignores show() and hide() while the modal is still fading in or out (a quick job hides the
+// progress modal before it is fully shown), so such a call is made again when the fade has ended.
+function whenModalSettled(selector, action) {
+    const element = document.querySelector(selector);
+    const modal = bootstrap.Modal.getOrCreateInstance(element);
+    if (!modal._isTransitioning) {
+        modal[action]();
+        return;
+    }
+    const retry = () => {
+        element.removeEventListener('shown.bs.modal', retry);
+        element.removeEventListener('hidden.bs.modal', retry);
+        whenModalSettled(selector, action);
+    };
+    element.addEventListener('shown.bs.modal', retry);
+    element.addEventListener('hidden.bs.modal', retry);
+}
+
 window.showModal = function (selector) {
-    bootstrap.Modal.getOrCreateInstance(document.querySelector(selector)).show();
+    whenModalSettled(selector, 'show');
 };
 
 window.hideModal = function (selector) {
-    bootstrap.Modal.getOrCreateInstance(document.querySelector(selector)).hide();
+    whenModalSettled(selector, 'hide');
 };
