@@ -134,9 +134,11 @@ public class ChatMeTests
         var slides = Ask(page, "Create a presentation about the water cycle");
         Assert.StartsWith("<!--powerpoint-->", slides.Content);
         page.FindAll("button").Single(b => b.TextContent.Contains("Get Presentation")).Click();
+        page.WaitForAssertion(() => Assert.Single(saveFile.Invocations["saveFile"]), Wait);
         var essay = Ask(page, "Write an essay about the water cycle");
         Assert.StartsWith("<!--essay-->", essay.Content);
         page.FindAll("button").Single(b => b.TextContent.Contains("Get Word")).Click();
+        page.WaitForAssertion(() => Assert.Equal(2, saveFile.Invocations["saveFile"].Count), Wait);
 
         var saved = saveFile.Invocations["saveFile"].ToDictionary(i => (string)i.Arguments[0]!, i => Convert.FromBase64String((string)i.Arguments[1]!));
         using (var pptx = PresentationDocument.Open(new MemoryStream(saved["presentation.pptx"]), false))

@@ -319,7 +319,7 @@ public class ConsultMeTests
         await page.InvokeAsync(() => page.Instance.NewSession());
         page.WaitForAssertion(() => Assert.NotEqual(id, page.Instance.ChatSession.SessionId), Wait);
         Assert.Empty(page.FindAll("#chatmessage div[role=user]"));
-        page.SetParametersAndRender(p => p.Add(c => c.SessionId, id));
+        page.Render(p => p.Add(c => c.SessionId, id));
         page.WaitForAssertion(() => Assert.Equal(question, page.Find("#chatmessage div[role=user] .message").TextContent.Trim()), Wait);
         Assert.NotEmpty(page.FindAll("#notes .postit"));
 

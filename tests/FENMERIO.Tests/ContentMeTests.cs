@@ -138,7 +138,7 @@ public class ContentMeTests
 
         page.FindAll(".knowledgeitem.useful").Single(e => e.TextContent.Contains("Annual Leave Policy")).QuerySelector("h4")!.Click();
 
-        Assert.Contains("15 working days", page.Find("#knowledgeModal pre").TextContent);
+        page.WaitForAssertion(() => Assert.Contains("15 working days", page.Find("#knowledgeModal pre").TextContent), Wait);
         Assert.Contains("Annual Leave Policy", page.Find("#knowledgeModal .doclink a").TextContent);
     }
 
