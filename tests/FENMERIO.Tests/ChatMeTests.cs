@@ -48,14 +48,18 @@ public class ChatMeTests
         return page;
     }
 
+    // Finds and fires in one turn of the renderer, so that a render from the page's own async work
+    // cannot come between them.
+    static void Fire(IRenderedComponent<Chat> page, Action act) => page.InvokeAsync(act).GetAwaiter().GetResult();
+
     static void Choose(IRenderedComponent<Chat> page, string model) =>
-        page.FindAll("#modelSelector .dropdown-item").Single(a => a.TextContent.Contains(model)).Click();
+        Fire(page, () => page.FindAll("#modelSelector .dropdown-item").Single(a => a.TextContent.Contains(model)).Click());
 
     // Sends with the button and waits for the finished answer.
     static OpenAIChatMessage Ask(IRenderedComponent<Chat> page, string prompt)
     {
-        page.Find("#inputbox textarea").Input(prompt);
-        page.Find("#inputbox button.submitbutton").Click();
+        Fire(page, () => page.Find("#inputbox textarea").Input(prompt));
+        Fire(page, () => page.Find("#inputbox button.submitbutton").Click());
         return Answered(page);
     }
 
@@ -86,8 +90,8 @@ public class ChatMeTests
         var tokens = new List<string>();
         page.Instance.ChatSession.StreamingResponseReceived += t => { if (!t.Item2) tokens.Add(t.Item1); };
 
-        page.Find("#inputbox textarea").Input("Why do giraffes have such long necks?");
-        page.Find("#inputbox textarea").KeyPress(new KeyboardEventArgs { Key = "Enter" });
+        Fire(page, () => page.Find("#inputbox textarea").Input("Why do giraffes have such long necks?"));
+        Fire(page, () => page.Find("#inputbox textarea").KeyPress(new KeyboardEventArgs { Key = "Enter" }));
         var answer = Answered(page);
 
         Assert.Contains("giraffes", answer.Content);
@@ -109,7 +113,7 @@ public class ChatMeTests
         Assert.EndsWith($"/chatme/{id}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
         Assert.Equal("How do bees make honey?", page.Find($".session-list a[href='/chatme/{id}']").TextContent);
 
-        page.Find("#previousSession button").Click();
+        Fire(page, () => page.Find("#previousSession button").Click());
         page.WaitForAssertion(() => Assert.DoesNotContain(page.Instance.ChatSession.ChatPrompts, p => p.Role == "user"), Wait);
         Assert.NotEqual(id, page.Instance.ChatSession.SessionId);
 
@@ -118,7 +122,7 @@ public class ChatMeTests
         Assert.Equal(id, page.Instance.ChatSession.SessionId);
 
         ctx.JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
-        page.Find(".session-list a[deletebutton]").Click();
+        Fire(page, () => page.Find(".session-list a[deletebutton]").Click());
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".session-list a")), Wait);
         Assert.False(storage.Has($"chatme/{id}"));
     }
@@ -133,11 +137,11 @@ public class ChatMeTests
 
         var slides = Ask(page, "Create a presentation about the water cycle");
         Assert.StartsWith("<!--powerpoint-->", slides.Content);
-        page.FindAll("button").Single(b => b.TextContent.Contains("Get Presentation")).Click();
+        Fire(page, () => page.FindAll("button").Single(b => b.TextContent.Contains("Get Presentation")).Click());
         page.WaitForAssertion(() => Assert.Single(saveFile.Invocations["saveFile"]), Wait);
         var essay = Ask(page, "Write an essay about the water cycle");
         Assert.StartsWith("<!--essay-->", essay.Content);
-        page.FindAll("button").Single(b => b.TextContent.Contains("Get Word")).Click();
+        Fire(page, () => page.FindAll("button").Single(b => b.TextContent.Contains("Get Word")).Click());
         page.WaitForAssertion(() => Assert.Equal(2, saveFile.Invocations["saveFile"].Count), Wait);
 
         var saved = saveFile.Invocations["saveFile"].ToDictionary(i => (string)i.Arguments[0]!, i => Convert.FromBase64String((string)i.Arguments[1]!));

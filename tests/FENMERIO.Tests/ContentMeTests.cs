@@ -63,6 +63,8 @@ public class ContentMeTests
         var answer = session.ChatPrompts.Last();
         Assert.Equal("offer-search", answer.CustomType);
         Assert.Contains("31 March", answer.Content);
+        // Saving the session and feedback read the question's id in this session.
+        Assert.StartsWith(session.SessionId, session.ChatPrompts.Last(p => p.Role == "user").QuestionId);
 
         // The found documents say nothing about this, so the page searches again.
         Assert.False(await session.FollowupQuestion("Which gateway should the VPN client use?"));
@@ -136,7 +138,7 @@ public class ContentMeTests
         SelectHrPolicies(page);
         Ask(page, Question);
 
-        page.FindAll(".knowledgeitem.useful").Single(e => e.TextContent.Contains("Annual Leave Policy")).QuerySelector("h4")!.Click();
+        await page.InvokeAsync(() => page.FindAll(".knowledgeitem.useful").Single(e => e.TextContent.Contains("Annual Leave Policy")).QuerySelector("h4")!.Click());
 
         page.WaitForAssertion(() => Assert.Contains("15 working days", page.Find("#knowledgeModal pre").TextContent), Wait);
         Assert.Contains("Annual Leave Policy", page.Find("#knowledgeModal .doclink a").TextContent);
