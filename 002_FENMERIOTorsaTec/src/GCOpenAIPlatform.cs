@@ -529,7 +529,13 @@ namespace FENMERIO.TorsaTec
                     await Parallel.ForEachAsync(Enumerable.Range(0, doc.TotalPages), new ParallelOptions() { MaxDegreeOfParallelism = maxParallel }, async (i, canceller) =>
                     {
                         var start = DateTime.Now;
-                        var page = document.GetPage(i + 1);
+                        UglyToad.PdfPig.Content.Page page;
+                        // PdfPig's document is not safe to read from several threads at once
+                        // (outside the browser pages run in parallel), so pages are read one at a time.
+                        lock (document)
+                        {
+                            page = document.GetPage(i + 1);
+                        }
                         // Blank pages and pages under 100 characters make no embedding and do not
                         // advance completedPage, so progress can stop short of 1.
                         if (string.IsNullOrEmpty(page.Text.Trim()))

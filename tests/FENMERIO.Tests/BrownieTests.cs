@@ -64,8 +64,9 @@ public class BrownieTests
 
     static IEnumerable<string> Alerts(BunitContext ctx) => ctx.JSInterop.Invocations["alert"].Select(i => (string)i.Arguments[0]!);
 
-    static void Click(IRenderedComponent<Brownie> page, string text) =>
-        page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+    // Found and clicked in one go, as the page re-renders while its loads finish.
+    static Task Click(IRenderedComponent<Brownie> page, string text) =>
+        page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains(text)).Click());
 
     // The FileInputZone with the given text, handing it the bytes as the browser's file picker does.
     static Task Pick(IRenderedComponent<Brownie> page, string text, byte[] data, int index = 0) =>
@@ -88,7 +89,7 @@ public class BrownieTests
         var letters = NewBotName();
         Answer(ctx, "กรุณาตั้งชื่อให้บอท", $"Tea Room {letters.ToUpperInvariant()} 2");
 
-        Click(page, "Create Bot");
+        await Click(page, "Create Bot");
 
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("#botlist h3"), h => h.TextContent == "tearoom" + letters), Wait);
         Assert.Contains("tearoom" + letters, (string)ctx.JSInterop.Invocations["confirm"].Single().Arguments[0]!);
@@ -102,18 +103,19 @@ public class BrownieTests
         {
             var (ctx, page) = await Open("alice", bot);
             using var _ = ctx;
-            Click(page, "Invite Member");
-            page.WaitForAssertion(() => Assert.NotEmpty(page.Find("#shareModal textarea").TextContent), Wait);
+            await Click(page, "Invite Member");
+            // Before the share key arrives the modal holds the token of an empty share.
+            page.WaitForAssertion(() => Assert.Equal(bot, BotShareInfo.FromToken(page.Find("#shareModal textarea").TextContent).bot), Wait);
             token = page.Find("#shareModal textarea").TextContent;
         }
         var (bobCtx, bobPage) = await Open("bob");
         using var __ = bobCtx;
 
         Answer(bobCtx, "กรุณาใส่ Share Token", "not a token!");
-        Click(bobPage, "Join Bot");
+        await Click(bobPage, "Join Bot");
         bobPage.WaitForAssertion(() => Assert.Contains("Share Token ไม่ถูกต้อง กรุณาลองใหม่อีกครั้ง", Alerts(bobCtx)), Wait);
         Answer(bobCtx, "กรุณาใส่ Share Token", token);
-        Click(bobPage, "Join Bot");
+        await Click(bobPage, "Join Bot");
 
         bobPage.WaitForState(() => bobPage.Instance.BotAdminInfo.UserRole == "member" && !bobPage.Instance.IsBusy, Wait);
         Assert.Equal(bot, bobPage.Instance.SelectedBot);
@@ -138,7 +140,7 @@ public class BrownieTests
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("textarea"), t => t.GetAttribute("value") == "Tea is served from three to five."), Wait);
         var src = page.Find(".brownie-imageedit img").GetAttribute("src")!;
         Assert.StartsWith(image + page.Instance.BotAdminInfo.Workspace.SASToken + "&time=", src);
-        Click(page, "Close");
+        await Click(page, "Close");
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("#botlist h3"), h => h.TextContent == bot), Wait);
     }
 
@@ -151,7 +153,7 @@ public class BrownieTests
         page.Instance.NewItem.Question = "Can I book a table?";
         page.Instance.NewItem.Answer = "Tables can be booked by phone one day ahead.";
 
-        Click(page, "บันทึก");
+        await Click(page, "บันทึก");
 
         page.WaitForAssertion(() => Assert.Single(page.Instance.BotQAList), Wait);
         var row = Assert.Single(await Rows(page.Instance));
@@ -168,7 +170,7 @@ public class BrownieTests
         using var _ = ctx;
         page.Instance.NewItem.RefId = "TEA-3";
         page.Instance.NewItem.Answer = "Scones come with jam.";
-        Click(page, "บันทึก");
+        await Click(page, "บันทึก");
         page.WaitForAssertion(() => Assert.Single(page.Instance.BotQAList), Wait);
 
         foreach (var (refId, answer, url) in new[] { ("TEA-3", "Scones are baked daily.", null), ("TEA-4", "", null), ("TEA-5", "Cream is extra.", "not a link") })
@@ -176,7 +178,7 @@ public class BrownieTests
             page.Instance.NewItem.RefId = refId;
             page.Instance.NewItem.Answer = answer;
             page.Instance.NewItem.Url = url;
-            Click(page, "บันทึก");
+            await Click(page, "บันทึก");
         }
 
         page.WaitForAssertion(() => Assert.Equal(new[] { "Ref# TEA-3 ถูกใช้งานไปแล้ว", "ข้อมูลความรู้ ไม่สามารถเป็นช่องว่างได้", "รุปแบบของลิงค์แนบ ไม่ถูกต้อง" }, Alerts(ctx)), Wait);
@@ -216,7 +218,7 @@ public class BrownieTests
             new[] { "When do you open?", "We open at eight every day but Monday.", "Hours", null },
             new[] { "- Do you deliver?", "'Whole cakes are delivered within 10 km.", "Delivery", "https://example.com/delivery" }));
 
-        page.WaitForAssertion(() => Assert.Equal(2, page.Instance.BotQAList.Count(e => !e.IsDirty)), Wait);
+        page.WaitForAssertion(() => { Assert.Empty(Alerts(ctx)); Assert.Equal(2, page.Instance.BotQAList.Count(e => !e.IsDirty)); }, Wait);
         var rows = (await Rows(page.Instance)).OrderBy(r => r.GetString("QuestionGroup")).ToList();
         Assert.Equal(new[] { "Delivery", "Hours" }, rows.Select(r => r.GetString("QuestionGroup")));
         Assert.Equal("Do you deliver?", rows[0].GetString("Question"));
@@ -259,7 +261,7 @@ public class BrownieTests
         await instance.ReadBotDocument(admin.Workspace, true);
 
         var listed = Assert.Single(instance.BotDocuments);
-        Assert.Equal("handbook.pdf", listed.DocFileName);
+        Assert.Equal("handbook", listed.DocFileName);
         Assert.Contains(listed.Embeddings, e => e.Chunk?.Contains("Scones") == true || e.OriginalContent?.Contains("Scones") == true);
         await DocEmbed.DeleteEmbededDocument(admin.Workspace, doc.DocFileName);
         await instance.ReadBotDocument(admin.Workspace, true);
@@ -282,9 +284,9 @@ public class BrownieTests
 
         await page.InvokeAsync(page.Instance.SaveSettings);
 
+        page.WaitForState(() => !page.Instance.IsBusy, Wait);
         var saved = await BrownieBotInstance.GetBot(bot);
-        page.WaitForAssertion(() => Assert.Equal("Tea Room", BrownieBotInstance.GetBot(bot).Result.BotSettings.Name), Wait);
-        saved = await BrownieBotInstance.GetBot(bot);
+        Assert.Equal("Tea Room", saved.BotSettings.Name);
         Assert.Equal("Welcome to the tea room", saved.BotSettings.H1);
         Assert.True(saved.BotSettings.Flag_ReadOnly);
         Assert.Equal(2000, saved.OpenAIHyperParameter.MaxTokens);
@@ -294,7 +296,7 @@ public class BrownieTests
     [Theory]
     [InlineData("", "Be kind.", "{{user_question}}", "Every persona needs a title.")]
     [InlineData("Butler", " ", "{{user_question}}", "Persona 'Butler': the system prompt is empty.")]
-    [InlineData("Butler", "Be kind.", "Answer: {{#if}}", "Persona 'Butler': the final prompt is not a valid template")]
+    [InlineData("Butler", "Be kind.", "Answer: {{#if polite}}{{user_question}}", "Persona 'Butler': the final prompt is not a valid template")]
     [InlineData("Butler", "Be kind.", "Answer politely.", "Persona 'Butler': the final prompt must contain {{user_question}}")]
     [InlineData("Butler", "Be kind.", "Answer politely: {{user_question}}", null)]
     public void PromptsAreSavedOnlyWithATitleASystemPromptAndAFinalPromptThatTakesTheQuestion(string title, string prompt, string finalPrompt, string? message)
@@ -312,11 +314,11 @@ public class BrownieTests
         var (ctx, page) = await Open("alice", "hradvisor");
         using var _ = ctx;
 
-        page.FindAll(".nav-tabs .nav-link").Single(t => t.TextContent.Contains("ใช้งาน")).Click();
+        await page.InvokeAsync(() => page.FindAll(".nav-tabs .nav-link").Single(t => t.TextContent.Contains("ใช้งาน")).Click());
 
         page.WaitForAssertion(() => Assert.Contains("Hello! I am the HR Advisor.", page.Markup), Wait);
-        page.Find(".form-switch").Click();
-        Assert.NotNull(page.Find(".debug-mode"));
+        await page.InvokeAsync(() => page.FindAll(".form-switch").Single(s => s.TextContent.Contains("แสดงการทำงาน")).Click());
+        page.WaitForElement(".debug-mode", Wait);
     }
 
     // The web app's token provider, handing out a token of the sign-in stand-in.

@@ -8,6 +8,7 @@ using FENMERIO.VelvoLix.Core.ConsultMe;
 using FENMERIO.VelvoLix.Pages;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop.Infrastructure;
 using Newtonsoft.Json;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -55,7 +56,7 @@ public class ConsultMeTests
             {
                 if (word == null || line.Length + word.Length > 85)
                 {
-                    page.AddText(line + " ", 11, new PdfPoint(50, y), font);
+                    page.AddText(line, 11, new PdfPoint(50, y), font);
                     y -= 16;
                     line = "";
                 }
@@ -222,14 +223,19 @@ public class ConsultMeTests
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(pond, NoProgress);
     }
+    // The browser's local storage of the page under test, as Blazored.LocalStorage writes it.
+    readonly Dictionary<string, string> _storage = new();
+
     // The page as alice opens it: signed in, storage and dialogs answered by bUnit's JS runtime.
-    static async Task<BunitContext> PageContext()
+    async Task<BunitContext> PageContext()
     {
         await StandIn.UseClientsAs("alice");
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.JSInterop.SetupModule("/js/pages/consultmeunlimited.js");
         ctx.JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
+        ctx.JSInterop.AddInvocationHandler(new StorageReads(_storage));
+        ctx.JSInterop.AddInvocationHandler(new StorageWrites(_storage));
         ctx.AddAuthorization().SetAuthorized("alice@example.com");
         ctx.Services.AddSingleton<IAccessTokenProvider>(new StandInTokens(await StandIn.SignIn("alice")));
         ctx.Services.AddBlazoredLocalStorage();
@@ -237,7 +243,7 @@ public class ConsultMeTests
     }
 
     static AngleSharp.Dom.IElement Book(IRenderedComponent<ConsultMeUnlimited> page, string name) =>
-        page.FindAll("#books .book").Single(b => b.GetAttribute("style")!.Contains("/thumbnail/" + Path.GetFileNameWithoutExtension(name) + ".jpeg"));
+        page.FindAll("#books .book").Single(b => b.GetAttribute("style")?.Contains("/thumbnail/" + Path.GetFileNameWithoutExtension(name) + ".jpeg") == true);
 
     static string[] Chips(IRenderedComponent<ConsultMeUnlimited> page) =>
         page.FindAll(".referenceBox .cubelist > span").Select(s => s.TextContent.Trim()).ToArray();
@@ -251,11 +257,20 @@ public class ConsultMeTests
         await page.InvokeAsync(() => page.Instance.SubmitPrompt());
     }
 
+    // For what the page does without drawing again, such as its calls into JS and storage.
+    static async Task Until(Func<bool> condition)
+    {
+        for (var start = DateTime.UtcNow; !condition(); await Task.Delay(100))
+        {
+            Assert.True(DateTime.UtcNow - start < Wait, "timed out");
+        }
+    }
+
     [Fact]
     public async Task BookAndItsChipSelectAndDeselectTheDocument()
     {
-        var name = await Upload("Pond", PondPages);
         using var ctx = await PageContext();
+        var name = await Upload("Pond", PondPages);
         var page = ctx.Render<ConsultMeUnlimited>();
         page.WaitForAssertion(() => Book(page, name), Wait);
 
@@ -276,26 +291,26 @@ public class ConsultMeTests
     [Fact]
     public async Task NotePreviewShowsThePageAndDiscardingItSavesTheSessionWithoutIt()
     {
-        var name = await Upload("Pond", PondPages);
         using var ctx = await PageContext();
+        var name = await Upload("Pond", PondPages);
         var page = ctx.Render<ConsultMeUnlimited>();
         await Ask(page, name, "How often should I change the water of a garden pond?");
         var note = page.Instance.ChatSession.KnowledgeSources.First();
+        var pageNumber = (int)note.SourceDocument["Page"]! + 1;
+        var key = "consultme/" + page.Instance.ChatSession.SessionId;
 
         page.Find("#notes .postit h4").Click();
 
-        page.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations["eval"], i => ((string)i.Arguments[0]!).Contains("#page=1")), Wait);
-        Assert.StartsWith($"{name} (p.1)", page.Find("#knowledgeModal .doclink").TextContent);
-        Assert.Contains("one tenth of the water", page.Find("#knowledgeModal .tab-content").TextContent);
+        await Until(() => ctx.JSInterop.Invocations["eval"].Any(i => ((string)i.Arguments[0]!).Contains($".pdf?sv=") && ((string)i.Arguments[0]!).Contains($"#page={pageNumber}")));
+        Assert.StartsWith($"{name} (p.{pageNumber})", page.Find("#knowledgeModal .doclink").TextContent);
+        Assert.Contains(note.Knowledge.Trim(), page.Find("#knowledgeModal .tab-content").TextContent);
+        Assert.Contains(note.SourceId, _storage[key]);
 
         page.Find("#knowledgeModal .modal-header .btn-danger").Click();
 
-        page.WaitForAssertion(() => Assert.DoesNotContain(note, page.Instance.ChatSession.KnowledgeSources), Wait);
-        page.WaitForAssertion(() =>
-        {
-            var saved = ctx.JSInterop.Invocations["localStorage.setItem"].Last(i => (string)i.Arguments[0]! == "consultme/" + page.Instance.ChatSession.SessionId);
-            Assert.DoesNotContain(note.SourceId, (string)saved.Arguments[1]!);
-        }, Wait);
+        // The answer's own references keep the page's id: only the session's notes lose it.
+        await Until(() => !System.Text.Json.Nodes.JsonNode.Parse(_storage[key])!["KnowledgeSources"]!.AsArray().Any(k => (string)k!["SourceId"]! == note.SourceId));
+        Assert.DoesNotContain(note, page.Instance.ChatSession.KnowledgeSources);
         Assert.Equal(page.Instance.ChatSession.KnowledgeSources.Count, page.FindAll("#notes .postit").Count);
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
@@ -304,21 +319,18 @@ public class ConsultMeTests
     [Fact]
     public async Task AnsweredQuestionIsListedAndCanBeReopenedAfterANewQuestionThenDeleted()
     {
-        var name = await Upload("Pond", PondPages);
         using var ctx = await PageContext();
+        var name = await Upload("Pond", PondPages);
         var page = ctx.Render<ConsultMeUnlimited>();
         const string question = "How often should I change the water of a garden pond?";
         await Ask(page, name, question);
         var id = page.Instance.ChatSession.SessionId;
-        string Stored(string key) => (string)ctx.JSInterop.Invocations["localStorage.setItem"].Last(i => (string)i.Arguments[0]! == key).Arguments[1]!;
-        ctx.JSInterop.Setup<string>("localStorage.getItem", i => (string)i.Arguments[0]! == "consultme/" + id).SetResult(Stored("consultme/" + id));
-        ctx.JSInterop.Setup<string>("localStorage.getItem", i => (string)i.Arguments[0]! == "consultme").SetResult(Stored("consultme"));
-        var link = page.Find($".session-list a[href='/consultme/{id}']");
-        Assert.Equal(question, link.TextContent.Trim());
+        Assert.Equal(question, page.Find($".session-list a[href='/consultme/{id}']").TextContent.Trim());
 
         await page.InvokeAsync(() => page.Instance.NewSession());
         page.WaitForAssertion(() => Assert.NotEqual(id, page.Instance.ChatSession.SessionId), Wait);
         Assert.Empty(page.FindAll("#chatmessage div[role=user]"));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".session-list a[deletebutton]")), Wait);
         page.Render(p => p.Add(c => c.SessionId, id));
         page.WaitForAssertion(() => Assert.Equal(question, page.Find("#chatmessage div[role=user] .message").TextContent.Trim()), Wait);
         Assert.NotEmpty(page.FindAll("#notes .postit"));
@@ -326,9 +338,37 @@ public class ConsultMeTests
         page.Find($".session-list a[href='/consultme/{id}'] + a[deletebutton]").Click();
 
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".session-list a")), Wait);
-        Assert.Contains(ctx.JSInterop.Invocations["localStorage.removeItem"], i => (string)i.Arguments[0]! == "consultme/" + id);
+        Assert.False(_storage.ContainsKey("consultme/" + id));
+        Assert.NotEqual(id, page.Instance.ChatSession.SessionId);
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+    }
+
+    class StorageReads(Dictionary<string, string> items)
+        : JSRuntimeInvocationHandlerBase<string>(i => i.Identifier == "localStorage.getItem", false)
+    {
+        protected override Task<string> HandleAsync(JSRuntimeInvocation invocation) =>
+            Task.FromResult(items.GetValueOrDefault((string)invocation.Arguments[0]!)!);
+    }
+
+    class StorageWrites(Dictionary<string, string> items)
+        : JSRuntimeInvocationHandlerBase<IJSVoidResult>(i => i.Identifier is "localStorage.setItem" or "localStorage.removeItem", false)
+    {
+        public override bool IsVoidResultHandler => true;
+
+        protected override Task<IJSVoidResult> HandleAsync(JSRuntimeInvocation invocation)
+        {
+            var key = (string)invocation.Arguments[0]!;
+            if (invocation.Identifier == "localStorage.setItem")
+            {
+                items[key] = (string)invocation.Arguments[1]!;
+            }
+            else
+            {
+                items.Remove(key);
+            }
+            return Task.FromResult<IJSVoidResult>(null!);
+        }
     }
 
     // The web app's token provider, handing out a token of the sign-in stand-in.

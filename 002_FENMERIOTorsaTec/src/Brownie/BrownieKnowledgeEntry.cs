@@ -16,7 +16,8 @@ namespace FENMERIO.TorsaTec.Brownie
         private string _VectorBase64;
 
         public string PartitionKey { get; set; }
-        public string RowKey { get; set; }
+        // A new entry, such as one imported from a spreadsheet, gets its own key.
+        public string RowKey { get; set; } = Guid.NewGuid().ToString();
         public DateTimeOffset? Timestamp { get; set; }
         public ETag ETag { get; set; }
 

@@ -733,6 +733,7 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
             entry.QuestionGroup = groupName;
             await UpsertEntry(entry, showProgress: false);
             IsBusy = false;
+            StateHasChanged();
         }
 
         public async void SaveAllDirty()
@@ -753,6 +754,7 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
 
             IsBusy = false;
             HideProcessModal();
+            StateHasChanged();
         }
 
         async Task AddImage(BrownieKnowledgeEntry entry, MemoryStream ms)
@@ -784,6 +786,7 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
             await FrontendUtil.DeleteFile(BotAdminInfo.Workspace, entry.Image, AuthenticationStateProvider);
             await HideProcessModal();
             entry.Image = null!;
+            await UpsertEntry(entry, keepOwner: true);
 
             IsBusy = false;
         }
@@ -830,9 +833,12 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
             var matchingByRef = new Dictionary<string, BrownieKnowledgeEntry>();
             foreach (var item in BotQAList)
             {
-                // When two existing entries share a question, the later one wins the key. The
-                // dictionary indexer throws on a null question.
-                matching[item.Question] = item;
+                // When two existing entries share a question, the later one wins the key. Entries
+                // without a question are matched by RefId only.
+                if (item.Question != null)
+                {
+                    matching[item.Question] = item;
+                }
                 if (!string.IsNullOrEmpty(item.RefId))
                 {
                     matchingByRef[item.RefId] = item;
@@ -892,9 +898,8 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
                         // 0.25.
                         await UpdateProgress($"กำลังบันทึก: {entry.Question} {row}/{count}...", (double)row / count);
 
-                        // The question is tried first, then RefId. The imported entry never sets
-                        // RefId, so the RefId lookup gets an unset key.
-                        if (entry.Question is not null && (matching.TryGetValue(entry.Question, out var oldEntry) || matchingByRef.TryGetValue(entry.RefId, out oldEntry)))
+                        // The question is tried first, then RefId when the row has one.
+                        if (entry.Question is not null && (matching.TryGetValue(entry.Question, out var oldEntry) || (entry.RefId != null && matchingByRef.TryGetValue(entry.RefId, out oldEntry))))
                         {
                             // Update
                             if (oldEntry.Answer != entry.Answer)
@@ -1012,7 +1017,7 @@ At the end of assistant answer, cite all knowledge ids used in this format: [REF
             await HideProcessModal();
 
             IsBusy = false;
-
+            StateHasChanged();
         }
         #endregion
 
