@@ -145,7 +145,7 @@ public class BrownieTests
     }
 
     [Fact]
-    public async Task EntryAddedFromTheFormIsStoredInTheBotTableWithItsVector()
+    public async Task EntryAddedFromTheFormIsStoredWithItsVectorAndItsInlineEditSavedWithTheRest()
     {
         var (ctx, page) = await Open("alice", await NewBot());
         using var _ = ctx;
@@ -161,6 +161,13 @@ public class BrownieTests
         Assert.Equal("alice@example.com", row.GetString("CreatorUserEmail"));
         Assert.Contains("Tables can be booked by phone", row.GetString("GeneratedStory"));
         Assert.Equal(384, FENMERIO.TorsaTec.Core.EmbeddingsChunk.Decompress(row.GetString("VectorBase64")).Length);
+
+        // Edited inline, the entry waits for "save all".
+        await page.InvokeAsync(() => page.FindAll("table.botnoyGrid textarea").Single(t => t.GetAttribute("value")?.StartsWith("Tables") == true).Change("Tables can be booked online."));
+        await Click(page, "เซฟข้อมูล");
+
+        page.WaitForAssertion(() => Assert.DoesNotContain(page.FindAll("button"), b => b.TextContent.Contains("เซฟข้อมูล")), Wait);
+        Assert.Equal("Tables can be booked online.", Assert.Single(await Rows(page.Instance)).GetString("Answer"));
     }
 
     [Fact]

@@ -22,8 +22,22 @@ namespace FENMERIO.TorsaTec.Brownie
         public ETag ETag { get; set; }
 
         public string RefId { get; set; }
-        public string Question { get; set; }
-        public string Answer { get; set; }
+        /// <summary>
+        /// Question and Answer are edited inline on the page; changing a value already set marks
+        /// the entry dirty, so "save all" picks it up. Filling an empty one, as reading a row
+        /// does, does not.
+        /// </summary>
+        public string Question { get => _Question; set => _Question = Edit(_Question, value); }
+        public string Answer { get => _Answer; set => _Answer = Edit(_Answer, value); }
+        private string _Question;
+        private string _Answer;
+
+        private string Edit(string old, string value)
+        {
+            IsDirty |= old != null && old != value;
+            return value;
+        }
+
         public string QuestionGroup { get; set; }
         public string Url { get; set; }
         public string Image { get; set; }
