@@ -227,14 +227,4 @@ public class BotChatTests
             Assert.Empty(page.FindAll("#sidebar .parent > div"));
         }
     }
-
-    // The web app's token provider, handing out a token of the sign-in stand-in.
-    class StandInTokens(string token, DateTimeOffset expires) : IAccessTokenProvider
-    {
-        public ValueTask<AccessTokenResult> RequestAccessToken() =>
-            ValueTask.FromResult(new AccessTokenResult(AccessTokenResultStatus.Success,
-                new AccessToken { Value = token, Expires = expires }, null, null));
-
-        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
-    }
 }

@@ -327,14 +327,4 @@ public class BrownieTests
         await page.InvokeAsync(() => page.FindAll(".form-switch").Single(s => s.TextContent.Contains("แสดงการทำงาน")).Click());
         page.WaitForElement(".debug-mode", Wait);
     }
-
-    // The web app's token provider, handing out a token of the sign-in stand-in.
-    class StandInTokens(string token) : IAccessTokenProvider
-    {
-        public ValueTask<AccessTokenResult> RequestAccessToken() =>
-            ValueTask.FromResult(new AccessTokenResult(AccessTokenResultStatus.Success,
-                new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
-
-        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
-    }
 }

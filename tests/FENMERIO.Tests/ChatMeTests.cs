@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.JSInterop.Infrastructure;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
@@ -27,21 +26,13 @@ public class ChatMeTests
 {
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
-    sealed class SignedIn(string token) : IAccessTokenProvider
-    {
-        public ValueTask<AccessTokenResult> RequestAccessToken() =>
-            new(new AccessTokenResult(AccessTokenResultStatus.Success, new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
-
-        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
-    }
-
     // The page signed in as alice, once the models of chatme-models.json are listed.
     static async Task<IRenderedComponent<Chat>> Open(BunitContext ctx)
     {
         await StandIn.UseClientsAs("alice");
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.AddAuthorization().SetAuthorized("alice@example.com");
-        ctx.Services.AddSingleton<IAccessTokenProvider>(new SignedIn(await StandIn.SignIn("alice")));
+        ctx.Services.AddSingleton<IAccessTokenProvider>(new StandInTokens(await StandIn.SignIn("alice")));
         ctx.Services.AddBlazoredLocalStorage();
         var page = ctx.Render<Chat>();
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("#modelSelector .dropdown-item").Count), Wait);
@@ -233,39 +224,4 @@ public class ChatMeTests
     /// <summary>
     /// The browser's localStorage as Blazored.LocalStorage reaches it, kept in a dictionary.
     /// </summary>
-    sealed class BrowserStorage
-    {
-        readonly Dictionary<string, string> _items = new();
-
-        public BrowserStorage(BunitJSInterop js)
-        {
-            js.AddInvocationHandler(new Read(_items));
-            js.AddInvocationHandler(new Write(_items));
-        }
-
-        public bool Has(string key) => _items.ContainsKey(key);
-
-        sealed class Read(Dictionary<string, string> items) : JSRuntimeInvocationHandler<string>(i => i.Identifier == "localStorage.getItem", false)
-        {
-            protected override Task<string> HandleAsync(JSRuntimeInvocation invocation)
-            {
-                SetResult(items.GetValueOrDefault((string)invocation.Arguments[0]!)!);
-                return base.HandleAsync(invocation);
-            }
-        }
-
-        sealed class Write(Dictionary<string, string> items) : JSRuntimeInvocationHandler(i => i.Identifier is "localStorage.setItem" or "localStorage.removeItem", false)
-        {
-            protected override Task<IJSVoidResult> HandleAsync(JSRuntimeInvocation invocation)
-            {
-                var key = (string)invocation.Arguments[0]!;
-                if (invocation.Identifier == "localStorage.setItem")
-                    items[key] = (string)invocation.Arguments[1]!;
-                else
-                    items.Remove(key);
-                SetVoidResult();
-                return base.HandleAsync(invocation);
-            }
-        }
-    }
 }

@@ -8,7 +8,6 @@ using FENMERIO.VelvoLix.Core.ConsultMe;
 using FENMERIO.VelvoLix.Pages;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.JSInterop.Infrastructure;
 using Newtonsoft.Json;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -42,7 +41,8 @@ public class ConsultMeTests
         "Panels need little maintenance: rain washes off most dust, and a yearly check of the wiring is enough. A battery stores surplus energy for use in the evening."
     ];
 
-    // A PDF with one page per text, under a name of its own so that runs do not meet in storage.
+    // A PDF with one page per text, under a name of its own so that runs do not meet in storage. Each
+    // line keeps its trailing space, so PdfPig reads the words of two lines apart.
     static (string Name, MemoryStream Pdf) MakePdf(string title, params string[] pages)
     {
         var builder = new PdfDocumentBuilder();
@@ -223,8 +223,8 @@ public class ConsultMeTests
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(pond, NoProgress);
     }
-    // The browser's local storage of the page under test, as Blazored.LocalStorage writes it.
-    readonly Dictionary<string, string> _storage = new();
+    // The browser's local storage of the page under test.
+    BrowserStorage _storage = null!;
 
     // The page as alice opens it: signed in, storage and dialogs answered by bUnit's JS runtime.
     async Task<BunitContext> PageContext()
@@ -234,8 +234,7 @@ public class ConsultMeTests
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.JSInterop.SetupModule("/js/pages/consultmeunlimited.js");
         ctx.JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
-        ctx.JSInterop.AddInvocationHandler(new StorageReads(_storage));
-        ctx.JSInterop.AddInvocationHandler(new StorageWrites(_storage));
+        _storage = new BrowserStorage(ctx.JSInterop);
         ctx.AddAuthorization().SetAuthorized("alice@example.com");
         ctx.Services.AddSingleton<IAccessTokenProvider>(new StandInTokens(await StandIn.SignIn("alice")));
         ctx.Services.AddBlazoredLocalStorage();
@@ -338,46 +337,9 @@ public class ConsultMeTests
         page.Find($".session-list a[href='/consultme/{id}'] + a[deletebutton]").Click();
 
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".session-list a")), Wait);
-        Assert.False(_storage.ContainsKey("consultme/" + id));
+        Assert.False(_storage.Has("consultme/" + id));
         Assert.NotEqual(id, page.Instance.ChatSession.SessionId);
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
-    }
-
-    class StorageReads(Dictionary<string, string> items)
-        : JSRuntimeInvocationHandlerBase<string>(i => i.Identifier == "localStorage.getItem", false)
-    {
-        protected override Task<string> HandleAsync(JSRuntimeInvocation invocation) =>
-            Task.FromResult(items.GetValueOrDefault((string)invocation.Arguments[0]!)!);
-    }
-
-    class StorageWrites(Dictionary<string, string> items)
-        : JSRuntimeInvocationHandlerBase<IJSVoidResult>(i => i.Identifier is "localStorage.setItem" or "localStorage.removeItem", false)
-    {
-        public override bool IsVoidResultHandler => true;
-
-        protected override Task<IJSVoidResult> HandleAsync(JSRuntimeInvocation invocation)
-        {
-            var key = (string)invocation.Arguments[0]!;
-            if (invocation.Identifier == "localStorage.setItem")
-            {
-                items[key] = (string)invocation.Arguments[1]!;
-            }
-            else
-            {
-                items.Remove(key);
-            }
-            return Task.FromResult<IJSVoidResult>(null!);
-        }
-    }
-
-    // The web app's token provider, handing out a token of the sign-in stand-in.
-    class StandInTokens(string token) : IAccessTokenProvider
-    {
-        public ValueTask<AccessTokenResult> RequestAccessToken() =>
-            ValueTask.FromResult(new AccessTokenResult(AccessTokenResultStatus.Success,
-                new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
-
-        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
     }
 }

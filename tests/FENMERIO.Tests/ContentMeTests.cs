@@ -9,7 +9,6 @@ using FENMERIO.VelvoLix.Pages;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.JSInterop.Infrastructure;
 using Xunit;
 
 namespace FENMERIO.Tests;
@@ -70,20 +69,12 @@ public class ContentMeTests
         Assert.False(await session.FollowupQuestion("Which gateway should the VPN client use?"));
     }
 
-    sealed class SignedIn(string token) : IAccessTokenProvider
-    {
-        public ValueTask<AccessTokenResult> RequestAccessToken() =>
-            new(new AccessTokenResult(AccessTokenResultStatus.Success, new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
-
-        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
-    }
-
     static async Task<IRenderedComponent<ContentMe>> OpenPage(BunitContext ctx)
     {
         await StandIn.UseClientsAs("alice");
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.AddAuthorization().SetAuthorized("alice@example.com");
-        ctx.Services.AddSingleton<IAccessTokenProvider>(new SignedIn(await StandIn.SignIn("alice")));
+        ctx.Services.AddSingleton<IAccessTokenProvider>(new StandInTokens(await StandIn.SignIn("alice")));
         ctx.Services.AddBlazoredLocalStorage();
         var page = ctx.Render<ContentMe>();
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".cubeItem").Count), Wait);
@@ -172,39 +163,4 @@ public class ContentMeTests
     /// <summary>
     /// The browser's localStorage as Blazored.LocalStorage reaches it, kept in a dictionary.
     /// </summary>
-    sealed class BrowserStorage
-    {
-        readonly Dictionary<string, string> _items = new();
-
-        public BrowserStorage(BunitJSInterop js)
-        {
-            js.AddInvocationHandler(new Read(_items));
-            js.AddInvocationHandler(new Write(_items));
-        }
-
-        public bool Has(string key) => _items.ContainsKey(key);
-
-        sealed class Read(Dictionary<string, string> items) : JSRuntimeInvocationHandler<string>(i => i.Identifier == "localStorage.getItem", false)
-        {
-            protected override Task<string> HandleAsync(JSRuntimeInvocation invocation)
-            {
-                SetResult(items.GetValueOrDefault((string)invocation.Arguments[0]!)!);
-                return base.HandleAsync(invocation);
-            }
-        }
-
-        sealed class Write(Dictionary<string, string> items) : JSRuntimeInvocationHandler(i => i.Identifier is "localStorage.setItem" or "localStorage.removeItem", false)
-        {
-            protected override Task<IJSVoidResult> HandleAsync(JSRuntimeInvocation invocation)
-            {
-                var key = (string)invocation.Arguments[0]!;
-                if (invocation.Identifier == "localStorage.setItem")
-                    items[key] = (string)invocation.Arguments[1]!;
-                else
-                    items.Remove(key);
-                SetVoidResult();
-                return base.HandleAsync(invocation);
-            }
-        }
-    }
 }

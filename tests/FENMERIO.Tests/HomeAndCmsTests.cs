@@ -198,14 +198,4 @@ public class HomeAndCmsTests
         Assert.Equal("http://localhost/", navigation.Uri);
         Assert.Empty(module.Invocations["CMS"]);
     }
-
-    // The web app's token provider, handing out a token of the sign-in stand-in.
-    class StandInTokens(string token) : IAccessTokenProvider
-    {
-        public ValueTask<AccessTokenResult> RequestAccessToken() =>
-            ValueTask.FromResult(new AccessTokenResult(AccessTokenResultStatus.Success,
-                new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
-
-        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
-    }
 }

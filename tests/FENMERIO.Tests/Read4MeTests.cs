@@ -8,10 +8,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
 using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace FENMERIO.Tests;
@@ -237,34 +233,5 @@ public class Read4MeTests : IDisposable
     }
 
     static byte[] Pdf(params string[] pages)
-    {
-        var builder = new PdfDocumentBuilder();
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        foreach (var text in pages)
-        {
-            var pdfPage = builder.AddPage(PageSize.A4);
-            var y = 800.0;
-            var line = "";
-            foreach (var word in text.Split(' ').Append(null))
-            {
-                if (word == null || line.Length + word.Length > 90)
-                {
-                    pdfPage.AddText(line, 11, new PdfPoint(40, y), font);
-                    y -= 16;
-                    line = "";
-                }
-                line += word + " ";
-            }
-        }
-        return builder.Build();
-    }
-
-    class StandInTokens(string token) : IAccessTokenProvider
-    {
-        public ValueTask<AccessTokenResult> RequestAccessToken() =>
-            ValueTask.FromResult(new AccessTokenResult(AccessTokenResultStatus.Success,
-                new AccessToken { Value = token, Expires = DateTimeOffset.UtcNow.AddHours(1) }, null, null));
-
-        public ValueTask<AccessTokenResult> RequestAccessToken(AccessTokenRequestOptions options) => RequestAccessToken();
-    }
+        => LibraryDocuMiningTests.Pdf(pages).ToArray();
 }
