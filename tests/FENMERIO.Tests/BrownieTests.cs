@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Claims;
 using System.Security;
+using System.Text.RegularExpressions;
 using Azure.Data.Tables;
 using Bunit;
 using FENMERIO.TorsaTec;
@@ -9,6 +10,7 @@ using FENMERIO.TorsaTec.Brownie;
 using FENMERIO.TorsaTec.DocumentEmbedding;
 using FENMERIO.VelvoLix.Components;
 using FENMERIO.VelvoLix.Pages.Apps;
+using FENMERIO.VelvoLix.Pages.Apps.Components;
 using FENMERIO.VelvoLix.Pages.Apps.Types.Brownie;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
@@ -216,7 +218,7 @@ public class BrownieTests
     }
 
     [Fact]
-    public async Task ImportedSheetAddsEachRowWithItsGroupAndLink()
+    public async Task ImportedSheetAddsEachRowWithItsGroupAndLinkAndUpdatesTheAnswerOfAKnownQuestion()
     {
         var (ctx, page) = await Open("alice", await NewBot());
         using var _ = ctx;
@@ -232,6 +234,14 @@ public class BrownieTests
         Assert.Equal("Whole cakes are delivered within 10 km.", rows[0].GetString("Answer"));
         Assert.Equal("https://example.com/delivery", rows[0].GetString("Url"));
         Assert.All(rows, r => Assert.False(string.IsNullOrEmpty(r.GetString("VectorBase64"))));
+
+        // A row with the question of an entry updates that entry's answer.
+        await Pick(page, "Import", Sheet(new[] { "When do you open?", "We open at nine every day.", "Hours", null }));
+
+        page.WaitForAssertion(() => Assert.Contains(page.Instance.BotQAList, e => e.Answer == "We open at nine every day." && !e.IsDirty), Wait);
+        var hours = (await Rows(page.Instance)).Single(r => r.GetString("QuestionGroup") == "Hours");
+        Assert.Equal(("We open at nine every day.", 2), (hours.GetString("Answer"), page.Instance.BotQAList.Count));
+        Assert.Contains("We open at nine", hours.GetString("GeneratedStory"));
     }
 
     [Fact]
@@ -250,19 +260,24 @@ public class BrownieTests
     }
 
     [Fact]
-    public async Task UploadedPdfIsListedAsAKnowledgeFileUntilDeleted()
+    public async Task UploadedPdfIsListedAsAKnowledgeFileAndItsCitedPageOpensUntilDeleted()
     {
         var bot = await NewBot();
         var admin = (await AskMeXGateKeeperClient.Instance.Get($"/api/askmegatekeeper_botnoy_adminsas?bot={bot}", AppId, "tests")).ToObject<BrownieAdminInfo>()!;
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        foreach (var lines in new[] { new[] { "Tea Room Handbook", "The house rules of the tea room." }, new[] { "Scones", "Scones are baked at 200 degrees for 12 minutes." } })
+        foreach (var lines in new[] { new[] { "Tea Room Handbook", "The house rules of the tea room." }, new[] { "Scones", "Scones are baked at 200 degrees for 12 minutes.", "They are served warm with clotted cream and jam every afternoon." } })
         {
             var pdfPage = builder.AddPage(PageSize.A4);
             for (int i = 0; i < lines.Length; i++)
                 pdfPage.AddText(lines[i], 12, new PdfPoint(50, 750 - 20 * i), font);
         }
-        var instance = new BrownieBotInstance();
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var chat = ctx.Render<BrownieBot>(p => p.Add(c => c.BotName, bot));
+        chat.Instance.TokenIsRequired = () => StandIn.SignIn("alice");
+        await chat.InvokeAsync(() => chat.Instance.LoadBot(admin.Workspace));
+        var instance = chat.Instance.Bot;
 
         var doc = await DocEmbed.UploadAndEmbedPDFFile(admin.Workspace, new MemoryStream(builder.Build()), "handbook.pdf", "brownie", "tests", async (m, p, e, d) => { });
         await instance.ReadBotDocument(admin.Workspace, true);
@@ -270,6 +285,16 @@ public class BrownieTests
         var listed = Assert.Single(instance.BotDocuments);
         Assert.Equal("handbook", listed.DocFileName);
         Assert.Contains(listed.Embeddings, e => e.Chunk?.Contains("Scones") == true || e.OriginalContent?.Contains("Scones") == true);
+
+        // The answer's citation opens the page it was taken from, as hijacklink hands on its link.
+        await instance.SubmitPrompt("How long are scones baked?");
+        var answer = instance.ChatSession.ChatPrompts.Last(m => m.Role == "assistant");
+        Assert.Contains("12 minutes", answer.Content);
+        var cited = Regex.Match(answer.Content, @"\[\[\d+\]\]\(#callDotNet/ReferenceClick/([^)]+)\)").Groups[1].Value;
+        await chat.InvokeAsync(() => chat.Instance.ReferenceClick(cited));
+        Assert.Contains("Page 2 of handbook", chat.Find("#qaModal").TextContent);
+        Assert.Matches(@"/handbook\.pdf\?.*#page=2$", chat.Find("#qaModal a.btn").GetAttribute("href"));
+
         await DocEmbed.DeleteEmbededDocument(admin.Workspace, doc.DocFileName);
         await instance.ReadBotDocument(admin.Workspace, true);
         Assert.Empty(instance.BotDocuments);

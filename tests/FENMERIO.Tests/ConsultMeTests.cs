@@ -220,6 +220,8 @@ public class ConsultMeTests
         var note = Assert.Single(session.KnowledgeSources);
         Assert.Equal(("summary-" + pond, summary.Content, pond), (note.SourceId, note.KnowledgeSummary, (string)note.SourceDocument["FileName"]));
         Assert.Contains("barley straw", note.Knowledge, StringComparison.OrdinalIgnoreCase);
+        // The note of a whole-document summary points at the first page.
+        Assert.Matches(@"#page=1"".*\(p\.1\)", session.GenerateLink(note).Value);
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(pond, NoProgress);
     }

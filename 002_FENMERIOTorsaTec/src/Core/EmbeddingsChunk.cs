@@ -12,7 +12,7 @@ namespace FENMERIO.TorsaTec.Core
     /// </summary>
     public class EmbeddingsChunk
     {
-        public string Id { get; set; }
+        public string Id { get; set; } = Guid.NewGuid().ToString();
         public string ContentKey { get; set; }
         public string ContentType { get; set; }
         public int ContentSourcePage { get; set; }
@@ -92,10 +92,15 @@ namespace FENMERIO.TorsaTec.Core
             return dot / (magA * magB);
         }
 
+        /// <summary>
+        /// A chunk that was not embedded (a figure, or text too short to search) has no vector and
+        /// scores 0, as its callers compare the query with every chunk of a document.
+        /// </summary>
         public double CosineSimilarity(EmbeddingsChunk other)
         {
             Decompress();
             other.Decompress();
+            if (Embeddings == null || other.Embeddings == null) return 0;
             return CosineSimilarity(Embeddings, other.Embeddings, EmbeddingsMagnitude.Value, other.EmbeddingsMagnitude.Value);
         }
     }

@@ -188,7 +188,7 @@ public class ConsultMeSession : OpenAIChatSession
             InternalId = summaryKey,
             SourceId = summaryKey,
             SourceEmbeddingChunkContentKey = summaryKey,
-            SourcePage = 1,
+            SourcePage = 0,
             Knowledge = content,
             KnowledgeSummary = summaryResponse.Content ,
             SourceDocument = JObject.FromObject(new
@@ -196,7 +196,7 @@ public class ConsultMeSession : OpenAIChatSession
                 Url = doc.Url,
                 Title = doc.Title,
                 FileName = doc.DocFileName,
-                Page = 1
+                Page = 0
             }),
             SourceScope = doc.Url,
             Index = KnowledgeSources.Count,

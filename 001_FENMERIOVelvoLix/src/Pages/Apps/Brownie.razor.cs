@@ -905,6 +905,7 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
                             if (oldEntry.Answer != entry.Answer)
                             {
                                 oldEntry.GeneratedStory = null;
+                                oldEntry.Answer = entry.Answer;
                             }
 
                             oldEntry.Url = entry.Url;

@@ -55,21 +55,31 @@ window.b5toast = {
 };
 
 // Bootstrap ignores show() and hide() while the modal is still fading in or out (a quick job hides the
-// progress modal before it is fully shown), so such a call is made again when the fade has ended.
+// progress modal before it is fully shown), and a fade-out goes on with the backdrop after the modal
+// stops transitioning. A call made before the fade has ended (shown or hidden) waits for it; only the
+// last such call is made then, so the modal ends in the state that was asked for last.
 function whenModalSettled(selector, action) {
     const element = document.querySelector(selector);
     const modal = bootstrap.Modal.getOrCreateInstance(element);
-    if (!modal._isTransitioning) {
-        modal[action]();
+    if (!element.modalFadeTracked) {
+        element.modalFadeTracked = true;
+        const fading = () => element.modalFading = true;
+        const settled = () => {
+            element.modalFading = false;
+            const pending = element.modalPending;
+            element.modalPending = null;
+            if (pending) whenModalSettled(selector, pending);
+        };
+        element.addEventListener('show.bs.modal', fading);
+        element.addEventListener('hide.bs.modal', fading);
+        element.addEventListener('shown.bs.modal', settled);
+        element.addEventListener('hidden.bs.modal', settled);
+    }
+    if (element.modalFading || modal._isTransitioning) {
+        element.modalPending = action;
         return;
     }
-    const retry = () => {
-        element.removeEventListener('shown.bs.modal', retry);
-        element.removeEventListener('hidden.bs.modal', retry);
-        whenModalSettled(selector, action);
-    };
-    element.addEventListener('shown.bs.modal', retry);
-    element.addEventListener('hidden.bs.modal', retry);
+    modal[action]();
 }
 
 window.showModal = function (selector) {
