@@ -22,7 +22,7 @@ namespace FENMERIO.Tests;
 public class BotChatTests
 {
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
-    static readonly Regex CitationLink = new(@"\[\[(\d+)\]\]\(#callDotNet/ReferenceClick/([^)]+)\)");
+    internal static readonly Regex CitationLink = new(@"\[\[(\d+)\]\]\(#callDotNet/ReferenceClick/([^)]+)\)");
 
     // Loads the bot as BrownieBot.LoadBot does.
     static async Task<BrownieBotInstance> LoadBot()
@@ -37,7 +37,7 @@ public class BotChatTests
     }
 
     // The chat component with the bot loaded, as Temjai shows it to alice.
-    static async Task<(BunitContext ctx, IRenderedComponent<BrownieBot> chat)> OpenChat(string bot = "hradvisor")
+    internal static async Task<(BunitContext ctx, IRenderedComponent<BrownieBot> chat)> OpenChat(string bot = "hradvisor")
     {
         await StandIn.UseClientsAs("alice");
         var ctx = new BunitContext();

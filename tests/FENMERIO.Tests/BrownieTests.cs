@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Claims;
 using System.Security;
-using System.Text.RegularExpressions;
 using Azure.Data.Tables;
 using Bunit;
 using FENMERIO.TorsaTec;
@@ -10,7 +9,6 @@ using FENMERIO.TorsaTec.Brownie;
 using FENMERIO.TorsaTec.DocumentEmbedding;
 using FENMERIO.VelvoLix.Components;
 using FENMERIO.VelvoLix.Pages.Apps;
-using FENMERIO.VelvoLix.Pages.Apps.Components;
 using FENMERIO.VelvoLix.Pages.Apps.Types.Brownie;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
@@ -272,11 +270,8 @@ public class BrownieTests
             for (int i = 0; i < lines.Length; i++)
                 pdfPage.AddText(lines[i], 12, new PdfPoint(50, 750 - 20 * i), font);
         }
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var chat = ctx.Render<BrownieBot>(p => p.Add(c => c.BotName, bot));
-        chat.Instance.TokenIsRequired = () => StandIn.SignIn("alice");
-        await chat.InvokeAsync(() => chat.Instance.LoadBot(admin.Workspace));
+        var (ctx, chat) = await BotChatTests.OpenChat(bot);
+        using var _ = ctx;
         var instance = chat.Instance.Bot;
 
         var doc = await DocEmbed.UploadAndEmbedPDFFile(admin.Workspace, new MemoryStream(builder.Build()), "handbook.pdf", "brownie", "tests", async (m, p, e, d) => { });
@@ -290,7 +285,7 @@ public class BrownieTests
         await instance.SubmitPrompt("How long are scones baked?");
         var answer = instance.ChatSession.ChatPrompts.Last(m => m.Role == "assistant");
         Assert.Contains("12 minutes", answer.Content);
-        var cited = Regex.Match(answer.Content, @"\[\[\d+\]\]\(#callDotNet/ReferenceClick/([^)]+)\)").Groups[1].Value;
+        var cited = BotChatTests.CitationLink.Match(answer.Content).Groups[2].Value;
         await chat.InvokeAsync(() => chat.Instance.ReferenceClick(cited));
         Assert.Contains("Page 2 of handbook", chat.Find("#qaModal").TextContent);
         Assert.Matches(@"/handbook\.pdf\?.*#page=2$", chat.Find("#qaModal a.btn").GetAttribute("href"));
