@@ -56,6 +56,7 @@ namespace FENMERIO.TorsaTec
             if (String.IsNullOrEmpty(AccessToken))
             {
                 SentrySdk.CaptureMessage("Attempt to make request when AccessToken is Empty");
+                client.Dispose();
                 throw new ArgumentNullException("Access Token is Empty");
             }
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + AccessToken);
@@ -153,8 +154,7 @@ namespace FENMERIO.TorsaTec
         public async Task<JObject> PostJsonAsync<T>(string url, T data, string appId, string sessionId)
         {
 
-            // This client is not disposed, unlike in Get and GetJToken.
-            HttpClient client = GetHttpClient(
+            using HttpClient client = GetHttpClient(
                 appId, sessionId
             );
     
@@ -176,7 +176,7 @@ namespace FENMERIO.TorsaTec
 
             try
             {
-                var response = await client.PostAsync(url, stringContent);
+                using var response = await client.PostAsync(url, stringContent);
                 string responseString = await response.Content.ReadAsStringAsync();
 
                 // Only 400 is read as a structured error; other failures carry no detail.
@@ -221,7 +221,9 @@ namespace FENMERIO.TorsaTec
             )
         {
 
-            HttpClient client = GetHttpClient(
+            // The client, request and response live until the enumeration ends, since the body is
+            // read as the caller enumerates.
+            using HttpClient client = GetHttpClient(
                 appId, sessionId
             );
 
@@ -236,15 +238,14 @@ namespace FENMERIO.TorsaTec
                 data: Util.GetDict(new { appId, sessionId, uri = url, postContent })
                 );
 
-            HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, url);
+            using HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, url);
             requestMessage.Content = stringContent;
             // Hook for changing the request, such as adding headers, before it is sent; by default
             // it does nothing.
             this.RequestInitialization(requestMessage);
 
-            // No completion option is passed, so SendAsync buffers the whole body before
-            // returning.
-            var response = await client.SendAsync(requestMessage);
+            // Returns once the headers arrive, so the body is read line by line as it comes.
+            using var response = await client.SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead);
             if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
             {
                 string responseString = await response.Content.ReadAsStringAsync();
@@ -266,10 +267,10 @@ namespace FENMERIO.TorsaTec
             var stream = await response.Content.ReadAsStreamAsync();
             using (StreamReader sr = new StreamReader(stream))
             {
-                while (!sr.EndOfStream)
+                string? jsonString;
+                // ReadLineAsync returns null at the end; EndOfStream would read synchronously.
+                while ((jsonString = await sr.ReadLineAsync()) != null)
                 {
-                    var jsonString = await sr.ReadLineAsync();
-
                     // A blank line makes Parse throw, which ends the enumeration with an
                     // exception.
                     var jObject = JObject.Parse(jsonString);

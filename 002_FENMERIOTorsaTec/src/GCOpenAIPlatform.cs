@@ -44,7 +44,7 @@ namespace FENMERIO.TorsaTec
         public static readonly GCOpenAIPlatform Instance = new GCOpenAIPlatform();
 
         private string _CurrentSessionId;
-        private VectorSearchBlobContainer _Cached;
+        private Expirable<VectorSearchBlobContainer> _Cached;
         private Expirable<ConsultMeContainer> _consultmeContainer;
         private Expirable<DocuMiningWorkSpaceContainer> _contentmeContainer;
         private Expirable<DocuMiningDeploymentContainer> _documiningDeploymentContainer;
@@ -374,29 +374,35 @@ namespace FENMERIO.TorsaTec
         }
 
         /// <summary>
-        /// Status is not checked; an error body is handed to the deserializer as the result list.
+        /// A non-success status throws with the server's error body.
         /// </summary>
         public async Task<List<VectorIndexDocumentResult>> VectorSearch(VectorSearchRequest req)
         {
             var resp = await GetHttpClient().PostAsJsonAsync("/api/vectorsearch", req);
-            return JsonConvert.DeserializeObject<List<VectorIndexDocumentResult>>(await resp.Content.ReadAsStringAsync());
+            var content = await resp.Content.ReadAsStringAsync();
+            if (!resp.IsSuccessStatusCode)
+            {
+                throw new Exception(content);
+            }
+            return JsonConvert.DeserializeObject<List<VectorIndexDocumentResult>>(content);
         }
 
         /// <summary>
-        /// The first token is cached for the life of the object with no expiry check. Later calls
-        /// never refresh it.
+        /// Cached until the token's own signed expiry passes, then fetched again.
         /// </summary>
         public async Task<VectorSearchBlobContainer> GetSearchContainerSASToken()
         {
-            if (_Cached != null) return _Cached;
+            if (_Cached?.IsValid ?? false) return _Cached.Value;
             var response = await GetHttpClient().GetAsync("/api/vectorsearch_sastoken");
             var content = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
             {
                 throw new Exception(content);
             }
-            _Cached = JsonConvert.DeserializeObject<VectorSearchBlobContainer>(content);
-            return _Cached;
+            var rt = JsonConvert.DeserializeObject<VectorSearchBlobContainer>(content);
+            // The reply has no expiry field; the SAS token carries it (se).
+            _Cached = new Expirable<VectorSearchBlobContainer>(rt, new BlobUriBuilder(new Uri(rt.ContainerUrl + rt.SASToken)).Sas.ExpiresOn);
+            return _Cached.Value;
         }
 
         public async Task<AskmeEmbeddingResponse> Embeddings(AskmeEmbeddingRequest req)
@@ -1023,8 +1029,8 @@ namespace FENMERIO.TorsaTec
                 if (item.Chunk.Length < 100) return;
                 if (string.IsNullOrEmpty(item.GeneratedContentForEmbeddings))
                 {
-                    // Handlebars template filled from the chunk model. Without generated text, a
-                    // summary is written first and its embedding is kept.
+                    // Handlebars template filled from the document and chunk models. Without generated
+                    // text, a summary is written first and its embedding is kept.
                     var resp = await GenAI.EmbeddingsGenerative("""
 Given this information:
 <document_name>{{doc.OriginalFileName}}</document_name>
@@ -1036,7 +1042,7 @@ If <content> does not have any meaningful content, such as only short words, pag
 List out main concepts/idea discussed in <content> in bullet points, avoid getting into specifics - only capture what was discussed.
 Answer directly without preamble.
 
-""", new { chunk = item });
+""", new { doc, chunk = item });
                     // Set after the generated text, whose setter clears the embeddings.
                     item.GeneratedContentForEmbeddings = resp.Chunk;
                     item.Base64EncodedEmbeddings = resp.Base64EncodedEmbeddings;
@@ -1075,7 +1081,8 @@ Answer directly without preamble.
             int completed = 0;
             // Grouped by page so that splitIndex numbers the chunks within each page as 0, 1, 2.
             // That keeps ids stable for the same page order.
-            await Parallel.ForEachAsync(doc.Chunks.GroupBy((c) => c.ContentSourcePage).ToList(), async (g, canceller) =>
+            var pages = doc.Chunks.GroupBy((c) => c.ContentSourcePage).ToList();
+            await Parallel.ForEachAsync(pages, async (g, canceller) =>
             {
                 var splitIndex = 0;
 
@@ -1094,7 +1101,7 @@ Answer directly without preamble.
                     var record = new VectorIndexDocument()
                     {
                         content = doc.Title + ":" + doc.Description + "\r\n\r\n" + c.Chunk,
-                        contentSplitIndex = 0,
+                        contentSplitIndex = splitIndex,
                         documentField = "-",
                         documentReference = documentReference,
                         scope = scope,
@@ -1112,9 +1119,9 @@ Answer directly without preamble.
                     splitIndex++;
                 }
                 Interlocked.Increment(ref completed);
-                // Counts finished pages but divides by TotalPages, so the fraction reaches 1 only
-                // when every page has chunks.
-                _ = progressUpdate.Invoke($"Deploying....{completed} of {doc.Chunks.Count} completed.", ((double)completed) / doc.TotalPages, false, false);
+                // Counts finished pages against the pages that have chunks, so the count reaches its
+                // total.
+                _ = progressUpdate.Invoke($"Deploying....{completed} of {pages.Count} completed.", ((double)completed) / pages.Count, false, false);
             });
 
             _ = progressUpdate.Invoke($"Uploading Source File...", null, false, false);
@@ -1137,8 +1144,8 @@ Answer directly without preamble.
                 }),
             });
             await Task.Delay(1000);
-            _ = progressUpdate.Invoke("Save Complete", null, false, true);
-            _ = progressUpdate.Invoke("Deployment Done", null, false, false);
+            _ = progressUpdate.Invoke("Save Complete", null, false, false);
+            _ = progressUpdate.Invoke("Deployment Done", null, false, true);
         }
 
         public async Task SubmitFeedback(FeedbackSubmission feedback)

@@ -53,7 +53,7 @@ namespace FENMERIO.TorsaTec
         {
             GCVector result = new GCVector();
 
-            var zip = new ZipArchive(s, ZipArchiveMode.Read);
+            using var zip = new ZipArchive(s, ZipArchiveMode.Read);
 
             Func<string, JToken> JTokenFromZip = (string entryName) =>
             {

@@ -103,7 +103,7 @@ public static class Model
         }
         if (p.Contains("Generate a best-guess short description"))
         {
-            return string.Join(" ", Central(Between(p, "<sample_content>", "<sample_content>") ?? "", 5));
+            return string.Join(" ", Central(Between(p, "<sample_content>", "</sample_content>") ?? "", 5));
         }
         if (p.Contains("generate a purely fictional 3 paragraphs document page"))
         {

@@ -27,6 +27,19 @@ public class GCVectorListTests
 
         Assert.Equal(new[] { "same", "orthogonal", "diagonal" }, results.Select(r => r.Item1));
         Assert.Equal(new[] { 1.0, 0.0, Math.Sqrt(0.5) }, results.Select(r => r.Item2), (a, b) => Math.Abs(a - b) < 1e-9);
+
+        // A network stream may hand out the header in pieces.
+        var trickled = new List<(string, double)>();
+        await foreach (var r in GCVectorList.StreamingMatch(new TrickleStream(stream.ToArray()), query, id => id != "skipped"))
+            trickled.Add(r);
+        Assert.Equal(results, trickled);
+    }
+
+    // Gives at most five bytes per read.
+    class TrickleStream(byte[] data) : MemoryStream(data)
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 5));
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 5)]);
     }
 
     [Fact]

@@ -121,4 +121,26 @@ public class LibraryFilesTests
         Assert.Contains("extension 4410", daku.Blocks[2].BlockText);
         Assert.Equal(1, progress.Last());
     }
+
+    [Fact]
+    public async Task NewPdfUploadedAfterDeletingOneOfTheSameNameIsAnalysedAfresh()
+    {
+        var workspace = await Workspace();
+        Task<EmbeddedDocument> Upload(string page) => DocEmbed.UploadAndEmbedPDFFile(new UploadAndEmbedPDFFileParameters
+        {
+            Workspace = workspace,
+            PdfStream = LibraryDocuMiningTests.Pdf(page),
+            DocumentFileName = "Policy.pdf",
+            ProgressUpdate = (message, progress, isError, isDone) => Task.CompletedTask
+        });
+        await DocEmbed.DeleteEmbededDocument(workspace, "Policy.pdf");
+        await workspace.GetContainerClient().GetBlobClient(workspace.GetDocumentAnalysisJsonBlobName("Policy.pdf")).DeleteIfExistsAsync();
+        Assert.Contains("600 baht", (await Upload(LibraryDocuMiningTests.Pages[0])).PageContents.Single());
+
+        await DocEmbed.DeleteEmbededDocument(workspace, "Policy.pdf");
+        var doc = await Upload(LibraryDocuMiningTests.Pages[1]);
+
+        Assert.Contains("key card", doc.PageContents.Single());
+        Assert.Contains(doc.Embeddings, e => e.OriginalContent.Contains("key card"));
+    }
 }

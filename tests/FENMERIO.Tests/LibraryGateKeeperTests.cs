@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using FENMERIO.TorsaTec;
 using FENMERIO.TorsaTec.Workspace;
 using Newtonsoft.Json.Linq;
@@ -54,5 +56,42 @@ public class LibraryGateKeeperTests
 
         var ex = await Assert.ThrowsAsync<AskMeXGateKeeperClient.GateKeeperException>(() => Files("someone-elses-workspace"));
         Assert.Contains("no access", ex.ErrorDetail.Message);
+    }
+
+    [Fact]
+    public async Task JsonLinesArriveBeforeTheReplyEnds()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var firstRead = new TaskCompletionSource();
+        var ended = false;
+        var server = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            ctx.Response.SendChunked = true;
+            await ctx.Response.OutputStream.WriteAsync("{\"n\":1}\n"u8.ToArray());
+            await ctx.Response.OutputStream.FlushAsync();
+            // The second line is held back until the first has been read, or 5 s at most.
+            await Task.WhenAny(firstRead.Task, Task.Delay(5000));
+            ended = true;
+            await ctx.Response.OutputStream.WriteAsync("{\"n\":2}\n"u8.ToArray());
+            ctx.Response.Close();
+        });
+        var gateKeeper = new AskMeXGateKeeperClient { BaseAddress = $"http://127.0.0.1:{port}/", AccessToken = "token" };
+        var lines = new List<(int n, bool ended)>();
+
+        await foreach (var line in gateKeeper.PostStreamingJsonlAsync("/api/lines", new { }, App, Session))
+        {
+            lines.Add(((int)line["n"], ended));
+            firstRead.TrySetResult();
+        }
+        await server;
+
+        Assert.Equal(new[] { (1, false), (2, true) }, lines);
     }
 }

@@ -44,4 +44,19 @@ public class PromptTemplateUtilTests
 
         Assert.Equal("<tr><td>Name</td><td>Qty</td></tr><tr><td>Pens</td><td>12</td></tr>", html);
     }
+
+    [Fact]
+    public void NewTemplatesRenderedFromManyThreadsAtOnce()
+    {
+        var run = Guid.NewGuid().ToString("N");
+        var expected = Enumerable.Range(0, 2500).Select(i => $"{run}-{i}:Pens").ToArray();
+        var rendered = new string[expected.Length];
+
+        // Twice, so the second round reads what the first one cached.
+        for (int round = 0; round < 2; round++)
+        {
+            Parallel.For(0, rendered.Length, i => rendered[i] = $"{run}-{i}:{{{{name}}}}".RunHandlebars(new { name = "Pens" }));
+            Assert.Equal(expected, rendered);
+        }
+    }
 }

@@ -1,5 +1,6 @@
 using FENMERIO.TorsaTec;
 using FENMERIO.TorsaTec.OpenAI;
+using FENMERIO.TorsaTec.OpenAI.Types;
 using Xunit;
 
 namespace FENMERIO.Tests;
@@ -22,5 +23,17 @@ public class StreamingChatTests
         Assert.Equal(answer, string.Concat(tokens));
         Assert.Equal(answer, session.ChatPrompts.Last().Content);
         Assert.Contains("sky", answer, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
+    public void AnswerSharesTheIdOfTheQuestionAtIndexZero()
+    {
+        var question = new OpenAIChatMessage { Role = ChatPromptRoles.User, Content = "Where is the bicycle parking?" };
+        var answer = new OpenAIChatMessage { Role = ChatPromptRoles.Assistant, Content = "In the basement." };
+        var session = new OpenAIChatSession { SessionId = "s1", ChatPrompts = { question, answer } };
+        question.Session = answer.Session = session;
+
+        Assert.Equal("s1-0", question.QuestionId);
+        Assert.Equal("s1-0", answer.QuestionId);
     }
 }

@@ -18,7 +18,7 @@ public class DakuDocument
     /// </summary>
     public async Task LoadDocument(string url, Func<double, Task> statusCallback)
     {
-        var httpClient = new HttpClient();
+        using var httpClient = new HttpClient();
         using var s = await httpClient.GetStreamAsync(url);
         using var document = PdfDocument.Open(s);
         var counter = new ConcurrentBag<DakuDocumentBlock>();

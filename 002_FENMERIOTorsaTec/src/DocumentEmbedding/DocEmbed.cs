@@ -22,7 +22,7 @@ public static class DocEmbed
     private const string PROMPT_GENERATE_DESCRIPTION = """
                                                        Given this information:
                                                        <document_name>{{documentFileName}}</document_name>
-                                                       <sample_content>{{content}}<sample_content>
+                                                       <sample_content>{{content}}</sample_content>
 
                                                        Generate a best-guess short description of the document in 5 sentences, focusing on what question could be answered by this document and any specific details or named entities that are mentioned in the sample.
                                                        Do not start with phrases similar to 'This document is about' or 'This document discusses'.
@@ -103,7 +103,7 @@ public static class DocEmbed
                 PdfHash = pdfHash,
                 DocumentIntelligenceJobId = docIntelligenceJobId,
                 OriginalFileName = documentFileName,
-                TotalPages = docIntel!.Result.Paragraphs.Max(p => p.BoundingRegions.Max(br => br.PageNumber)),
+                TotalPages = docIntel!.Result.Pages.Count,
             };
             // Keys mirror the "/paragraphs/N" references used in section Elements, so lookups
             // below resolve directly. IndexOf makes building this quadratic in the paragraph
@@ -568,7 +568,7 @@ public static class DocEmbed
             data,
             new BlobUploadOptions()
             {
-                HttpHeaders = new BlobHttpHeaders { ContentType = "image/jpg" },
+                HttpHeaders = new BlobHttpHeaders { ContentType = "image/jpeg" },
                 TransferOptions = new() { MaximumConcurrency = 1 }
             });
     }
@@ -587,11 +587,13 @@ public static class DocEmbed
             container.ContainerName,
             DocumentFileName = docFileName
         }));
-        // The analysis JSON blob is not in this list.
+        // The analysis JSON blob goes too, so a later upload under the same name cannot take the
+        // old analysis as finished.
         string[] blobNames = [
             container.GetThubmnailBlobName(docFileName),
             container.GetDocumentJsonBlobName(docFileName),
             container.GetDocumentBlobName(docFileName),
+            container.GetDocumentAnalysisJsonBlobName(docFileName),
         ];
         var containerClient = container.GetContainerClient();
 

@@ -31,9 +31,9 @@ public static class GCVectorList
     public static async IAsyncEnumerable<(string, double)> StreamingMatch(Stream s, EmbeddingsChunk chunk, Func<string,bool> idFilter)
     {
         byte[] headerBuffer = new byte[HEADER_LENGTH];
-        // A single ReadAsync may return fewer than 12 bytes on network streams, and the return
-        // value is not checked here.
-        await s.ReadAsync(headerBuffer, 0, HEADER_LENGTH);
+        // A single read may return fewer than 12 bytes on network streams, so reads go on until the
+        // header is full or the stream ends; a shorter stream leaves zeros and fails the check below.
+        await s.ReadAtLeastAsync(headerBuffer, HEADER_LENGTH, throwOnEndOfStream: false);
 
         var rsMAGIC_HEADER = Encoding.ASCII.GetString(headerBuffer, 0, 3);
         var rsVectorDimension = BitConverter.ToUInt16(headerBuffer, 3);

@@ -59,7 +59,8 @@ namespace FENMERIO.TorsaTec.OpenAI
 		{
 			var url = OnResolveCompletionsUrl(deploymentId);
 
-			var response = await GetHttpClient(deploymentId).PostAsJsonAsync(url, new { prompt = prompt, max_tokens = maxResponseLength });
+			using var client = GetHttpClient(deploymentId);
+			using var response = await client.PostAsJsonAsync(url, new { prompt = prompt, max_tokens = maxResponseLength });
 			// A 400 falls through and is deserialized, so the service's error body reaches the
 			// caller instead of an exception.
 			if (!response.IsSuccessStatusCode && response.StatusCode != System.Net.HttpStatusCode.BadRequest)
@@ -74,7 +75,8 @@ namespace FENMERIO.TorsaTec.OpenAI
 			var url = OnResolveChatUrl(deploymentId);
 			// Messages flagged IsExcludedFromContext, such as an empty system prompt, are never
 			// sent.
-			var response = await GetHttpClient(deploymentId).PostAsJsonAsync(url, new OpenAIRequest
+			using var client = GetHttpClient(deploymentId);
+			using var response = await client.PostAsJsonAsync(url, new OpenAIRequest
 			{
 				Model = model,
 				Temperature = temperature,
@@ -93,7 +95,8 @@ namespace FENMERIO.TorsaTec.OpenAI
 		{
 			var url = OnResolveEmbeddingsUrl(deploymentId);
 
-			var response = await GetHttpClient(deploymentId).PostAsJsonAsync(url, new { input = text });
+			using var client = GetHttpClient(deploymentId);
+			using var response = await client.PostAsJsonAsync(url, new { input = text });
 			if (!response.IsSuccessStatusCode && response.StatusCode != System.Net.HttpStatusCode.BadRequest)
 			{
 				throw new InvalidOperationException("Non Successful Status Code");

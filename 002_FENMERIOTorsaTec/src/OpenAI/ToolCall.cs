@@ -30,7 +30,7 @@ namespace FENMERIO.TorsaTec.OpenAI
 					_arguments = value;
 
 					// Parse the JSON string and populate the ArgumentsDictionary.
-					ArgumentsDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(value);
+					ArgumentsDictionary = value == null ? null : JsonConvert.DeserializeObject<Dictionary<string, string>>(value);
 				}
 			}
 

@@ -8,10 +8,9 @@ namespace FENMERIO.TorsaTec.PromptTemplate
     public static class PromptTemplateUtil
     {
         /// <summary>
-        /// The plain Dictionary is not thread safe, so concurrent first calls with new templates
-        /// can race on insertion.
+        /// Concurrent, so first calls with new templates from several threads can insert safely.
         /// </summary>
-        static Dictionary<string, HandlebarsTemplate<object, object>> _templateCache = new Dictionary<string, HandlebarsTemplate<object, object>>();
+        static ConcurrentDictionary<string, HandlebarsTemplate<object, object>> _templateCache = new ConcurrentDictionary<string, HandlebarsTemplate<object, object>>();
         static IHandlebars _compiler = null;
 
         static PromptTemplateUtil()

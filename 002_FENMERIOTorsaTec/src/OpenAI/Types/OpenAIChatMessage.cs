@@ -55,9 +55,7 @@ namespace FENMERIO.TorsaTec.OpenAI.Types
 				else if (Role == "assistant")
 				{
 					// Walks back to the nearest user prompt so an answer shares its question's id.
-					// Stops before index 0, so a user prompt at index 0 is never matched and the
-					// answer falls through to the unknown id.
-					for (int i = promptIndex - 1; i > 0; i--)
+					for (int i = promptIndex - 1; i >= 0; i--)
 					{
 						if (_Session.ChatPrompts[i].Role == "user")
 						{
