@@ -4,6 +4,7 @@ using Bunit;
 using Bunit.TestDoubles;
 using FENMERIO.TorsaTec;
 using FENMERIO.TorsaTec.Brownie;
+using FENMERIO.TorsaTec.DocumentEmbedding;
 using FENMERIO.TorsaTec.OpenAI.Types;
 using FENMERIO.VelvoLix.Pages.Apps.Components;
 using FENMERIO.VelvoLix.Pages.Apps.Types.Brownie;
@@ -113,6 +114,24 @@ public class BotChatTests
         Assert.Contains("basement rack", answer.Content);
         Assert.Contains(CitationLink.Matches(answer.Content), l => l.Groups[2].Value == bicycle.RowKey);
         AssertCitationsLinkTheirReferences(answer);
+    }
+
+    [Fact]
+    public async Task MergedDocumentPagesAnswerAndADocumentWithoutPagesIsPassedOver()
+    {
+        var bot = await LoadBot();
+        bot.BotKnowledgeList.Clear();
+        bot.BotSettings.Flag_MergePDF = true;
+        var page = await GenAI.Embeddings("Scones are baked at 200 degrees for 12 minutes.");
+        (page.OriginalContent, page.Chunk, page.ContentSourcePage) = ("Scones are baked at 200 degrees for 12 minutes.", "Scones are baked at 200 degrees for 12 minutes.", 1);
+        bot.BotDocuments.Add(new EmbeddedDocument { OriginalFileName = "empty.pdf", IsEmbeddingCompleted = true });
+        bot.BotDocuments.Add(new EmbeddedDocument { OriginalFileName = "bakery.pdf", IsEmbeddingCompleted = true, Embeddings = { page } });
+
+        await bot.SubmitPrompt("How long are scones baked?");
+
+        var answer = bot.ChatSession.ChatPrompts.Last(m => m.Role == "assistant");
+        Assert.Contains("12 minutes", answer.Content);
+        Assert.Contains(CitationLink.Matches(answer.Content), l => l.Groups[2].Value == page.Id);
     }
 
     [Fact]

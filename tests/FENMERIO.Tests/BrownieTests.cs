@@ -133,6 +133,8 @@ public class BrownieTests
         {
             ["RefId"] = "TEA-1", ["Question"] = "When is tea served?", ["Answer"] = "Tea is served from three to five.", ["Image"] = image
         });
+        // A row without a question loads as a hidden entry.
+        await new TableClient(new Uri(admin.SasUrl)).AddEntityAsync(new TableEntity(bot, "2") { ["RefId"] = "TEA-0", ["Answer"] = "Milk is free." });
 
         var (ctx, page) = await Open("alice", bot);
         using var _ = ctx;
@@ -140,6 +142,7 @@ public class BrownieTests
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("textarea"), t => t.GetAttribute("value") == "Tea is served from three to five."), Wait);
         var src = page.Find(".brownie-imageedit img").GetAttribute("src")!;
         Assert.StartsWith(image + page.Instance.BotAdminInfo.Workspace.SASToken + "&time=", src);
+        Assert.True(page.Instance.BotQAList.Single(e => e.RefId == "TEA-0").IsDisabled);
         await Click(page, "Close");
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("#botlist h3"), h => h.TextContent == bot), Wait);
     }
@@ -233,13 +236,17 @@ public class BrownieTests
         Assert.Equal("https://example.com/delivery", rows[0].GetString("Url"));
         Assert.All(rows, r => Assert.False(string.IsNullOrEmpty(r.GetString("VectorBase64"))));
 
-        // A row with the question of an entry updates that entry's answer.
+        // A row with the question of an entry updates that entry's answer and keeps its Ref# and image.
+        var image = page.Instance.BotAdminInfo.Workspace.GetFullUrl("attachment-1.webp").Split('?')[0];
+        var opening = page.Instance.BotQAList.Single(e => e.QuestionGroup == "Hours");
+        (opening.RefId, opening.Image) = ("HRS-1", image);
         await Pick(page, "Import", Sheet(new[] { "When do you open?", "We open at nine every day.", "Hours", null }));
 
         page.WaitForAssertion(() => Assert.Contains(page.Instance.BotQAList, e => e.Answer == "We open at nine every day." && !e.IsDirty), Wait);
         var hours = (await Rows(page.Instance)).Single(r => r.GetString("QuestionGroup") == "Hours");
         Assert.Equal(("We open at nine every day.", 2), (hours.GetString("Answer"), page.Instance.BotQAList.Count));
         Assert.Contains("We open at nine", hours.GetString("GeneratedStory"));
+        Assert.Equal(("HRS-1", image), (hours.GetString("RefId"), hours.GetString("Image")));
     }
 
     [Fact]

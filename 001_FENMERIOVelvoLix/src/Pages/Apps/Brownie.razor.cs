@@ -413,7 +413,7 @@ Do not include person names in question.
             catch (Exception)
             {
                 Sentry.SentrySdk.AddBreadcrumb("Cover data", data: Util.GetDict(
-                    new { base64StartIndex, base64String = base64String.Substring(0, 50) }
+                    new { base64StartIndex, base64String = base64String.Substring(0, Math.Min(50, base64String.Length)) }
                     ));
                 Sentry.SentrySdk.CaptureMessage("Could not generate cover");
             }
@@ -698,6 +698,10 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
             {
                 Alert("Failed to Add Entry. \r\n" + ex.Message);
                 await HideProcessModal();
+                if (showProgress)
+                {
+                    IsBusy = false;
+                }
                 StateHasChanged();
                 return false;
             }
@@ -909,8 +913,8 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
                             }
 
                             oldEntry.Url = entry.Url;
-                            oldEntry.Image = entry.Image;
-                            oldEntry.RefId = entry.RefId;
+                            oldEntry.Image = entry.Image ?? oldEntry.Image;
+                            oldEntry.RefId = entry.RefId ?? oldEntry.RefId;
                             oldEntry.IsDirty = true;
                         }
                         else
@@ -1054,6 +1058,7 @@ At the end of assistant answer, cite all knowledge ids used in this format: [REF
             await FrontendUtil.SaveFile(BotAdminInfo.Workspace, ms, contentType, fileName, AuthenticationStateProvider, _currentUserSessionId);
 
             IsBusy = false;
+            HideProcessModal();
         }
 
         async Task ReRunGroup(string? oldGroup) {

@@ -18,7 +18,7 @@ using FENMERIO.TorsaTec.OpenAI;
 
 namespace FENMERIO.VelvoLix.Pages.Apps.Components
 {
-    public class BrownieBot : ComponentBase
+    public class BrownieBot : ComponentBase, IDisposable
     {
         public class GroupSelection
         {
@@ -48,6 +48,10 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
                 JS.InvokeVoidAsync("setDotNetHelper", _thisPage);
             }
             base.OnAfterRender(firstRender);
+        }
+        public void Dispose()
+        {
+            _thisPage?.Dispose();
         }
         [JSInvokable]
         public void ReferenceClick(string id)
@@ -149,13 +153,14 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
         }
         public async void SelectGroup(GroupSelection g, bool? selected = null)
         {
+            var wasSelected = g.IsSelected;
             foreach (var item in Groups)
             {
                 item.IsSelected = false;
             }
             if (selected == null)
             {
-                g.IsSelected = !g.IsSelected;
+                g.IsSelected = !wasSelected;
             }
             else
             {
@@ -188,12 +193,12 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
             StateHasChanged();
             JS.InvokeVoidAsync("hijacklink", "div[role='assistant']");
         }
-        protected void HandleEnterSubmitPrompt(KeyboardEventArgs e)
+        protected async Task HandleEnterSubmitPrompt(KeyboardEventArgs e)
         {
             if (e.Code == "Enter" || e.Code == "NumpadEnter")
             {
-                if (e.ShiftKey) return;
-                SubmitPrompt();
+                if (e.ShiftKey || IsBusy) return;
+                await SubmitPrompt();
             }
         }
 
@@ -253,7 +258,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
                 builder.OpenElement(11, "h3");
                 builder.AddContent(12, parent);
                 builder.CloseElement();
-                foreach (var item in FilteredGroup.Where(g => g.Group.StartsWith(parent)))
+                foreach (var item in FilteredGroup.Where(g => g.Group == parent || g.Group.StartsWith(parent + " - ")))
                 {
                     builder.OpenElement(13, "div");
                     builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectGroup(item)));

@@ -433,9 +433,7 @@ Respond in this format
             foreach (var document in BotDocuments)
             {
                 VerboseLog($"กำลังค้นหาข้อมูลจากไฟล์ {document.DocFileName} เพื่อตอบคำถาม: {clarifiedQuestion}");
-                // FindMatchFromFile returns null for a document with no embeddings; AddRange on
-                // null would throw, and the merge path only guards null when Flag_DontClassify is
-                // set.
+                // FindMatchFromFile returns an empty list for a document with no embeddings.
                 var matchFromDocs = await FindMatchFromFile(document, queryEmbedding);
                 VerboseLog($"พบข้อมูลจากไฟล์ทั้งหมด {matchFromDocs.Count} รายการ");
 
@@ -452,11 +450,11 @@ Respond in this format
             // Merge All PDF
             if (BotSettings.Flag_MergePDF)
             {
-                // Keeps at most a quarter of all matched pages, capped at 10; with fewer than 4
-                // pages this is 0 and no merged page is kept.
-                int limitedPDFCount = (int)Math.Min(Math.Floor(0.25 * resultsFromPDF.Count), 10);
+                // Keeps a quarter of all matched pages rounded up, capped at 10, so with 1 to 4
+                // pages one merged page is kept.
+                int limitedPDFCount = (int)Math.Min(Math.Ceiling(0.25 * resultsFromPDF.Count), 10);
                 double targetThreshold = 0.85;
-                double groupTargetCut = Math.Min(Math.Floor(limitedPDFCount * 0.5), 5);
+                double groupTargetCut = Math.Min(Math.Ceiling(limitedPDFCount * 0.5), 5);
                 // Lowers the cut-off in 0.05 steps from 0.85 until at least groupTargetCut pages
                 // pass. Example: 40 pages gives limitedPDFCount = min(10, 10) = 10 and
                 // groupTargetCut = min(5, 5) = 5.
@@ -639,9 +637,9 @@ Answer directly without preamble.
     }
     private void FixDuplicate()
     {
-        // Entries sharing a trimmed question keep only the newest by Timestamp; a null Question
-        // throws here.
-        foreach (var duplicateQuestionGroup in BotKnowledgeList.GroupBy(k => k.Question.Trim()).ToList())
+        // Entries sharing a trimmed question keep only the newest by Timestamp; entries without a
+        // question are left as FixBotData disabled them.
+        foreach (var duplicateQuestionGroup in BotKnowledgeList.Where(k => k.Question != null).GroupBy(k => k.Question.Trim()).ToList())
         {
             if (duplicateQuestionGroup.Count() == 1)
             {
@@ -808,7 +806,7 @@ Retain all jargons and abbreviations in the <question>.
     {
         if (doc.Embeddings.Count == 0)
         {
-            return null;
+            return new List<FileMatchResult>();
         }
 
         // Flag_UseAllPDFPages skips scoring and returns every page with a fixed 0.8 certainty.
