@@ -65,11 +65,11 @@ public static class Model
         }
         if (p.Contains("generate '[true]'"))
         {
-            return NotFound.IsMatch(Between(p, "<assistant_reponse>", "</assistant_response>") ?? "") ? "[true]" : "[false]";
+            return NotFound.IsMatch(Between(p, "<assistant_response>", "</assistant_response>") ?? "") ? "[true]" : "[false]";
         }
         if (p.Contains("Summarize <assistant_response> in one sentence"))
         {
-            return string.Join(" ", Central(StripCitations(Between(p, "<assistant_reponse>$", "</assistant_response>") ?? ""), 1));
+            return string.Join(" ", Central(StripCitations(Between(p, "<assistant_response>", "</assistant_response>") ?? ""), 1));
         }
         if (p.Contains("Shorten <user_question>"))
         {

@@ -205,6 +205,30 @@ public class ConsultMeTests
     }
 
     [Fact]
+    public async Task CitationOfTheEleventhNoteLinksToItsOwnPage()
+    {
+        await StandIn.UseClientsAs("alice");
+        var pond = await Upload("Pond", [.. PondPages, .. SolarPages[..2]]);
+        var solar = await Upload("Solar", [.. SolarPages, .. PondPages[..2]]);
+        var bread = await Upload("Bread", "Sourdough bread rises with a starter of flour and water kept in a jar. Feed the sourdough starter with fresh flour and water once a day, and keep it at room temperature.");
+        var session = new ConsultMeSession(GCOpenAIPlatform.Instance, "gpt-35-turbo");
+
+        // Five pages or fewer are all kept, so the notes of the bread page come after ten others.
+        await session.PerformSearch("How often should I change the water of a garden pond?", [await Selected(pond)]);
+        await session.PerformSearch("How much energy do solar panels produce?", [await Selected(solar)]);
+        var docs = new List<ConsultMeDocument> { await Selected(bread) };
+        await session.PerformSearch("How often should a sourdough starter be fed?", docs);
+
+        Assert.Equal(10, session.KnowledgeSources.FindIndex(k => (string)k.SourceDocument["FileName"] == bread));
+        Assert.Contains($"[ [{bread} p.1]({docs[0].Url.Replace(" ", "%20")}#page=1) ]", session.ChatPrompts.Last().Content);
+
+        foreach (var name in new[] { pond, solar, bread })
+        {
+            await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+        }
+    }
+
+    [Fact]
     public async Task SummaryRequestSummarizesEachSelectedDocumentOnceAndKeepsItAsANote()
     {
         await StandIn.UseClientsAs("alice");
@@ -287,6 +311,21 @@ public class ConsultMeTests
         Assert.Empty(Chips(page));
 
         await GCOpenAIPlatform.Instance.DeleteConsultMeDocument(name, NoProgress);
+    }
+
+    [Fact]
+    public async Task DocumentOfTheOldVersionIsRefusedWithItsNameInTheAlert()
+    {
+        using var ctx = await PageContext();
+        var page = ctx.Render<ConsultMeUnlimited>();
+        // A container link without a SAS token has no query string.
+        page.Instance.SelectedDocuments.Add(new ConsultMeDocument { Url = "http://127.0.0.1:10000/devstoreaccount1/alice/files/old.pdf", Version = "1", Embeddings = [new EmbeddingsChunk()] });
+        page.Instance.CurrentUserPrompt = "How often should I change the water of a garden pond?";
+
+        await page.InvokeAsync(() => page.Instance.SubmitPrompt());
+
+        Assert.Contains(ctx.JSInterop.Invocations["alert"], i => ((string)i.Arguments[0]!).StartsWith("เอกสาร old.pdf "));
+        Assert.DoesNotContain(page.Instance.ChatSession.ChatPrompts, p => p.Role == "user");
     }
 
     [Fact]

@@ -69,6 +69,20 @@ public class ContentMeTests
         Assert.False(await session.FollowupQuestion("Which gateway should the VPN client use?"));
     }
 
+    [Fact]
+    public async Task SearchAfterTheEarlierCubeIsRemovedAnswersFromTheCubeNowChosen()
+    {
+        var session = await SessionOn("hr-policies");
+        await session.PerformSearch(Question);
+        var it = (await SessionOn("it-handbook")).Scopes.Single();
+        session.Scopes.Clear();
+        session.Scopes.Add(it);
+
+        await session.PerformSearch("How do I connect to the VPN gateway?");
+
+        Assert.Contains("[ [VPN Access](https://intranet.example/it/handbook/vpn-access) ]", session.ChatPrompts.Last().Content);
+    }
+
     static async Task<IRenderedComponent<ContentMe>> OpenPage(BunitContext ctx)
     {
         await StandIn.UseClientsAs("alice");

@@ -126,7 +126,7 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
             if (doc.Version != "2")
             {
                 Uri u = new Uri(doc.Url);
-                JS.InvokeVoidAsync("alert", $"เอกสาร {Path.GetFileName(u.PathAndQuery.Replace(u.Query, ""))} ถูกสร้างด้วย AI Model เวอร์ชั่นเก่า ไม่สามารถใช้งานได้กับ AI Model ใหม่ได้ กรุณาลบ และอัพโหลดใหม่อีกครั้ง");
+                JS.InvokeVoidAsync("alert", $"เอกสาร {Path.GetFileName(u.AbsolutePath)} ถูกสร้างด้วย AI Model เวอร์ชั่นเก่า ไม่สามารถใช้งานได้กับ AI Model ใหม่ได้ กรุณาลบ และอัพโหลดใหม่อีกครั้ง");
                 return;
             }
         }
@@ -329,8 +329,8 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
         {
             await Task.Run(async () =>
             {
-                var readStream = file.OpenReadStream(31457280L);
-                MemoryStream fs = new MemoryStream();
+                using var readStream = file.OpenReadStream(31457280L);
+                using MemoryStream fs = new MemoryStream();
                 await readStream.CopyToAsync(fs);
                 await GCOpenAIPlatform.Instance.UploadConsultMeDocument(
                     file.Name, fs,
@@ -350,7 +350,7 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
                         catch (Exception)
                         {
                             SentrySdk.AddBreadcrumb("Cover data", data: Util.GetDict(
-                                    (imgBase, previewDataUri.Substring(0, 50))
+                                    (imgBase, previewDataUri.Substring(0, Math.Min(50, previewDataUri.Length)))
                                 ));
                             SentrySdk.CaptureMessage("Could not generate cover");
                         }

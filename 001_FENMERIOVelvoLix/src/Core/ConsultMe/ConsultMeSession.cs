@@ -54,7 +54,7 @@ public class ConsultMeSession : OpenAIChatSession
 
                                """;
 
-    public ConsultMeSession() : base(GCOpenAIPlatform.Instance, "gpt-4")
+    public ConsultMeSession() : this(GCOpenAIPlatform.Instance, "gpt-4")
     {
     }
 
@@ -83,7 +83,11 @@ public class ConsultMeSession : OpenAIChatSession
 
     private void AddMessage(string message)
     {
-        Messages.Add(message);
+        // Page classifications run up to five at a time and report here.
+        lock (Messages)
+        {
+            Messages.Add(message);
+        }
         OnStateChanged();
     }
 
@@ -408,7 +412,8 @@ public class ConsultMeSession : OpenAIChatSession
     private string ProcessReferenceTag(string response)
     {
         var stringBuilder = new StringBuilder(response);
-        foreach (var knowledgeSource in KnowledgeSources)
+        // Last source first, so "REF-1" is not replaced inside "REF-10" before that tag's own turn.
+        foreach (var knowledgeSource in Enumerable.Reverse(KnowledgeSources))
         {
             // n is the source's position in KnowledgeSources. MergeKnowledgeSource and
             // PerformSummary keep Index equal to that position, so the tags the model writes line

@@ -31,7 +31,7 @@ namespace FENMERIO.VelvoLix.Core.Search
             get; set;
         } = new();
 
-        public VectorIndexSearchSession() : base(GCOpenAIPlatform.Instance, "gpt-4")
+        public VectorIndexSearchSession() : this(GCOpenAIPlatform.Instance, "gpt-4")
         {
         }
 
@@ -48,7 +48,7 @@ namespace FENMERIO.VelvoLix.Core.Search
                 If the question is about work ethics, include phrase reminding user they can contact HR.
                 If the question is about emergency situation or incident, include phrase reminding user to seek for help as we cannot route the calls for them.
                 """;
-            DeploymentId = "gpt-4";
+            DeploymentId = deploymentId ?? "gpt-4";
         }
 
         public event Action<List<KnowledgeSource>> PreProcessKnowledge;
@@ -58,21 +58,28 @@ namespace FENMERIO.VelvoLix.Core.Search
         /// </summary>
         private void AddMessage(string message)
         {
-            Messages.Add(message);
+            // Cube searches, skimming and summarising report here from parallel tasks.
+            lock (Messages)
+            {
+                Messages.Add(message);
+            }
             OnStateChanged();
         }
 
         /// <summary>
         /// Sources are unique by SourceId. A second source with an existing id is ignored, and the
-        /// first one kept.
+        /// first one kept. Summaries run in parallel, so the check and the add are one step.
         /// </summary>
         private void MergeKnowledgeSource(KnowledgeSource source)
         {
-            if (KnowledgeSources.Any(s => s.SourceId == source.SourceId))
+            lock (KnowledgeSources)
             {
-                return;
+                if (KnowledgeSources.Any(s => s.SourceId == source.SourceId))
+                {
+                    return;
+                }
+                KnowledgeSources.Add(source);
             }
-            KnowledgeSources.Add(source);
         }
 
         public async Task PerformSearch(string question)
@@ -163,8 +170,8 @@ namespace FENMERIO.VelvoLix.Core.Search
                 foreach (var matched in result)
                 {
                     // Only sources already merged into the session are skipped here. The same
-                    // reference returned by two cubes in this round is still added twice to
-                    // searchResult.
+                    // reference returned by two cubes in this round is added twice to
+                    // searchResult and kept once below.
                     if (!KnowledgeSources.Any(k => k.SourceId == matched.documentReference)) // Skip if already in session
                     {
                         var searchResultItem = new KnowledgeSource()
@@ -183,7 +190,7 @@ namespace FENMERIO.VelvoLix.Core.Search
 
             });
 
-            knowledgePlaceholder.References.AddRange(searchResult);
+            knowledgePlaceholder.References.AddRange(searchResult.DistinctBy(k => k.SourceId));
 
             // -------------------------------- Skimming ---------------------------------
             addMessage($"Processing Knowledge");
@@ -412,13 +419,17 @@ namespace FENMERIO.VelvoLix.Core.Search
         {
             var buffer = new System.Text.StringBuilder(response);
             // Each "[n]" in the answer becomes a markdown link to the nth source in
-            // KnowledgeSources.
+            // KnowledgeSources. Sources of a cube no longer in Scopes get no link.
             var cubeTitleMap = Scopes.ToDictionary(s => s.Scope);
 
             foreach (var knowledge in KnowledgeSources)
             {
                 var id = KnowledgeSources.IndexOf(knowledge);
-                var (link, title) = cubeTitleMap[knowledge.SourceScope].GenerateLinkAndTitle(knowledge);
+                if (!cubeTitleMap.TryGetValue(knowledge.SourceScope, out var cube))
+                {
+                    continue;
+                }
+                var (link, title) = cube.GenerateLinkAndTitle(knowledge);
                 buffer.Replace($"[{id}]", $" [ [{title}]({link}) ] ");
             }
             return buffer.ToString();
@@ -479,7 +490,8 @@ namespace FENMERIO.VelvoLix.Core.Search
             }
             foreach (var prompt in ChatPrompts)
             {
-                if (prompt.Role == "user" || prompt.Role == "assistant")
+                // The new question is left out here: AddChatPrompt below sends it.
+                if ((prompt.Role == "user" || prompt.Role == "assistant") && prompt != questionMessage)
                 {
                     // Short forms are preferred to keep the context small: the first question's
                     // short title, and the one-sentence version of earlier follow-up answers.
@@ -514,7 +526,7 @@ namespace FENMERIO.VelvoLix.Core.Search
         private async Task<string> ShouldPerformSearch(string message)
         {
             var prompt = "\r\n" +
-                "<assistant_reponse>$" + message + "</assistant_response>\r\n" +
+                "<assistant_response>" + message + "</assistant_response>\r\n" +
                 "\r\n" +
                 "generate '[true]' if <assistant_response> mentioned that assistant could not find answer from available documents.\r\n" +
                 "generate '[false]' otherwise.\r\n" +
@@ -530,7 +542,7 @@ namespace FENMERIO.VelvoLix.Core.Search
         private async Task<string> ShortenAnswer(string message)
         {
             var prompt = "\r\n" +
-                "<assistant_reponse>$" + message + "</assistant_response>\r\n" +
+                "<assistant_response>" + message + "</assistant_response>\r\n" +
                 "Summarize <assistant_response> in one sentence. Do not include instructions for user in the response.\r\n" +
                 "\r\n";
 
