@@ -8,6 +8,7 @@ using FENMERIO.VelvoLix.Components;
 using Configuration = FENMERIO.VelvoLix.Core.Configuration;
 using FENMERIO.VelvoLix.Pages;
 using FENMERIO.VelvoLix.Pages.Apps;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -177,6 +178,49 @@ public class HomeAndCmsTests
         using var http = new HttpClient();
         using var stored = Image.Load(await http.GetByteArrayAsync(webpUrl));
         Assert.Equal(1280, stored.Width);
+
+        await cms.InvokeAsync(() => cms.Instance.ContentChanged("{ \"blocks\": ["));
+        cms.WaitForAssertion(() => Assert.StartsWith("The page could not be saved", (string)ctx.JSInterop.Invocations["alert"].Single().Arguments[0]), Wait);
+        Assert.Equal(text, (string)JObject.Parse(await FrontendUtil.GetString(cms.Instance.ContainerInfo, "tests/cms-save.editorjs.json")).SelectToken("blocks[0].data.text"));
+    }
+
+    [Fact]
+    public async Task CmsEditorDoesNotStartOnAPageThatCannotBeLoaded()
+    {
+        await StandIn.UseClientsAs("alice");
+        // An archived blob cannot be read, as when storage fails for a while.
+        var stored = new BlobContainerClient("UseDevelopmentStorage=true", "askmex-data-cms").GetBlobClient("tests/cms-archived.editorjs.json");
+        await stored.DeleteIfExistsAsync();
+        await stored.UploadAsync(BinaryData.FromString("{\"blocks\":[{\"type\":\"paragraph\",\"data\":{\"text\":\"Kept\"}}]}"));
+        await stored.SetAccessTierAsync(AccessTier.Archive);
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var module = ctx.JSInterop.SetupModule("/js/cms.js");
+        ctx.AddAuthorization().SetAuthorized("alice@example.com");
+        ctx.Services.AddSingleton<IAccessTokenProvider>(new StandInTokens(await StandIn.SignIn("alice")));
+
+        var cms = ctx.Render<Cms>(p => p.Add(c => c.PageRoute, "tests/cms-archived"));
+
+        cms.WaitForState(() => cms.RenderCount > 1, Wait);
+        Assert.StartsWith("The page could not be loaded", (string)ctx.JSInterop.Invocations["alert"].Single().Arguments[0]);
+        Assert.Empty(module.Invocations["CMS"]);
+    }
+
+    [Theory]
+    [InlineData(2048, "File Size Limit is")]
+    [InlineData(1000, null)]
+    public void FilePickerKeepsToTheSizeLimitItIsGiven(int size, string? alert)
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        MemoryStream? opened = null;
+        var zone = ctx.Render<FileInputZone>(p => p.Add(c => c.FileSizeLimit, 1024).Add(c => c.FileOpen, ms => opened = ms));
+
+        zone.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(new byte[size], "notes.pdf"));
+
+        zone.WaitForAssertion(() => Assert.True(opened != null || ctx.JSInterop.Invocations["alert"].Count > 0), Wait);
+        Assert.Equal(alert == null ? size : null, opened?.Length);
+        if (alert != null) Assert.StartsWith(alert, (string)ctx.JSInterop.Invocations["alert"].Single().Arguments[0]);
     }
 
     [Fact]

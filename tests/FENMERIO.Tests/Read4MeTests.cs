@@ -171,6 +171,35 @@ public class Read4MeTests : IDisposable
     }
 
     [Fact]
+    public async Task CitationsOnOneLineAndOfPagesAboveNineAreLinkedAndLeftOutOneByOne()
+    {
+        var page = await Open();
+        Pick(page, Pdf(Pages.Concat(Enumerable.Repeat(Pages[2], 9)).ToArray()), "office-move.pdf");
+        await Start(page);
+        page.Instance.Overview = "The office moves on 14 July [Page 1] and crates are sealed by 11 July [Page 11].\nContacts [Page 12] and IT [Page 2].";
+
+        await page.InvokeAsync(() => page.Instance.RetryRender());
+        await page.InvokeAsync(() => page.Instance.Speak());
+
+        Assert.Equal("The office moves on 14 July [[p.1]](#page-1) and crates are sealed by 11 July [[p.11]](#page-11).\nContacts [[p.12]](#page-12) and IT [[p.2]](#page-2).",
+            ctx.JSInterop.Invocations["renderMarkdown"].Last().Arguments[0]);
+        Assert.Equal(new[] { "The office moves on 14 July  and crates are sealed by 11 July .", "Contacts  and IT ." }, (string[])voice.Invocations["tts"].Single().Arguments[0]);
+    }
+
+    [Fact]
+    public async Task ProcessThatFailsTellsTheUser()
+    {
+        var page = await Open();
+        Pick(page, Pdf(Pages), "office-move.pdf");
+
+        // No reading style is picked, so the run fails on its first page.
+        await page.InvokeAsync(() => page.Instance.Process());
+
+        Assert.Contains(ctx.JSInterop.Invocations["alert"], i => ((string)i.Arguments[0]).StartsWith("The document could not be processed"));
+        Assert.False(page.Instance.IsBusy);
+    }
+
+    [Fact]
     public async Task PageLinksInTheResultShowThatPageInThePreview()
     {
         var page = await Open();

@@ -90,11 +90,9 @@ namespace FENMERIO.VelvoLix.Components
         {
             var file = e.File;
 
-            // The check uses FileInputMaxSize, not the FileSizeLimit parameter, so a size passed
-            // by the parent has no effect here.
-            if (file.Size > FileInputMaxSize)
+            if (file.Size > FileSizeLimit)
             {
-                AlertThenForget($"File Size Limit is {FileInputMaxSize / 1024.0 / 1024.0}MB");
+                AlertThenForget($"File Size Limit is {FileSizeLimit / 1024.0 / 1024.0}MB");
                 return;
             }
             // Each comma-separated entry must equal the browser-reported type exactly; a null list
@@ -141,10 +139,11 @@ namespace FENMERIO.VelvoLix.Components
             MemoryStream ms = new MemoryStream();
             await stream.CopyToAsync(ms);
 
-            // The stream is rewound so the receiver reads from the start; the same instance goes
-            // to both callbacks, so the first one's reading moves the position for the second.
+            // The stream is rewound before each callback so both receivers read from the start;
+            // a stream the first receiver disposed can no longer seek and is passed on as it is.
             ms.Position = 0;
             await FileOpen.InvokeAsync((ms));
+            if (ms.CanSeek) ms.Position = 0;
             await OnFileOpenAndSelected.InvokeAsync((ms, file.Name));
             BusyState.InvokeAsync(false);
         }

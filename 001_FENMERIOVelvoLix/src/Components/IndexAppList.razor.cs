@@ -115,17 +115,24 @@ namespace FENMERIO.VelvoLix.Components
         }
 
         /// <summary>
-        /// async void lets the fetch run without blocking the render; an exception thrown here is
-        /// not returned to the caller.
+        /// async void lets the fetch run without blocking the render; nothing can observe an
+        /// exception here, so a failed fetch is caught and leaves the list empty.
         /// </summary>
         protected override async void OnAfterRender(bool firstRender)
         {
             if (firstRender)
             {
-                 await Configuration.Default.EnsuresInitialized();
-                _apps = await Util.GetJsonFromUrl<List<AskMeApps>>(Configuration.Default.AppList);
-                // A re-render is needed because _apps changed outside the normal parameter cycle.
-                StateHasChanged();
+                try
+                {
+                    await Configuration.Default.EnsuresInitialized();
+                    _apps = await Util.GetJsonFromUrl<List<AskMeApps>>(Configuration.Default.AppList);
+                    // A re-render is needed because _apps changed outside the normal parameter cycle.
+                    StateHasChanged();
+                }
+                catch (Exception err)
+                {
+                    Sentry.SentrySdk.CaptureException(err);
+                }
             }
         }
     }

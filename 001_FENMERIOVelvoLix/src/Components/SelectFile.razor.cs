@@ -51,12 +51,6 @@ namespace FENMERIO.VelvoLix.Components
         {
             var file = e.File;
 
-            if (file.Size > MaxFileSize)
-            {
-                FileSelected.InvokeAsync(("Fle size over limit", true, null));
-                return;
-            }
-
             // Split has no trimming, so "image/png, image/jpeg" would not match the second type.
             if (!ValidContentTypes.Split(',').Any(ct => ct == file.ContentType))
             {
@@ -69,6 +63,12 @@ namespace FENMERIO.VelvoLix.Components
                 // The resize keeps the aspect ratio within a MaxWidth square and always re-encodes
                 // as JPEG, so the size is read after this step.
                 file = await file.RequestImageFileAsync("image/jpeg", MaxWidth, MaxWidth);
+            }
+
+            if (file.Size > MaxFileSize)
+            {
+                FileSelected.InvokeAsync(("Fle size over limit", true, null));
+                return;
             }
 
             // The buffer has exactly the file size, and a MemoryStream built on a fixed array

@@ -25,13 +25,13 @@ public class Configuration
     {
         if (_Initialized) return;
 
-        var http = new HttpClient();
+        using var http = new HttpClient();
         // A short timeout keeps startup from stalling when the private address cannot be reached.
         http.Timeout = TimeSpan.FromSeconds(2);
 
         try
         {
-            var appListItem = await http.GetAsync($"{Container}/torsatec-applist.json");
+            using var appListItem = await http.GetAsync($"{Container}/torsatec-applist.json");
 
             if (!appListItem.IsSuccessStatusCode)
                 Container = Container.Replace(".privatelink.", ".");

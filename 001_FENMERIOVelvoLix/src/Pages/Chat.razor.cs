@@ -69,6 +69,7 @@ namespace FENMERIO.VelvoLix.Pages
         public void ReceiveFileForVision((string Filename, bool HasError, byte[] Content) args)
         {
             _LastSelectedVisionContent = null;
+            _LastSelectedVisionContentDataUri = null;
 
             if (args.HasError)
             {                

@@ -51,6 +51,11 @@ public partial class StaticContent : ComponentBase, IDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
+        if (!firstRender)
+        {
+            return;
+        }
+
         _ThisPageRef = DotNetObjectReference.Create(this);
         await JS!.InvokeVoidAsync("setDotNetHelper", _ThisPageRef);
     }

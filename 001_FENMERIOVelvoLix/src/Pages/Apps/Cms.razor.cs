@@ -82,11 +82,19 @@ namespace FENMERIO.VelvoLix.Pages.Apps
 
             try
             {
-                existingData = await FrontendUtil.GetString(ContainerInfo, PageCMSFile);
+                // Only a page not saved yet starts empty.
+                if (await ContainerInfo.CheckFileExists(PageCMSFile))
+                {
+                    existingData = await FrontendUtil.GetString(ContainerInfo, PageCMSFile);
+                }
             }
             catch (Exception err)
             {
                 Console.WriteLine(err);
+
+                // The editor is not started, so its autosave cannot overwrite the stored page.
+                await Alert("The page could not be loaded. Message: " + FrontendUtil.GetMessage(err));
+                return;
             }
 
             var dotnetRef = DotNetObjectReference.Create(this);
@@ -101,19 +109,28 @@ namespace FENMERIO.VelvoLix.Pages.Apps
         [JSInvokable]
         public async void ContentChanged(string contentJson)
         {
-            // save file now
-            var user = await AuthenticationStateProvider.GetAuthenticationStateAsync();
+            try
+            {
+                // save file now
+                var user = await AuthenticationStateProvider.GetAuthenticationStateAsync();
 
-            var jo = JObject.Parse(contentJson);
-            jo["user"] = user.User.Identity.Name;
+                var jo = JObject.Parse(contentJson);
+                jo["user"] = user.User.Identity.Name;
 
-            var mem = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(jo.ToString()));
-            await FrontendUtil.SaveFile(ContainerInfo, mem, "text/json", PageCMSFile
-                , AuthenticationStateProvider, SESSION_ID);
+                var mem = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(jo.ToString()));
+                await FrontendUtil.SaveFile(ContainerInfo, mem, "text/json", PageCMSFile
+                    , AuthenticationStateProvider, SESSION_ID);
 
-            LastSave = DateTime.UtcNow;
+                LastSave = DateTime.UtcNow;
 
-            StateHasChanged();
+                StateHasChanged();
+            }
+            catch (Exception err)
+            {
+                Sentry.SentrySdk.CaptureException(err);
+
+                AlertThenForget("The page could not be saved. Message: " + FrontendUtil.GetMessage(err));
+            }
         }
 
         [JSInvokable]

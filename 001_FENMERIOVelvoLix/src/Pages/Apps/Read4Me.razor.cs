@@ -98,7 +98,7 @@ public partial class Read4Me : BaseBlazorPage
             {
                 UpdateProgress("Opening File...", 0.25);
 
-                var is_ = file.OpenReadStream(31457280);
+                using var is_ = file.OpenReadStream(31457280);
                 // Create a memory stream
                 MemoryStream ms = new MemoryStream();
 
@@ -267,8 +267,14 @@ public partial class Read4Me : BaseBlazorPage
 
                     _ = Task.Run(async () =>
                     {
-                        var rendererResult = await JS.InvokeAsync<string>("renderMarkdown", this.FinalAnswer);
+                        var answer = this.FinalAnswer;
+                        var rendererResult = await JS.InvokeAsync<string>("renderMarkdown", answer);
 
+                        // A render that ends after the render of a newer answer is dropped.
+                        if (answer != this.FinalAnswer)
+                        {
+                            return;
+                        }
                         this.RenderedFinalAnswer = rendererResult;
                         
                         if (myI != i)
@@ -298,6 +304,8 @@ public partial class Read4Me : BaseBlazorPage
         catch (Exception ex)
         {
             SentrySdk.CaptureException(ex);
+
+            AlertThenForget("The document could not be processed: " + FrontendUtil.GetMessage(ex));
         }
         finally
         {
@@ -328,7 +336,7 @@ public partial class Read4Me : BaseBlazorPage
 
         for (int i = 1; i <= PageResults.Count; i++)
         {
-            var pattern = $"\\[page.*{i}]";
+            var pattern = $"\\[page[^\\]\\d]*{i}]";
 
             var regex = new Regex(pattern, RegexOptions.IgnoreCase);
 
@@ -383,7 +391,7 @@ public partial class Read4Me : BaseBlazorPage
 
         for (int i = 1; i <= PageResults.Count; i++)
         {
-            var pattern = $"\\[page.*{i}]";
+            var pattern = $"\\[page[^\\]\\d]*{i}]";
 
             var regex = new Regex(pattern, RegexOptions.IgnoreCase);
 
