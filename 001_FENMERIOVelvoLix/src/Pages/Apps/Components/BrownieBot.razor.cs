@@ -173,7 +173,8 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
         }
         public async Task SubmitPrompt()
         {
-            if (string.IsNullOrEmpty(CurrentPrompt?.Trim()))
+            // Enter and the send button both come here, so neither starts a second answer.
+            if (IsBusy || string.IsNullOrEmpty(CurrentPrompt?.Trim()))
             {
                 return;
             }
@@ -197,7 +198,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps.Components
         {
             if (e.Code == "Enter" || e.Code == "NumpadEnter")
             {
-                if (e.ShiftKey || IsBusy) return;
+                if (e.ShiftKey) return;
                 await SubmitPrompt();
             }
         }
