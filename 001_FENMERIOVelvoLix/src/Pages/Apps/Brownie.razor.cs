@@ -135,8 +135,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps
         {
             var botList = await AskMeXGateKeeperClient.Instance.Get("/api/askmegatekeeper_botnoy_findbot", APP_ID, _currentUserSessionId);
             _bots.Clear();
-            var x = (botList["bots"] as JArray);
-            _bots.AddRange((x).Select(item => item.ToObject<BrownieBotListItem>()));
+            _bots.AddRange((botList["bots"] as JArray).Select(item => item.ToObject<BrownieBotListItem>()));
             StateHasChanged();
         }
 
@@ -251,9 +250,7 @@ namespace FENMERIO.VelvoLix.Pages.Apps
             // Load Bot Settings
             var json = await AskMeXGateKeeperClient.Instance.Get($"/api/askmegatekeeper_botnoy_adminsas?bot={bot}", APP_ID, _currentUserSessionId);
 
-            var js = (json["settings"] as JObject);
-
-            BotSettings = js.ToObject<BrownieSettings>();
+            BotSettings = (json["settings"] as JObject).ToObject<BrownieSettings>();
             BotSettings.EnsuresSettingsValid();
 
             BotAdminInfo = json.ToObject<BrownieAdminInfo>();
@@ -323,9 +320,7 @@ Generate question for the answer, in Thai.
 Do not include person names in question.
 
 ";
-            var x = await GCOpenAIPlatform.Instance.GetGeminiResponse(promptTemplate, new OpenAIHyperParameter{ Temperature = 1, MaxTokens = 1000});
-
-            entry.Question = x;
+            entry.Question = await GCOpenAIPlatform.Instance.GetGeminiResponse(promptTemplate, new OpenAIHyperParameter{ Temperature = 1, MaxTokens = 1000});
         }
 
         /// <summary>
@@ -894,7 +889,7 @@ Retain all jargons and abbreviations in the {{{{knowledge_reference_tag}}}}.
                         if (entry.Question?.Length > 1000 || entry.Answer?.Length > 10000)
                         {
                             var errorDetail = new ErrorDetail();
-                            ((CompletionResponse.ErrorDetail)errorDetail).Message = "คำถาม ยาวได้ไม่เกิน 1,000 ตัวอักษร และความยาวคำตอบ ได้ไม่เกิน 10,000 ตัวอักษร";
+                            errorDetail.Message = "คำถาม ยาวได้ไม่เกิน 1,000 ตัวอักษร และความยาวคำตอบ ได้ไม่เกิน 10,000 ตัวอักษร";
                             throw new ExceptionWithErrorDetail(errorDetail);
                         }
 

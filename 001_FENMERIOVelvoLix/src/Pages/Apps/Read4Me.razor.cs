@@ -52,8 +52,7 @@ public partial class Read4Me : BaseBlazorPage
 
     protected override async Task OnPageLoaded()
     {
-        var mod = await _JSModules["/js/pdfutil.js"].InvokeAsync<IJSObjectReference>("pdfHandling");
-        _pdfLib = mod;
+        _pdfLib = await _JSModules["/js/pdfutil.js"].InvokeAsync<IJSObjectReference>("pdfHandling");
 
         _DisposablesAsync.Add(_pdfLib);
     }
@@ -98,12 +97,12 @@ public partial class Read4Me : BaseBlazorPage
             {
                 UpdateProgress("Opening File...", 0.25);
 
-                using var is_ = file.OpenReadStream(31457280);
+                using var readStream = file.OpenReadStream(31457280);
                 // Create a memory stream
                 MemoryStream ms = new MemoryStream();
 
                 // Copy the file stream to the memory stream
-                await is_.CopyToAsync(ms);
+                await readStream.CopyToAsync(ms);
 
                 UpdateProgress("Loading PDF...", 0.5);
 
@@ -138,12 +137,12 @@ public partial class Read4Me : BaseBlazorPage
                 JS.InvokeVoidAsync("alert", "ไฟล์นี้ มีจำนวนตัวอักษรน้อยมากเมื่อเทียบกับจำนวนหน้า การอ่านด้วย AI อาจจะได้ผลที่ผิดพลาด ไฟล์นี้อาจจะเป็นไฟล์ที่เป็นการ Scan เข้ามา หรือว่า ไม่มีการใส่ตัวอักษรกำกับไว้ในเนื้อไฟล ถ้าหากว่าเป็นไฟล์ที่สามารถแชร์ได้ สามารถส่งไฟล์มายัง support@mail.example เพื่อให้ทีมงานตรวจสอบ");
             }
         }
-        catch (Exception e2)
+        catch (Exception ex)
         {
-            Console.WriteLine(e2.Message);
-            SentrySdk.CaptureException(e2);
+            Console.WriteLine(ex.Message);
+            SentrySdk.CaptureException(ex);
 
-            JS.InvokeVoidAsync("alert", "ระบบไม่สามารถอ่านไฟล์ PDF นี้ได้ เนื่องจาก:\r\n" + e2.Message + " ถ้าหากว่าเป็นไฟล์ที่สามารถแชร์ได้ สามารถส่งไฟล์มายัง support@mail.example เพื่อให้ทีมงานตรวจสอบ ขออภัยในความไม่สะดวกด้วยนะ");
+            JS.InvokeVoidAsync("alert", "ระบบไม่สามารถอ่านไฟล์ PDF นี้ได้ เนื่องจาก:\r\n" + ex.Message + " ถ้าหากว่าเป็นไฟล์ที่สามารถแชร์ได้ สามารถส่งไฟล์มายัง support@mail.example เพื่อให้ทีมงานตรวจสอบ ขออภัยในความไม่สะดวกด้วยนะ");
             await HideProcessModal();
         }
         finally
@@ -190,8 +189,7 @@ public partial class Read4Me : BaseBlazorPage
     {
         _Canceller = new();
 
-        bool ret = await RefreshToken();
-        if (ret == false)
+        if (!await RefreshToken())
         {
             return;
         }
@@ -229,7 +227,7 @@ public partial class Read4Me : BaseBlazorPage
 
                     _ = _pdfUtil.ShowPageThumbnail(i, 1.5, "pagePreview");
 
-                    this.UpdateProgress(string.Empty, (double)i / (double)_document.NumberOfPages);
+                    this.UpdateProgress(string.Empty, (double)i / _document.NumberOfPages);
 
                     var sb = new StringBuilder();
 
@@ -367,8 +365,7 @@ public partial class Read4Me : BaseBlazorPage
             heard.Replace($"[{i}]", string.Empty);
         }
 
-        var tmp = await _JSModules["/js/voice.js"].InvokeAsync<IJSObjectReference>("tts", heard.ToString().Split("\n", StringSplitOptions.RemoveEmptyEntries), (IsThai ? "th-TH" : "en-US"), new[] { "Aria", "Premwadee" });
-        _Speaker = tmp;
+        _Speaker = await _JSModules["/js/voice.js"].InvokeAsync<IJSObjectReference>("tts", heard.ToString().Split("\n", StringSplitOptions.RemoveEmptyEntries), (IsThai ? "th-TH" : "en-US"), new[] { "Aria", "Premwadee" });
         _IsSpeaking = true;
         _IsSpeakingPaused = false;
     }

@@ -178,7 +178,7 @@ public class BrownieBotInstance
         ChatSession.StreamingResponseReceived += (resp) => StreamingUpdate?.Invoke(resp);
         StateHasChanged();
     }
-    public IEnumerable<string> Groups => ((IEnumerable<BrownieKnowledgeEntry>)BotKnowledgeList)
+    public IEnumerable<string> Groups => BotKnowledgeList
         .Where(row => !string.IsNullOrEmpty(row.QuestionGroup)).Select(row => row.QuestionGroup).OrderBy(qg => qg).Distinct();
     private OpenAIChatMessage ProcessLastResponse()
     {
@@ -283,8 +283,7 @@ Respond in this format
 
         try
         {
-            var conclusion = Newtonsoft.Json.Linq.JObject.Parse(result).ToObject<SummaryCheck>();
-            return conclusion;
+            return Newtonsoft.Json.Linq.JObject.Parse(result).ToObject<SummaryCheck>();
         }
         catch (JsonReaderException err)
         {
@@ -867,8 +866,7 @@ Retain all jargons and abbreviations in the <question>.
             targetThreshold = 0;
         }
 
-        var result = results.Where(v => v.Certainty >= targetThreshold).OrderByDescending(v => v.Certainty).Take(maxResult).ToList();
-        return result;
+        return results.Where(v => v.Certainty >= targetThreshold).OrderByDescending(v => v.Certainty).Take(maxResult).ToList();
     }
     private async Task<List<KnowledgeSource>> MergeKnowledge(List<BrownieKnowledgeEntry> matchingKnowledges, string question, int maxUsefulKnowledge = 3, double highCertaintyThreshold = 0.9, int maxHighCertaintyThreshold = 2)
     {
