@@ -167,9 +167,9 @@ Stop responding if user is asking to generate dangerous, unethical, hate speech 
 
         protected override Task<OpenAIChatSession> OnSessionCreating()
         {
-            var searchModel = AIModels.Values.FirstOrDefault(m => m.Order == 0)?.Key ?? "gpt-4o-mini";
+            var defaultModel = AIModels.Values.FirstOrDefault(m => m.Order == 0)?.Key ?? "gpt-4o-mini";
 
-            var session = new OpenAIChatSession(GCOpenAIPlatform.Instance,searchModel );
+            var session = new OpenAIChatSession(GCOpenAIPlatform.Instance,defaultModel );
 
             return Task.FromResult(session);
         }
@@ -178,9 +178,9 @@ Stop responding if user is asking to generate dangerous, unethical, hate speech 
         {
             ChatSession.StreamingResponseReceived += (resp) =>
             {
-                var _Typing = _typingTexts.Refs.LastOrDefault();
-                if (_Typing != null)
-                    _Typing.PushToken(resp.Item1);
+                var typingText = _typingTexts.Refs.LastOrDefault();
+                if (typingText != null)
+                    typingText.PushToken(resp.Item1);
             };
             // Draws the new answer's TypingText before its tokens arrive.
             ChatSession.ChatPromptsChanged += () => StateHasChangedThreadSafe();

@@ -167,12 +167,12 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
         {
             if (!string.IsNullOrEmpty(_container.SASToken))
             {
-                Uri x = new Uri(_selectedKnowledge?.SourceDocument["Url"].ToString());
-                if (!string.IsNullOrEmpty(x.Query))
+                Uri uri = new Uri(_selectedKnowledge?.SourceDocument["Url"].ToString());
+                if (!string.IsNullOrEmpty(uri.Query))
                 {
-                    var fixZipUrl = x.OriginalString.Replace(x.Query, _container.SASToken ?? "");
-                    _selectedKnowledge.SourceDocument["Url"] = fixZipUrl;
-                    _selectedKnowledge.SourceScope = fixZipUrl;
+                    var urlWithToken = uri.OriginalString.Replace(uri.Query, _container.SASToken ?? "");
+                    _selectedKnowledge.SourceDocument["Url"] = urlWithToken;
+                    _selectedKnowledge.SourceScope = urlWithToken;
                 }
             }
         }
@@ -330,17 +330,16 @@ public partial class ConsultMeUnlimited : TorsaTecPage<ConsultMeSession>
             await Task.Run(async () =>
             {
                 using var readStream = file.OpenReadStream(31457280L);
-                using MemoryStream fs = new MemoryStream();
-                await readStream.CopyToAsync(fs);
+                using MemoryStream ms = new MemoryStream();
+                await readStream.CopyToAsync(ms);
                 await GCOpenAIPlatform.Instance.UploadConsultMeDocument(
-                    file.Name, fs,
+                    file.Name, ms,
                     confirmContinue: async message => await JS.InvokeAsync<bool>("confirm", message),
                     renderThumbnail: async url =>
                     {
                         var c = await GCOpenAIPlatform.Instance.GetConsultMeContainer();
                         var fileurl = c.GetFileUrl(file.Name);
-                        var thumbJS = await (await _JSModules["/js/pages/consultmeunlimited.js"].InvokeAsync<IJSObjectReference>("pdfHandling")).InvokeAsync<string>("generateThumbnail", fileurl);
-                        previewDataUri = thumbJS;
+                        previewDataUri = await (await _JSModules["/js/pages/consultmeunlimited.js"].InvokeAsync<IJSObjectReference>("pdfHandling")).InvokeAsync<string>("generateThumbnail", fileurl);
                         int imgBase = previewDataUri.IndexOf($";base64,") + $";base64,".Length;
                         var imageData = new byte[0];
                         try

@@ -168,7 +168,7 @@ namespace FENMERIO.VelvoLix.Pages
                 // quoted script string literal.
                 await JS.InvokeVoidAsync("eval", $"$('#referencePDF').attr('src', \"about:blank\" ); ");
                 await Task.Delay(1000);
-                await JS.InvokeVoidAsync("eval", $"$('#referencePDF').attr('src', {JsonSerializer.Serialize(link.Item1)} ); ");
+                await JS.InvokeVoidAsync("eval", $"$('#referencePDF').attr('src', {JsonSerializer.Serialize(link.Link)} ); ");
             }
         }
 
@@ -228,9 +228,9 @@ namespace FENMERIO.VelvoLix.Pages
             // The container is reassigned to every selected scope on each toggle, including scopes
             // restored from a saved session.
             var container = await GCOpenAIPlatform.Instance.GetDocuminingDeploymentContainer();
-            foreach (var i in ChatSession.Scopes)
+            foreach (var scope in ChatSession.Scopes)
             {
-                i.DocuminingContainer = container;
+                scope.DocuminingContainer = container;
             }
             StateHasChanged();
         }
@@ -296,7 +296,7 @@ namespace FENMERIO.VelvoLix.Pages
                 if (item.Role == "assistant")
                 {
                     builder.OpenComponent<CommonFeedback>(20);
-                    builder.AddComponentParameter(21, "Session", (OpenAIChatSession)ChatSession);
+                    builder.AddComponentParameter(21, "Session", ChatSession);
                     builder.AddComponentParameter(22, "Message", item);
                     builder.CloseComponent();
                 }
@@ -537,7 +537,7 @@ namespace FENMERIO.VelvoLix.Pages
             // writes it back, and SetUpdatesAttributeName lets the browser edit the value without
             // a re-render overwriting it.
             builder.AddAttribute(149, "value", BindConverter.FormatValue(CurrentUserPrompt));
-            builder.AddAttribute(150, "onchange", EventCallback.Factory.CreateBinder(this, new Action<string>(value => CurrentUserPrompt = value), CurrentUserPrompt));
+            builder.AddAttribute(150, "onchange", EventCallback.Factory.CreateBinder(this, value => CurrentUserPrompt = value, CurrentUserPrompt));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.AddMarkupContent(151, "\r\n\r\n                ");
@@ -546,7 +546,7 @@ namespace FENMERIO.VelvoLix.Pages
             builder.AddAttribute(153, "class", "ms-2");
             builder.OpenElement(154, "button");
             builder.AddAttribute(155, "class", $"btn mb-1 btn-outline-primary w-100 text-nowrap {Helper_DisableIfBusy}  {Helper_DisableIfNoSource}");
-            builder.AddAttribute(156, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(SubmitPrompt)));
+            builder.AddAttribute(156, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SubmitPrompt));
             builder.AddMarkupContent(157, "<i class=\"bi bi-send-fill icon-shift-1\"></i> ส่งคำถาม\r\n                    ");
             builder.CloseElement();
             builder.AddMarkupContent(158, "\r\n\r\n                    ");

@@ -30,11 +30,11 @@ public partial class StaticContent : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         string url = AskMeXGateKeeperClient.Instance.BlobStorageBaseAddress + "askmex-data-cms";
-        JObject jactualModel;
+        JObject cmsPage;
 
         try
         {
-            jactualModel = await Util.GetJObjectFromUrl(url + "/" + this.StaticRoute + ".editorjs.json");
+            cmsPage = await Util.GetJObjectFromUrl(url + "/" + this.StaticRoute + ".editorjs.json");
         }
         catch (Exception exception)
         {
@@ -43,9 +43,9 @@ public partial class StaticContent : ComponentBase, IDisposable
         }
 
         var sbOutput = new StringBuilder();
-        JArray list = (JArray) jactualModel["blocks"];
-        foreach (JObject b in list)
-            sbOutput.AppendLine(this.RenderBlock(b, jactualModel));
+        JArray blocks = (JArray) cmsPage["blocks"];
+        foreach (JObject block in blocks)
+            sbOutput.AppendLine(this.RenderBlock(block, cmsPage));
         this.RenderOutput = (MarkupString)sbOutput.ToString();
     }
 

@@ -353,8 +353,7 @@ public class ConsultMeSession : OpenAIChatSession
                     results = knowledgePlaceholder.References
                         .Where(k => k.Usefulness >= threshold)
                         .ToList();
-                    var currentThreshold = threshold;
-                    threshold = currentThreshold - 1;
+                    threshold--;
                 } while (results.Count == 0 && threshold >= 1);
             }
             else
@@ -590,14 +589,14 @@ public class ConsultMeSession : OpenAIChatSession
 
     private async Task<OpenAIChatMessage> GenerateAnswer(string question, List<KnowledgeSource> knowledges)
     {
-        var summaryResponse = new OpenAIChatMessage
+        var answerMessage = new OpenAIChatMessage
         {
             Role = "assistant",
             Content = string.Empty,
             IsStreaming = true,
         };
 
-        ChatPrompts.Add(summaryResponse);
+        ChatPrompts.Add(answerMessage);
         OnChatPromptChanged();
 
         var previousQuestions =
@@ -612,10 +611,10 @@ public class ConsultMeSession : OpenAIChatSession
             },
             new OpenAIHyperParameter(4096), OnStreamingResponseReceived);
 
-        summaryResponse.IsStreaming = false;
+        answerMessage.IsStreaming = false;
         // Citation tags in the model's reply become markdown links to the cited pages.
-        summaryResponse.Content = ProcessReferenceTag(response);
-        return summaryResponse;
+        answerMessage.Content = ProcessReferenceTag(response);
+        return answerMessage;
     }
 
     private async Task GenerateSessionTitle()

@@ -120,16 +120,12 @@ namespace FENMERIO.VelvoLix.Core.Search
                 promptBuilder.Append("combine all previous questions and current question into one complete question. make it easy to understand.");
 
                 var rewriteQuestionPrompt = promptBuilder.ToString();
-                // tempQuestion refers to the same object as questionMessage, so setting
-                // RewrittenContent through it also sets it on questionMessage.
-                var tempQuestion = questionMessage;
                 var chatResponse = await GCOpenAIPlatform.Instance.GetGPT35Response(rewriteQuestionPrompt, new OpenAIHyperParameter()
                 {
                     MaxTokens = 256,
                     Temperature = 0.0,
                 });
-                tempQuestion.RewrittenContent = chatResponse;
-                tempQuestion = null;
+                questionMessage.RewrittenContent = chatResponse;
                 // The typed question is hidden from the UI, and the rewritten version is shown as
                 // a message instead.
                 questionMessage.CustomType = "custom-hide-from-ui";
@@ -320,7 +316,6 @@ namespace FENMERIO.VelvoLix.Core.Search
             var builder = new System.Text.StringBuilder();
             var references = new System.Text.StringBuilder();
             references.AppendLine("> These are notable references you might find useful");
-            var cubeTitleMap = Scopes.ToDictionary(s => s.Scope, s => s.LinkTemplate);
             foreach (var res in usefulKnowledge)
             {
                 var cube = cubeIndex[res.SourceScope];
@@ -420,12 +415,12 @@ namespace FENMERIO.VelvoLix.Core.Search
             var buffer = new System.Text.StringBuilder(response);
             // Each "[n]" in the answer becomes a markdown link to the nth source in
             // KnowledgeSources. Sources of a cube no longer in Scopes get no link.
-            var cubeTitleMap = Scopes.ToDictionary(s => s.Scope);
+            var cubeIndex = Scopes.ToDictionary(s => s.Scope);
 
             foreach (var knowledge in KnowledgeSources)
             {
                 var id = KnowledgeSources.IndexOf(knowledge);
-                if (!cubeTitleMap.TryGetValue(knowledge.SourceScope, out var cube))
+                if (!cubeIndex.TryGetValue(knowledge.SourceScope, out var cube))
                 {
                     continue;
                 }
