@@ -3,6 +3,6 @@
 # on http://127.0.0.1:5080 in the foreground. Stop the stand-ins with: bash stubs/start.sh stop
 set -e
 cd "$(dirname "$0")"
-[ -d 001_FENMERIOVelvoLix/src/wwwroot/lib ] || (cd 001_FENMERIOVelvoLix/src && npm ci --no-audit --no-fund)
+[ -d FENMERIO.VelvoLix/src/wwwroot/lib ] || (cd FENMERIO.VelvoLix/src && npm ci --no-audit --no-fund)
 bash stubs/start.sh
-exec dotnet run --project 001_FENMERIOVelvoLix/src/FENMERIO.VelvoLix.csproj --urls http://127.0.0.1:5080
+exec dotnet run --project FENMERIO.VelvoLix/src/FENMERIO.VelvoLix.csproj --urls http://127.0.0.1:5080

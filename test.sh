@@ -2,7 +2,7 @@
 # Builds everything and runs every test, with the stand-ins started for the tests and stopped after.
 set -e
 cd "$(dirname "$0")"
-[ -d 001_FENMERIOVelvoLix/src/wwwroot/lib ] || (cd 001_FENMERIOVelvoLix/src && npm ci --no-audit --no-fund)
+[ -d FENMERIO.VelvoLix/src/wwwroot/lib ] || (cd FENMERIO.VelvoLix/src && npm ci --no-audit --no-fund)
 dotnet build FENMERIO.sln
 bash stubs/start.sh
 trap 'bash stubs/start.sh stop' EXIT
