@@ -273,9 +273,7 @@ namespace FENMERIO.TorsaTec
                 {
                     // A blank line makes Parse throw, which ends the enumeration with an
                     // exception.
-                    var jObject = JObject.Parse(jsonString);
-
-                    yield return jObject;
+                    yield return JObject.Parse(jsonString);
                 }
             }
         }

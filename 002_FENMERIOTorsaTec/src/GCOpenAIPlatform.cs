@@ -44,7 +44,7 @@ namespace FENMERIO.TorsaTec
         public static readonly GCOpenAIPlatform Instance = new GCOpenAIPlatform();
 
         private string _CurrentSessionId;
-        private Expirable<VectorSearchBlobContainer> _Cached;
+        private Expirable<VectorSearchBlobContainer> _searchContainer;
         private Expirable<ConsultMeContainer> _consultmeContainer;
         private Expirable<DocuMiningWorkSpaceContainer> _contentmeContainer;
         private Expirable<DocuMiningDeploymentContainer> _documiningDeploymentContainer;
@@ -392,7 +392,7 @@ namespace FENMERIO.TorsaTec
         /// </summary>
         public async Task<VectorSearchBlobContainer> GetSearchContainerSASToken()
         {
-            if (_Cached?.IsValid ?? false) return _Cached.Value;
+            if (_searchContainer?.IsValid ?? false) return _searchContainer.Value;
             var response = await GetHttpClient().GetAsync("/api/vectorsearch_sastoken");
             var content = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
@@ -401,8 +401,8 @@ namespace FENMERIO.TorsaTec
             }
             var rt = JsonConvert.DeserializeObject<VectorSearchBlobContainer>(content);
             // The reply has no expiry field; the SAS token carries it (se).
-            _Cached = new Expirable<VectorSearchBlobContainer>(rt, new BlobUriBuilder(new Uri(rt.ContainerUrl + rt.SASToken)).Sas.ExpiresOn);
-            return _Cached.Value;
+            _searchContainer = new Expirable<VectorSearchBlobContainer>(rt, new BlobUriBuilder(new Uri(rt.ContainerUrl + rt.SASToken)).Sas.ExpiresOn);
+            return _searchContainer.Value;
         }
 
         public async Task<AskmeEmbeddingResponse> Embeddings(AskmeEmbeddingRequest req)
@@ -705,11 +705,11 @@ namespace FENMERIO.TorsaTec
             var containerInfo = await GetContentMeAdminContainer();
             var container = containerInfo.GetBlobContainerClient();
             var fileName = Path.GetFileNameWithoutExtension(documentFileName);
-            var consultMeDocBlobName = containerInfo.GetJsonBlobName(scope, documentFileName);
+            var documiningDocBlobName = containerInfo.GetJsonBlobName(scope, documentFileName);
             var fileBlobName = containerInfo.GetFileBlobName(scope, documentFileName);
             var thumbnailBlobName = containerInfo.GetThumbBlobName(scope, documentFileName);
             _ = progressUpdate.Invoke("Reading Document PDF Data...", null, false, false);
-            DocuMiningDoc doc = new(); ;
+            DocuMiningDoc doc = new();
             FENMERIO.TorsaTec.DocumentEmbedding.UploadAndEmbedPDFFileParameters parameters;
             parameters = new()
             {
@@ -759,7 +759,7 @@ namespace FENMERIO.TorsaTec
             string json = JsonConvert.SerializeObject(doc);
             var payload = new BinaryData(json);
 
-            await container.GetBlobClient(consultMeDocBlobName).UploadAsync(payload, new BlobUploadOptions()
+            await container.GetBlobClient(documiningDocBlobName).UploadAsync(payload, new BlobUploadOptions()
             {
                 HttpHeaders = new BlobHttpHeaders()
                 {
@@ -826,12 +826,12 @@ namespace FENMERIO.TorsaTec
             }
             var containerInfo = await GetContentMeAdminContainer();
             var container = containerInfo.GetBlobContainerClient();
-            var consultMeDocBlobName = containerInfo.GetJsonBlobName(scope, documentFileName);
+            var documiningDocBlobName = containerInfo.GetJsonBlobName(scope, documentFileName);
             var fileBlobName = containerInfo.GetFileBlobName(scope, documentFileName);
             var thumbnailBlobName = containerInfo.GetThumbBlobName(scope, documentFileName);
 
 
-            if (await container.GetBlobClient(consultMeDocBlobName).ExistsAsync())
+            if (await container.GetBlobClient(documiningDocBlobName).ExistsAsync())
             {
                 _ = progressUpdate.Invoke(documentFileName + " already exists, please delete existing file first.", 100, true, false);
                 throw new InvalidOperationException(documentFileName + " already exists, could not upload file with same name");
@@ -840,7 +840,7 @@ namespace FENMERIO.TorsaTec
 
 
             _ = progressUpdate.Invoke("Reading Document PDF Data...", null, false, false);
-            DocuMiningDoc doc = new(); ;
+            DocuMiningDoc doc = new();
             // Joins blocks in reading order. Lines inside a block are joined with CRLF. Blocks
             // whose tops differ by more than 2% get a blank line between them.
             Func<IEnumerable<UglyToad.PdfPig.DocumentLayoutAnalysis.TextBlock>, string> blockJoin = (IEnumerable<UglyToad.PdfPig.DocumentLayoutAnalysis.TextBlock> blocks) =>
@@ -924,7 +924,7 @@ namespace FENMERIO.TorsaTec
             string json = JsonConvert.SerializeObject(doc);
             var payload = new BinaryData(json);
 
-            await container.GetBlobClient(consultMeDocBlobName).UploadAsync(payload, new BlobUploadOptions()
+            await container.GetBlobClient(documiningDocBlobName).UploadAsync(payload, new BlobUploadOptions()
             {
                 HttpHeaders = new BlobHttpHeaders()
                 {
@@ -984,12 +984,12 @@ namespace FENMERIO.TorsaTec
         public async Task UpdateDocuminingDocument(string scope, string documentFileName, DocuMiningDoc doc, ProgressUpdateCallback progressUpdate)
         {
             var containerInfo = await GetContentMeAdminContainer();
-            var container = containerInfo.GetBlobContainerClient().GetBlobClient(containerInfo.GetJsonBlobName(scope, documentFileName));
+            var blobClient = containerInfo.GetBlobContainerClient().GetBlobClient(containerInfo.GetJsonBlobName(scope, documentFileName));
 
             _ = progressUpdate.Invoke("Uploading analysis...", null, false, false);
             string json = JsonConvert.SerializeObject(doc);
             var payload = new BinaryData(json);
-            await container.UploadAsync(payload, new BlobUploadOptions()
+            await blobClient.UploadAsync(payload, new BlobUploadOptions()
             {
                 HttpHeaders = new BlobHttpHeaders()
                 {

@@ -158,9 +158,9 @@ namespace FENMERIO.TorsaTec
                 }
                 // Round-trips through JSON so that clearing the embedding does not alter the
                 // caller's chunk.
-                var test = JObject.FromObject(e).ToObject<EmbeddingsChunk>();
-                test.ClearEmbedding();
-                newChunks.Add(test);
+                var chunkCopy = JObject.FromObject(e).ToObject<EmbeddingsChunk>();
+                chunkCopy.ClearEmbedding();
+                newChunks.Add(chunkCopy);
             }
 
             using (var streamWriter = new StreamWriter(zip.CreateEntry(FILE_CHUNKJSON, CompressionLevel.Optimal).Open()))

@@ -75,9 +75,9 @@ namespace FENMERIO.TorsaTec
         /// </summary>
         public static string CalculateHash(this MemoryStream stream)
         {
-            using (SHA1 md5 = SHA1.Create())
+            using (SHA1 sha1 = SHA1.Create())
             {
-                var hash = md5.ComputeHash(stream);
+                var hash = sha1.ComputeHash(stream);
                 return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
             }
         }

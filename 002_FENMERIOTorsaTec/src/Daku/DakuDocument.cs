@@ -21,7 +21,7 @@ public class DakuDocument
         using var httpClient = new HttpClient();
         using var s = await httpClient.GetStreamAsync(url);
         using var document = PdfDocument.Open(s);
-        var counter = new ConcurrentBag<DakuDocumentBlock>();
+        var pageBlocks = new ConcurrentBag<DakuDocumentBlock>();
         var completed = 0;
         // Pages are numbered from 1 in PdfPig, so the range runs from 1 to NumberOfPages.
         await Parallel.ForEachAsync(Enumerable.Range(1, document.NumberOfPages), new ParallelOptions { MaxDegreeOfParallelism = 2 }, async (pageIndex, canceller) =>
@@ -34,7 +34,7 @@ public class DakuDocument
                 words = document.GetPage(pageIndex).GetWords().ToList();
             }
             var blocks = RecursiveXYCut.Instance.GetBlocks(words);
-            counter.Add(new DakuDocumentBlock()
+            pageBlocks.Add(new DakuDocumentBlock()
             {
                 Page = pageIndex,
                 BlockText = string.Join("\r\n", blocks.Select(b => b.Text))
@@ -44,7 +44,7 @@ public class DakuDocument
             statusCallback((double)completed / document.NumberOfPages);
         });
         // The ConcurrentBag has no order, so it is sorted by page to restore document order.
-        Blocks = counter.OrderBy(b => b.Page).ToList();
+        Blocks = pageBlocks.OrderBy(b => b.Page).ToList();
         statusCallback(1);
 
     }

@@ -323,14 +323,14 @@ public static class DocEmbed
                 }
 
 
-                var resopnse = await AskMeXGateKeeperClient.Instance.PostJsonAsync("/api/DocumentIntelligence_ExtractPdf",
+                var responseJson = await AskMeXGateKeeperClient.Instance.PostJsonAsync("/api/DocumentIntelligence_ExtractPdf",
                     new
                     {
                         pdfBlobUri = pdfBlobClient.Uri.OriginalString,
                         analysisBlobUri = analysisBlobClient.Uri.OriginalString,
                     }, parameters.AppId, parameters.SessionId);
 
-                var response = resopnse.ToObject<DocumentIntelligenceResponse>();
+                var response = responseJson.ToObject<DocumentIntelligenceResponse>();
                 await progressUpdate("Waiting for Document Intelligence Analysis...");
 
                 // A JobId of "cached" means the analysis is expected soon, so the first check

@@ -52,14 +52,13 @@ public static class GCVectorList
             var gcVector = Read(reader, rsVectorDimension);
             if (idFilter(gcVector.Id))
             {
-                var ret = (
+                yield return (
                     gcVector.Id,
                     EmbeddingsChunk.CosineSimilarity(
                         chunk.Embeddings, gcVector.Vector, chunk.EmbeddingsMagnitude ?? EmbeddingsChunk.Magnitude(chunk.Embeddings),
                         gcVector.Magnitude
                         )
                     );
-                yield return ret;
             }
         }
     }
